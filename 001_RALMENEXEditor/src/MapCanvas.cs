@@ -110,7 +110,7 @@ namespace RALMENEX.Editor
             for (int fy = 0; fy < FieldHeight; fy++)
             {
                 int y = fy * CellSize - wY + originY;
-                if (y > originY + viewH || y + CellSize < originY - CellSize)
+                if (y > originY + viewH || y + CellSize < originY - viewH / 2 - CellSize)
                     continue;
                 for (int fx = 0; fx < FieldWidth; fx++)
                 {
@@ -118,7 +118,7 @@ namespace RALMENEX.Editor
                     if (index == 0)
                         continue;
                     int x = fx * CellSize - wX + originX;
-                    if (x > originX + viewW || x + CellSize < originX - CellSize)
+                    if (x > originX + viewW || x + CellSize < originX - viewW / 2 - CellSize)
                         continue;
                     int row = WaterRow(map, index);
                     if (row >= 0)
@@ -219,7 +219,7 @@ namespace RALMENEX.Editor
             for (int fy = 0; fy < FieldHeight; fy++)
             {
                 int y = fy * CellSize - wY + originY;
-                if (y + 2 > originY + viewH || y + 6 < originY)
+                if (y + 2 > originY + viewH || y + 6 < originY - viewH / 2)
                     continue;
                 for (int fx = 0; fx < FieldWidth; fx++)
                 {
@@ -227,7 +227,7 @@ namespace RALMENEX.Editor
                     if (type == 0)
                         continue;
                     int x = fx * CellSize - wX + originX;
-                    if (x + 2 > originX + viewW || x + 6 < originX)
+                    if (x + 2 > originX + viewW || x + 6 < originX - viewW / 2)
                         continue;
                     // Type 0 is skipped above; types past the table get 251, the same fallback
                     // TypeColor uses.
@@ -245,7 +245,7 @@ namespace RALMENEX.Editor
                 MapThing thing = map.Things[i];
                 int tx = thing.X - wX + originX;
                 int ty = thing.Y - wY + originY;
-                if (tx < -64 || tx > 264 || ty < -64 || ty > 162)
+                if (tx < -64 || tx > Vga.SCRW + 64 || ty < -64 || ty > Vga.SCRH + 64)
                     continue;
                 VgaImage sprite = ThingSprite(thing.Type);
                 if (sprite != null)
@@ -300,6 +300,7 @@ namespace RALMENEX.Editor
             int x = fx1 * CellSize - wX + originX;
             int y = fy1 * CellSize - wY + originY;
             int w = (fx2 - fx1) * CellSize + CellSize, h = (fy2 - fy1) * CellSize + CellSize;
+            originX -= viewW / 2; originY -= viewH / 2;
             if (x > originX + viewW || y > originY + viewH)
                 return;
             if (x + w < originX || y + h < originY)

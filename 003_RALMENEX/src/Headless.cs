@@ -152,6 +152,7 @@ namespace RALMENEX
             Game.Game.Map = map;
             Game.Game.State = StateGame;
             Game.Game.Init();
+            World.LoadLightningSounds();
             Player.Reset();
             Game.Game.Start();
 
@@ -495,7 +496,7 @@ namespace RALMENEX
             }
 
             // Затем карты из найденных пакетов карт.
-            List<string> loose = Program.ListMapPacks();
+            string[] loose = Program.ListMapPacks();
             foreach (string path in loose)
             {
                 try

@@ -321,7 +321,7 @@ namespace RALMENEX
                     bool simulateTwo = i + 5 < args.Length && args[i + 5] == "2p";
                     bool simulateDm = i + 5 < args.Length && args[i + 5] == "dm";
                     Boot();
-                    return Headless.Run(simulateMap, simulateOut, simulateTics, simulateScenario, simulateTwo, simulateDm);
+                    return Headless.Run(simulateTics, simulateOut, simulateMap, simulateScenario, simulateTwo, simulateDm);
                 }
             }
 

@@ -4,6 +4,7 @@ using RALMENEX.Engine;
 using RALMENEX.Game;
 using RALMENEX.Net;
 using RALMENEX.Win32;
+using AudioSystem = RALMENEX.Audio.Audio;
 
 namespace RALMENEX
 {
@@ -43,6 +44,7 @@ namespace RALMENEX
             Palette.Load();
             Palette.SetGamma(Config.Gamma);
             Game.Game.Warp = Config.Warp;
+            Game.Game.Cheat = Config.Cheat;
             Monsters.NoMon = Config.NoMonsters;
 
             Sound.Init();
@@ -183,7 +185,7 @@ namespace RALMENEX
             // Lock-step: fold this host's keyboard in, publish it for the tick this game is about to
             // run, wait for the other player's, then run - so both advance on identical data.
             Kbd.SaveLocal();
-            NetInput.PublishInput(netTick, Game.Game.Pl1);
+            NetInput.PublishInput(netTick, NetInput.LocalPlayer == 2 ? Game.Game.Pl2 : Game.Game.Pl1);
             if (!NetInput.WaitForTick(netTick))
             {
                 overlay.AddLog("network session ended");

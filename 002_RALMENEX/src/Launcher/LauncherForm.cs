@@ -166,10 +166,17 @@ namespace RALMENEX.Launcher
         }
 
         /// <summary>
+        /// Every message to the page, raised also where no page is loaded (Mono's WebBrowser has
+        /// no engine on Linux).
+        /// </summary>
+        internal event Action<string, string> Sent;
+
+        /// <summary>
         /// Messages are dropped silently when no document is loaded or the script call fails.
         /// </summary>
         private void Send(string verb, string payload)
         {
+            if (Sent != null) Sent(verb, payload ?? "");
             if (browser.Document == null)
             {
                 return;

@@ -11,8 +11,8 @@ namespace RALMENEX.Shared
     public static class DataManifest
     {
         /// <summary>
-        /// Limit on an encoded manifest. At 1 + 24 * count bytes, 42 entries fit (1009 bytes) and
-        /// 43 do not (1033).
+        /// Limit on an encoded manifest. At 1 + 44 * count bytes, 23 entries fit (1013 bytes) and
+        /// 24 do not (1057).
         /// </summary>
         public const int MaxSize = 1024;
 
@@ -74,26 +74,26 @@ namespace RALMENEX.Shared
         }
 
         /// <summary>
-        /// Layout: one count byte, then 24-byte records of name (12 bytes, zero-padded, cut at 12),
+        /// Layout: one count byte, then 44-byte records of name (32 bytes, zero-padded, cut at 32),
         /// size (4 bytes LE, low 32 bits) and hash (8 bytes LE). Count is capped at 255.
         /// </summary>
         public static byte[] Encode(List<Entry> entries)
         {
             if (entries == null) entries = new List<Entry>();
             int count = Math.Min(entries.Count, 255);
-            byte[] body = new byte[1 + count * 24];
+            byte[] body = new byte[1 + count * 44];
             body[0] = (byte)count;
             int offset = 1;
             for (int index = 0; index < count; index++)
             {
                 Entry entry = entries[index];
-                for (int letter = 0; letter < 12; letter++)
+                for (int letter = 0; letter < 32; letter++)
                 {
                     body[offset + letter] = letter < entry.Name.Length ? (byte)entry.Name[letter] : (byte)0;
                 }
-                MasterProtocol.Put32(body, offset + 12, (uint)entry.Size);
-                PutU64(body, offset + 16, entry.Hash);
-                offset += 24;
+                MasterProtocol.Put32(body, offset + 32, (uint)entry.Size);
+                PutU64(body, offset + 36, entry.Hash);
+                offset += 44;
             }
             return body;
         }
@@ -108,14 +108,14 @@ namespace RALMENEX.Shared
             if (buffer == null || offset >= buffer.Length) return entries;
             int count = buffer[offset];
             int cursor = offset + 1;
-            for (int index = 0; index < count && cursor + 24 <= buffer.Length; index++, cursor += 24)
+            for (int index = 0; index < count && cursor + 44 <= buffer.Length; index++, cursor += 44)
             {
                 Entry entry = new Entry();
                 int length = cursor;
-                while (length < cursor + 12 && buffer[length] != 0) length++;
+                while (length < cursor + 32 && buffer[length] != 0) length++;
                 entry.Name = Encoding.ASCII.GetString(buffer, cursor, length - cursor);
-                entry.Size = MasterProtocol.Get32(buffer, cursor + 12);
-                entry.Hash = GetU64(buffer, cursor + 16);
+                entry.Size = MasterProtocol.Get32(buffer, cursor + 32);
+                entry.Hash = GetU64(buffer, cursor + 36);
                 entries.Add(entry);
             }
             return entries;

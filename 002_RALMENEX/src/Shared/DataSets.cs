@@ -28,6 +28,8 @@ namespace RALMENEX.Shared
             if (name.Length == 0) name = Files[0];
             if (File.Exists(name)) return name;
             if (!name.EndsWith(".wad", StringComparison.OrdinalIgnoreCase)) name += ".wad";
+            // A set's name matches its file in any case, as on Windows.
+            foreach (string file in Files) if (string.Equals(file, name, StringComparison.OrdinalIgnoreCase)) name = file;
             return Path.Combine(dataDirectory, name);
         }
 

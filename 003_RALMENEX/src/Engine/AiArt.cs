@@ -324,7 +324,8 @@ namespace RALMENEX.Engine
 			private static byte Find(byte[] pal, int r, int g, int b)
 			{
 				int best = 0, fit = int.MaxValue;
-				for (int c = 0; c < 256; c++)
+				// Index 0 is transparent when drawn, so no picture colour maps to it.
+				for (int c = 1; c < 256; c++)
 				{
 					int dr = pal[c * 3] * 4 - r, dg = pal[c * 3 + 1] * 4 - g, db = pal[c * 3 + 2] * 4 - b;
 					int d = dr * dr * 3 + dg * dg * 5 + db * db * 2;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace RALMENEX.Engine
 {
     /// <summary>Tiny 5x7 font of straight strokes, our own design, scaled to any bitmap size.</summary>
-    internal static class AiFont
+    public static class AiFont
     {
         const int DesignWidthBox = 5;
         const int DesignHeightBox = 7;

@@ -121,12 +121,12 @@ namespace RALMENEX.Engine
                 // Starting at 1 keeps pickups out of the start room. Monsters below may land in
                 // any room, the start room included.
                 int at = 1 + random.Below(room.Length - 1);
-                AddThing(map, room[at], (short)(200 + random.Below(12)), random);
+                AddThing(map, room[at], (short)(100 + random.Below(36)), random);
             }
             for (int i = 0; i < foes; i++)
             {
                 int at = random.Below(room.Length);
-                AddThing(map, room[at], (short)(100 + random.Below(36)), random);
+                AddThing(map, room[at], (short)(200 + random.Below(12)), random);
             }
 
             // Levels are numbered from 1: level 1 and level 7 both get AIMUS1, and the sky

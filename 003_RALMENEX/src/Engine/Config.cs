@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using RALMENEX.Game;
 using RALMENEX.Win32;
+using AudioSystem = RALMENEX.Audio.Audio;
 
 namespace RALMENEX.Engine
 {

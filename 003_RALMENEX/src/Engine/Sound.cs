@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AudioSystem = RALMENEX.Audio.Audio;
 
 namespace RALMENEX.Engine
 {

@@ -275,8 +275,8 @@ public static void Act(){
 }
 
 static void ActPlayer(PlayerData p){
-	if(RALMENEX.Net.NetInput.Session!=null && RALMENEX.Net.NetInput.HasRemoteInput && p.Id==RALMENEX.Net.NetInput.RemotePlayer){
-		Kbd.ApplyRemote(p.Id, RALMENEX.Net.NetInput.RemoteBits);
+	if(RALMENEX.Net.NetInput.Session!=null && RALMENEX.Net.NetInput.HasRemoteInput && -p.Id==RALMENEX.Net.NetInput.RemotePlayer){
+		Kbd.ApplyRemote(-p.Id, RALMENEX.Net.NetInput.RemoteBits);
 		Player.Act(p);
 		Kbd.RestoreLocal();
 		return;

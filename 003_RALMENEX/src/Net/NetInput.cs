@@ -1,6 +1,6 @@
 using System;
 using RALMENEX.Engine;
-using RALMENEX.Engine.Config;
+using NetSettings = RALMENEX.Engine.Config.NetSettings;
 using RALMENEX.Game;
 using RALMENEX.Shared;
 
@@ -128,7 +128,7 @@ namespace RALMENEX.Net {
 				LeaseInfo = info;
 				LeaseHost = h;
 				LeasePort = p;
-				string idHex = MasterProtocol.IdToHex(Lease.Auth);
+				string idHex = MasterProtocol.IdToHex(Lease.Auth).Substring(0, 32);
 				Console.WriteLine("net: registered on the master, session id " + idHex);
 				Console.WriteLine("net: share this id to be joined through the relay");
 				// Failures here are only logged, so registration still succeeds without a
@@ -162,7 +162,7 @@ namespace RALMENEX.Net {
 		static bool HostThroughRelay(NetSettings settings) {
 			try {
 				Console.WriteLine("net: opening the relay host channel ...");
-				RelayLink link = MasterClient.RelayHost(LeaseHost, LeasePort, Lease.Auth, 0);
+				RelayLink link = MasterClient.RelayHost(LeaseHost, LeasePort, Lease.Auth, 8000);
 				return Session.StartHostOnStream(link.Stream, settings.Password, settings.Map, settings.Deathmatch,
 					line => Console.WriteLine("net: " + line));
 			} catch (Exception ex) {

@@ -1,5 +1,4 @@
 using System;
-using ProtoHost = RALMENEX.Engine.Prototypes;
 
 namespace RALMENEX.Prototypes
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using RALMENEX.Engine;
 using RALMENEX.Game;
 using RALMENEX.Win32;
+using AudioSystem = RALMENEX.Audio.Audio;
 
 namespace RALMENEX.Ui {
     /// <summary>
