@@ -97,8 +97,11 @@ namespace RALMENEX.Engine
             int flooded = 1 + random.Below(room.Length - 2);
             Flood(map, room[flooded], random);
 
-            // the start in the first room
+            // the starts in the first room, and deathmatch spots there and in the last
             AddThing(map, room[0], 1, random);
+            AddThing(map, room[0], 2, random);
+            AddThing(map, room[0], 3, random);
+            AddThing(map, room[room.Length - 1], 3, random);
 
             // the exit switch in the far corner
             int[] far = room[room.Length - 1];
@@ -291,10 +294,12 @@ namespace RALMENEX.Engine
                 int x = room[0] + 1 + rnd.Below(Math.Max(1, room[2] - 2));
                 int y = room[1] + 1 + rnd.Below(Math.Max(1, room[3] - 2));
                 if (x <= 0 || y <= 0 || x >= Size - 1 || y >= Size - 1) continue;
+                // A thing stands on the floor of its column.
+                while (y + 1 < Size - 1 && map.Type[(y + 1) * Size + x] == 0) y++;
                 int cell = y * Size + x;
                 if (map.Back[cell] != 0 || map.Type[cell] != 0) continue;
                 MapThing thing = new MapThing();
-                // Eight units to a square, plus 4 to centre the thing: square 20 becomes 164.
+                // Eight units to a square, plus 4 to the middle of it: square 20 becomes 164.
                 thing.X = (short)(x * 8 + 4);
                 thing.Y = (short)(y * 8 + 4);
                 thing.Type = type;
