@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 namespace RALMENEX.Audio {
-	// Reader for the MUS lumps of DOOM-format WADs ("MUS" 0x1A): a score of
+	// Reader for MUS lumps ("MUS" 0x1A in a WAD): a score of
 	// one-byte event headers at 140 ticks a second, with the same note model
 	// as MidiFile.  MUS channel 15 is the percussion channel (MIDI 9) and is
 	// kept only when `percussion` is set; channels 9-14 move up to 10-15.

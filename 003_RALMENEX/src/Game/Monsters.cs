@@ -19,7 +19,7 @@ const int Soul=9, PainEl=10, Fish=16, Barrel=17;
 static bool Flies(int k){ return k==8||k==Soul||k==PainEl; }
 //                                  Dem Imp Zom Sgt Cyb Chg Bar Kni Cac Sou Pai Spi Ara Man Rev Vil Fis Brl Rob Man
 static readonly int[] speed= {      4,  3,  3,  3,  4,  3,  3,  3,  2,  3,  2,  4,  3,  2,  4,  5,  2,  0,  3,  3};
-static readonly int[] melee= {      12, 6,  0,  0,  0,  0,  15, 10, 10, 6,  0,  0,  0,  0,  10, 0,  5,  0,  10, 0};
+static readonly int[] melee= {      12, 6,  0,  0,  0,  0,  15, 10, 10, 3,  0,  0,  0,  0,  10, 0,  5,  0,  10, 0};
 // ranged attack: a Weapons missile kind; negative: that many bullets
 static readonly int[] shoot= {      0,  Weapons.KBall1,-1,-3,Weapons.KRocket,-1,Weapons.KBall7,Weapons.KBall7,Weapons.KBall2,0,
 	0,-3,Weapons.KPlasma,Weapons.KManf,Weapons.KRevf,Weapons.KFlame,0,0,Weapons.KRocket,-1};
@@ -150,7 +150,9 @@ static void Attack(int i,Mon m,int k,PlayerData p){
 	int sx=m.O.X+(m.D==1?m.O.R:-m.O.R), sy=m.O.Y-m.O.H*2/3;
 	Snd(k,Actors.SndAttack);
 	if(k==PainEl){
-		int s=Spawn(Soul,sx,m.O.Y-m.O.H/4,m.D);
+		int n=0;
+		for(int j=0;j<MaxMn;j++) if(mn[j].T==Soul+1 && Alive(mn[j])) n++;
+		int s=n<10?Spawn(Soul,sx,m.O.Y-m.O.H/4,m.D):-1;
 		if(s>=0 && Bmap.Solid(mn[s].O.X,mn[s].O.Y,mn[s].O.R,mn[s].O.H)) mn[s].T=0;
 		else if(s>=0){ mn[s].Tgt=m.Tgt; Go(mn[s],Actors.LblSee); }
 	}

@@ -34,7 +34,7 @@ namespace RALMENEX.Prototypes
             new Item
             {
                 Id = "escapade", Title = "ESCAPADE — платформер",
-                Description = "Поле 64x64, герой с анимациями, спрайты HERO1.VGA. Прямой предок Doom2D.",
+                Description = "Поле 64x64, герой с анимациями, спрайты HERO1.VGA.",
                 Create = () => new EscapadeDemo()
             },
             new Item
