@@ -58,6 +58,14 @@ namespace RALMENEX.Tests
             return found == null ? null : found.Substring(verb.Length + 1);
         }
 
+        // Where and with what the stand-in game was started.
+        string Started()
+        {
+            string started = Path.Combine(gameDir, "started.txt");
+            for (int i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
+            return File.ReadAllText(started).Trim();
+        }
+
         [Fact]
         public void ReadyDescribesTheGameItsPacksLevelsModsAndPrototypes()
         {
@@ -95,9 +103,7 @@ namespace RALMENEX.Tests
             Assert.Equal("1", Reply("running"));
             form.HandleVerb("launch", Settings(""));
             Assert.Equal("Игра уже запущена.\n1", Reply("status"));
-            string started = Path.Combine(gameDir, "started.txt");
-            for (int i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
-            Assert.Equal(gameDir + " -file Data/Mods/mod.wad -warp 2", File.ReadAllText(started).Trim());
+            Assert.Equal(gameDir + " -file Data/Mods/mod.wad -warp 2", Started());
         }
 
         [Fact]
@@ -108,9 +114,7 @@ namespace RALMENEX.Tests
             Assert.Equal("Неверный прототип.\n1", Reply("status"));
             form.HandleVerb("proto", "planet");
             Assert.EndsWith("\n0", Reply("status"));
-            string started = Path.Combine(gameDir, "started.txt");
-            for (int i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
-            Assert.Equal(gameDir + " --proto planet", File.ReadAllText(started).Trim());
+            Assert.Equal(gameDir + " --proto planet", Started());
         }
 
         [Fact]

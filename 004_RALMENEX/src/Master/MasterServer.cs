@@ -326,7 +326,7 @@ namespace RALMENEX.Master
             }
         }
 
-        private static void Reply(NetworkStream stream, ushort operation, byte[] body, ushort status)
+        internal static void Reply(NetworkStream stream, ushort operation, byte[] body, ushort status)
         {
             // A null body is sent as an empty one, with length 0 in the header.
             if (body == null) body = new byte[0];
@@ -336,7 +336,7 @@ namespace RALMENEX.Master
             stream.Flush();
         }
 
-        private static bool ReadExactly(NetworkStream stream, byte[] buffer, int offset, int count)
+        internal static bool ReadExactly(NetworkStream stream, byte[] buffer, int offset, int count)
         {
             int done = 0;
             while (done < count)
@@ -440,7 +440,7 @@ namespace RALMENEX.Master
             return remote != null ? address + ":" + remote.Port : address;
         }
 
-        private static long Now()
+        internal static long Now()
         {
             // Monotonic milliseconds, unaffected by wall-clock changes. Example: a frequency of
             // 10,000,000 gives a divisor of 10,000.

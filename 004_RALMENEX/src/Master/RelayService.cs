@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -116,7 +115,7 @@ namespace RALMENEX.Master
                 client.SendTimeout = HandshakeDeadlineMs;
                 NetworkStream stream = client.GetStream();
                 byte[] header = new byte[MasterProtocol.HeaderSize];
-                if (!ReadExactly(stream, header))
+                if (!MasterServer.ReadExactly(stream, header, 0, header.Length))
                 {
                     log.Event(who + " relay closed before a request");
                     return;
@@ -128,11 +127,11 @@ namespace RALMENEX.Master
                 if (headerError != null)
                 {
                     log.Event(who + " relay rejected: " + headerError);
-                    Reply(stream, 0, MasterProtocol.StatusBadRequest);
+                    MasterServer.Reply(stream, 0, null, MasterProtocol.StatusBadRequest);
                     return;
                 }
                 byte[] body = new byte[MasterProtocol.RequestLength(header)];
-                if (!ReadExactly(stream, body))
+                if (!MasterServer.ReadExactly(stream, body, 0, body.Length))
                 {
                     log.Event(who + " relay truncated request");
                     return;
@@ -140,7 +139,7 @@ namespace RALMENEX.Master
                 if (!guard(remote.Address.GetAddressBytes()))
                 {
                     log.Event(who + " relay rejected: source not allowed");
-                    Reply(stream, operation, MasterProtocol.StatusUnauthorized);
+                    MasterServer.Reply(stream, operation, null, MasterProtocol.StatusUnauthorized);
                     return;
                 }
                 var channel = new Channel { Client = client, Stream = stream, Address = remote.Address };
@@ -148,7 +147,7 @@ namespace RALMENEX.Master
                 if (status != MasterProtocol.StatusOk)
                 {
                     log.Event(who + " relay rejected: status=" + status);
-                    Reply(stream, operation, status);
+                    MasterServer.Reply(stream, operation, null, status);
                     return;
                 }
                 kept = true;
@@ -168,7 +167,7 @@ namespace RALMENEX.Master
 
         private ushort AddHost(Channel channel, byte[] auth)
         {
-            byte[] id = directory.Authenticate(auth, Now());
+            byte[] id = directory.Authenticate(auth, MasterServer.Now());
             if (id == null) return MasterProtocol.StatusUnauthorized;
             channel.Session = MasterProtocol.IdToHex(id);
             channel.IsHost = true;
@@ -194,7 +193,7 @@ namespace RALMENEX.Master
                     return MasterProtocol.StatusCapacity;
                 Open(channel);
                 waiting.Add(channel.Session, channel);
-                Reply(channel.Stream, MasterProtocol.OpRelayHost, MasterProtocol.StatusOk);
+                MasterServer.Reply(channel.Stream, MasterProtocol.OpRelayHost, null, MasterProtocol.StatusOk);
             }
             log.Event(channel.Address + " relay host waiting for session " + channel.Session);
             return MasterProtocol.StatusOk;
@@ -222,7 +221,7 @@ namespace RALMENEX.Master
                 Open(channel);
                 channel.Peer = host;
                 host.Peer = channel;
-                Reply(channel.Stream, MasterProtocol.OpRelayJoin, MasterProtocol.StatusOk);
+                MasterServer.Reply(channel.Stream, MasterProtocol.OpRelayJoin, null, MasterProtocol.StatusOk);
             }
             log.Event(channel.Address + " relay joined session " + channel.Session + " hosted by " + host.Address);
             StartCopy(host, channel);
@@ -232,7 +231,7 @@ namespace RALMENEX.Master
 
         private void Open(Channel channel)
         {
-            channel.Opened = channel.LastActive = Now();
+            channel.Opened = channel.LastActive = MasterServer.Now();
             // The link carries traffic for the life of the session; idleness is judged by the
             // maintenance loop instead.
             channel.Client.ReceiveTimeout = 0;
@@ -267,7 +266,7 @@ namespace RALMENEX.Master
         private void Copy(Channel from, Channel to)
         {
             byte[] buffer = new byte[config.RelayBuffer];
-            long windowStart = Now();
+            long windowStart = MasterServer.Now();
             long sent = 0;
             try
             {
@@ -276,18 +275,18 @@ namespace RALMENEX.Master
                     int read = from.Stream.Read(buffer, 0, buffer.Length);
                     if (read <= 0) break;
                     to.Stream.Write(buffer, 0, read);
-                    from.LastActive = to.LastActive = Now();
+                    from.LastActive = to.LastActive = MasterServer.Now();
                     sent += read;
-                    long elapsed = Now() - windowStart;
+                    long elapsed = MasterServer.Now() - windowStart;
                     if (elapsed >= 1000)
                     {
-                        windowStart = Now();
+                        windowStart = MasterServer.Now();
                         sent = 0;
                     }
                     else if (sent >= config.RelayRate)
                     {
                         Thread.Sleep((int)(1000 - elapsed));
-                        windowStart = Now();
+                        windowStart = MasterServer.Now();
                         sent = 0;
                     }
                 }
@@ -310,7 +309,7 @@ namespace RALMENEX.Master
             while (!stopping)
             {
                 Thread.Sleep(1000);
-                long now = Now();
+                long now = MasterServer.Now();
                 lock (gate)
                 {
                     foreach (Channel channel in channels.ToArray())
@@ -336,28 +335,5 @@ namespace RALMENEX.Master
             try { channel.Client.Close(); } catch { }
         }
 
-        private static void Reply(NetworkStream stream, ushort operation, ushort status)
-        {
-            byte[] header = MasterProtocol.Header(operation, 0, status);
-            stream.Write(header, 0, header.Length);
-            stream.Flush();
-        }
-
-        private static bool ReadExactly(NetworkStream stream, byte[] buffer)
-        {
-            int done = 0;
-            while (done < buffer.Length)
-            {
-                int got = stream.Read(buffer, done, buffer.Length - done);
-                if (got <= 0) return false;
-                done += got;
-            }
-            return true;
-        }
-
-        private static long Now()
-        {
-            return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000L);
-        }
     }
 }
