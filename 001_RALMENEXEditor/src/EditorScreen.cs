@@ -59,7 +59,7 @@ namespace RALMENEX.Editor
             public const int Tab = 9, Escape = 27;
             public const int Left = 37, Up = 38, Right = 39, Down = 40;
             public const int B = 66, F = 70, N = 78, O = 79, S = 83, T = 84, Z = 90;
-            public const int F1 = 112, F2 = 113, F3 = 114, F5 = 116;
+            public const int F1 = 112, F2 = 113, F3 = 114, F5 = 116, F10 = 121;
         }
 
         public MapFile Map;
@@ -222,9 +222,10 @@ namespace RALMENEX.Editor
                     case KeyVk.F1: ShowHelp(); break;
                     case KeyVk.F2: AskSave(); break;
                     case KeyVk.F3: AskOpen(); break;
+                    case KeyVk.F10:
                     case KeyVk.Escape:
-                        // With unsaved changes, Escape asks to save instead of quitting. After a
-                        // successful save clears Changed, a second Escape quits.
+                        // With unsaved changes, F10 or Escape asks to save instead of quitting.
+                        // After a successful save clears Changed, a second press quits.
                         if (Changed) AskSave();
                         else Quit = true;
                         break;

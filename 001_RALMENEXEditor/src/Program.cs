@@ -200,8 +200,8 @@ namespace RALMENEX.Editor
             // right, and InitialMap is what sets OpenName.
             screen.Load(InitialMap(open), OpenName, "");
 
-            Win32Window window = new Win32Window("DRARIMEX.DOOM 2D — редактор карт",
-                Vga.SCRW, Vga.SCRH, Scale, Fullscreen);
+            string title = "DRARIMEX.DOOM 2D — редактор карт", shown = "";
+            Win32Window window = new Win32Window(title, Vga.SCRW, Vga.SCRH, Scale, Fullscreen);
             window.Stretch = Stretch;
             Presenter presenter = new Presenter(Vga.SCRW, Vga.SCRH);
 
@@ -209,6 +209,13 @@ namespace RALMENEX.Editor
             {
                 window.PumpMessages();
                 screen.Tick(window);
+                // The frame has no room for a status line, so the screen's Status goes into the
+                // window's title after the editor's name.
+                if (screen.Status != shown)
+                {
+                    shown = screen.Status;
+                    window.Title = shown.Length > 0 ? title + " — " + shown : title;
+                }
                 // The frame is cleared every pass, so screen.Draw must repaint everything.
                 // Sleep(16) holds the loop near 60 passes a second.
                 Vga.Clr(0, Vga.SCRW, 0, Vga.SCRH, 0);

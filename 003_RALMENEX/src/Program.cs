@@ -174,7 +174,9 @@ namespace RALMENEX
 
         private void RunGameTick()
         {
-            if (!NetInput.Active)
+            // Offline play has no session at all. An ended session goes on below, where WaitForTick
+            // reports the end.
+            if (NetInput.Session == null)
             {
                 Game.Game.Act();
                 // The failure streak resets only after a full tick completes.

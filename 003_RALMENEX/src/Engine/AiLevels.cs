@@ -294,12 +294,10 @@ namespace RALMENEX.Engine
                 int x = room[0] + 1 + rnd.Below(Math.Max(1, room[2] - 2));
                 int y = room[1] + 1 + rnd.Below(Math.Max(1, room[3] - 2));
                 if (x <= 0 || y <= 0 || x >= Size - 1 || y >= Size - 1) continue;
-                // A thing stands on the floor of its column.
-                while (y + 1 < Size - 1 && map.Type[(y + 1) * Size + x] == 0) y++;
                 int cell = y * Size + x;
                 if (map.Back[cell] != 0 || map.Type[cell] != 0) continue;
                 MapThing thing = new MapThing();
-                // Eight units to a square, plus 4 to the middle of it: square 20 becomes 164.
+                // Eight units to a square, plus 4 to centre the thing: square 20 becomes 164.
                 thing.X = (short)(x * 8 + 4);
                 thing.Y = (short)(y * 8 + 4);
                 thing.Type = type;

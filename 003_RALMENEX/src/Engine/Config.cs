@@ -405,7 +405,7 @@ namespace RALMENEX.Engine
                         MarkPair(e);
                         break;
 
-                    // -file stops at the first word beginning with '/' or '-'. The entry has no
+                    // -file stops at the first word IsOption takes for an option. The entry has no
                     // file key, so extra wads come only from the command line.
                     case Kind.Files:
                         // `-file` takes every following argument that is not another
@@ -427,7 +427,9 @@ namespace RALMENEX.Engine
             }
         }
 
-        static bool IsOption(string s) { return s.Length > 0 && (s[0] == '/' || s[0] == '-'); }
+        // A word with a second '/' is a full path of this system (under Mono on Linux), not the
+        // Windows /name form, so it is a value.
+        static bool IsOption(string s) { return s.Length > 0 && ((s[0] == '/' && s.IndexOf('/', 1) < 0) || s[0] == '-'); }
 
         static Entry FindArg(string name)
         {

@@ -188,7 +188,7 @@ namespace RALMENEX.Prototypes
 			}
 
 			ProtoHost.Text(4, 4, "ESCAPADE", 255);
-			ProtoHost.Text(4, 190, "ARROWS - WALK   UP - JUMP   SPACE - FIRE", 255);
+			ProtoHost.Text(4, 190, "ARROWS - WALK   SPACE - JUMP   ENTER - FIRE", 255);
 		}
 	}
 
@@ -239,8 +239,7 @@ namespace RALMENEX.Prototypes
 
 		void InitNoise()
 		{
-			// Resetting the seed makes every call build the same gradient and permutation tables.
-			seed = 1120272305;
+			// The seed runs on from the last call, so every call builds other tables.
 			int i = 0;
 			while (i < Rn)
 			{

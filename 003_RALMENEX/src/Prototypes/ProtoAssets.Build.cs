@@ -7,9 +7,10 @@ namespace RALMENEX.Prototypes
 {
     internal static partial class ProtoAssets
     {
-        // The art of HERO1.VGA and TILE1.VGA is not in the project. Each stands here as a blank
-        // VGAED container holding the frames EscapadeDemo reads, every frame a box of one colour:
-        // the hero 20x20 (fire frames in a second colour), the tiles 16x16.
+        // The art of HERO1.VGA, TILE1.VGA and SMOKE.VGA is not in the project. Each stands here as
+        // a blank VGAED container holding the frames EscapadeDemo, VgaMazeDemo and TrubaDemo read,
+        // every frame a box of one colour: the hero 20x20 (fire frames in a second colour), the
+        // tiles 16x16, the smoke 4x4 (darker as it ages).
         private static void Build()
         {
             blobs = new Dictionary<string, string>();
@@ -19,6 +20,9 @@ namespace RALMENEX.Prototypes
             blobs["TILE1.VGA"] = Convert.ToBase64String(Container(16,
                 new[] { "back0a", "tile1a", "tile2a" },
                 new byte[] { 3, 4, 5 }));
+            blobs["SMOKE.VGA"] = Convert.ToBase64String(Container(4,
+                new[] { "smoke1", "smoke2", "smoke3", "smoke4" },
+                new byte[] { 1, 5, 5, 3 }));
         }
 
         // Version '1' container: "VGAED", the version byte, a 768-byte 6-bit palette, then per

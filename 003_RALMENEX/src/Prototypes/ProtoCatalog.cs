@@ -21,6 +21,12 @@ namespace RALMENEX.Prototypes
         {
             new Item
             {
+                Id = "truba", Title = "TRUBA — дым в трубе",
+                Description = "2000 частиц в туннеле, спрайты SMOKE.VGA.",
+                Create = () => new TrubaDemo()
+            },
+            new Item
+            {
                 Id = "planet", Title = "PLANET — генератор мира",
                 Description = "Континенты, климат, ветер и осадки на сетке 256x256 с замыканием краёв.",
                 Create = () => new PlanetDemo()
@@ -36,6 +42,12 @@ namespace RALMENEX.Prototypes
                 Id = "escapade", Title = "ESCAPADE — платформер",
                 Description = "Поле 64x64, герой с анимациями, спрайты HERO1.VGA.",
                 Create = () => new EscapadeDemo()
+            },
+            new Item
+            {
+                Id = "vgamaze", Title = "VGA MAZE — лабиринт",
+                Description = "Случайные тайлы 64x64 со скроллом.",
+                Create = () => new VgaMazeDemo()
             },
             new Item
             {

@@ -69,6 +69,8 @@ namespace RALMENEX.Win32
 
         public bool Closed { get { return closed; } }
 
+        public string Title { get { return form.Text; } set { form.Text = value; } }
+
         public StretchMode Stretch { get; set; }
 
         /// <summary>Buttons held now: bit 1 left, bit 2 right.</summary>

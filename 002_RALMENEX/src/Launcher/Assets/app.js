@@ -46,6 +46,15 @@ function encode(join, relay) {
         "\nrelay=" + (relay || "") + "\n";
 }
 
+// Reads key=value lines into state.
+function read(text) {
+    var lines = text.split("\n"), split;
+    for (var i = 0; i < lines.length; i++) {
+        split = lines[i].indexOf("=");
+        if (split > 0) state[lines[i].substring(0, split)] = lines[i].substring(split + 1);
+    }
+}
+
 function showState() {
     $("master").value = state.master || "";
     $("warp").value = state.warp || "0";
@@ -131,11 +140,7 @@ function drarimexReceive(verb, payload) {
             break;
         case "state":
             state = {};
-            var lines = payload.split("\n");
-            for (var i = 0; i < lines.length; i++) {
-                split = lines[i].indexOf("=");
-                if (split > 0) state[lines[i].substring(0, split)] = lines[i].substring(split + 1);
-            }
+            read(payload);
             showState();
             break;
         case "game": showGame(payload); break;
@@ -172,6 +177,8 @@ window.onload = function () {
     $("browse").onclick = function () { call("browse"); };
     $("preview").onclick = function () { call("preview", encode()); };
     $("launch").onclick = function () { call("launch", encode()); };
+    // What the user sets stays in state, so that showState after a reply from the form keeps it.
+    $("play").oninput = $("play").onchange = $("master").oninput = function () { read(encode()); };
     $("pack").onchange = function () { state.pack = $("pack").value; call("pack", state.pack); };
     $("mastersave").onclick = function () { call("mastersave", $("master").value); };
     $("masterrefresh").onclick = function () { call("masterrefresh", $("master").value); };
