@@ -87,7 +87,7 @@ namespace RALMENEX.Audio {
 					// With Length 0 every event is kept; otherwise events at or past the end are
 					// dropped.
 					if (length > 0 && evt.At >= length) break;
-					if (evt.At <= at && e > 0) continue; // already emitted by an earlier note's delay
+					if (evt.At < at && e > 0) continue; // already emitted by an earlier note's delay
 					int gap = evt.At - at;
 					if (gap < 0) gap = 0;
 					EmitGap(notes, gap);

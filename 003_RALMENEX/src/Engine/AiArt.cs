@@ -304,7 +304,8 @@ namespace RALMENEX.Engine
 				return state;
 			}
 
-			public int Below(int n) { return n > 0 ? (int)(Next() % (uint)n) : 0; }
+			// Число берут старшие биты: младшие биты этого генератора повторяются с коротким периодом.
+			public int Below(int n) { return n > 0 ? (int)(((ulong)Next() * (uint)n) >> 32) : 0; }
 			public int Range(int low, int high) { return low < high ? low + Below(high - low + 1) : low; }
 		}
 

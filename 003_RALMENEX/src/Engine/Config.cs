@@ -151,8 +151,9 @@ namespace RALMENEX.Engine
             AddSwitch("nosound", null,  v => AudioSystem.Disabled = v);
             AddNumber("musvol",  "music_volume", v => Music.MusVol = v);
             AddSwitch("fullscr", "fullscreen", v => Fullscreen = v);
-            // The opposite of -fullscr. Whichever of the two comes later on the command line wins.
-            AddSwitch("window",  null,  v => Fullscreen = !v);
+            // The opposite of -fullscr. Whichever of the two comes later on the command line wins,
+            // and either keeps the file's fullscreen key from overruling it.
+            AddSwitch("window",  null,  v => { Fullscreen = !v; FindCfg("fullscreen").Done = true; });
             AddSwitch(null,      "sky", v => Sky = v);
             // Inverted: -mon clears NoMonsters. There is no file key for it.
             AddSwitch("mon",     null,  v => NoMonsters = !v);        // -mon = the monsters are on

@@ -200,7 +200,7 @@ namespace RALMENEX.Engine {
                 case SDLK_KP6: return SDLK_RIGHT;
                 case SDLK_UP: return SDLK_KP8;
                 case SDLK_KP8: return SDLK_UP;
-                case SDLK_DOWN: return SDLK_KP5;
+                case SDLK_DOWN: return SDLK_KP2;
                 case SDLK_KP2: return SDLK_DOWN;
                 case SDLK_KP5: return SDLK_DOWN;
                 case SDLK_HOME: return SDLK_KP7;

@@ -184,6 +184,7 @@ public static void LoadSavedGame(int slot){
 	Music.Free();
 	World.Init();
 	if(!LoadGame(slot)) return;
+	Music.Load(Latin1(MusicName));
 	SetTrans(GsGame);
 	Vga.SetRect(0,Vga.SCRW,0,Vga.SCRH);
 	Vga.Clr(0,Vga.SCRW,0,Vga.SCRH,0);

@@ -280,6 +280,7 @@ public static class World {
                 WalAni[i] = 0;
                 WalP[i] = null;
                 WalWater[i] = 0;
+                WalF[i] = 0;
             }
             int n = 1;
             for (int end = pos + blk.Sz; n < 256 && pos < end; n++) {

@@ -75,12 +75,12 @@ namespace RALMENEX.Prototypes
 			heroVX = heroVY = 0; state = State.Stand;
 		}
 
-		// «Твёрдо?»: 0 - пусто, остальное твёрдо; за краями по бокам и снизу - твёрдо, сверху - пусто.
+		// «Твёрдо?»: 0 - пусто, остальное твёрдо; за краями по бокам - твёрдо, сверху и снизу - пусто.
 		bool Solid(int tx, int ty)
 		{
 			if (tx < 0 || tx >= FieldW) return true;
 			if (ty < 0) return false;
-			if (ty >= FieldH) return true;
+			if (ty >= FieldH) return false;
 			return field[ty * FieldW + tx] != 0;
 		}
 
@@ -135,7 +135,7 @@ namespace RALMENEX.Prototypes
 			if (++animTimer >= 6) { animTimer = 0; animFrame++; }
 			// Each fire frame lasts 6 game frames, so a shot takes 12 frames before returning to
 			// Stand.
-			if (state == State.Fire && animFrame >= fire.Length)
+			if (state == State.Fire && (fire == null || animFrame >= fire.Length))
 				{ state = State.Stand; animFrame = 0; }
 
 			camX = heroX - ViewW / 2; camY = heroY - ViewH / 2;

@@ -71,13 +71,13 @@ namespace RALMENEX.Prototypes
             Engine.Palette.Main[index * 3 + 2] = (byte)b;
         }
 
-        private static int Adj(int a, int s)
+        private static int Adj(int a, int s, int top = 63)
         {
-            // The offset is up to ±s, and the result is folded back into 0..63. For example, 62+5
-            // = 67 becomes 60, and -3 becomes 3.
+            // The offset is up to ±s, and the result is folded back into 0..top: heights keep to
+            // 0..63, rain to 0..127. For example, 62+5 = 67 becomes 60, and -3 becomes 3.
             a += Engine.Glob.Rand(s * 2 + 1) - s;
             if (a < 0) return -a;
-            if (a > 63) return 127 - a;
+            if (a > top) return 2 * top + 1 - a;
             return a;
         }
 
@@ -235,13 +235,13 @@ namespace RALMENEX.Prototypes
                     for (j = 0; j < MSZ; j += step)
                     {
                         int i2 = (i + step) & MMSK, j2 = (j + step) & MMSK;
-                        o2[i, j] = Adj((o[i, j] * 9 + o[i2, j] * 3 + o[i, j2] * 3 + o[i2, j2]) / 16, step);
+                        o2[i, j] = Adj((o[i, j] * 9 + o[i2, j] * 3 + o[i, j2] * 3 + o[i2, j2]) / 16, step, 127);
                         o2[(i + step / 2) & MMSK, j] = Adj(
-                            (o[i2, j] * 9 + o[i, j] * 3 + o[i2, j2] * 3 + o[i, j2]) / 16, step);
+                            (o[i2, j] * 9 + o[i, j] * 3 + o[i2, j2] * 3 + o[i, j2]) / 16, step, 127);
                         o2[i, (j + step / 2) & MMSK] = Adj(
-                            (o[i, j2] * 9 + o[i, j] * 3 + o[i2, j2] * 3 + o[i2, j]) / 16, step);
+                            (o[i, j2] * 9 + o[i, j] * 3 + o[i2, j2] * 3 + o[i2, j]) / 16, step, 127);
                         o2[(i + step / 2) & MMSK, (j + step / 2) & MMSK] = Adj(
-                            (o[i2, j2] * 9 + o[i2, j] * 3 + o[i, j2] * 3 + o[i, j]) / 16, step);
+                            (o[i2, j2] * 9 + o[i2, j] * 3 + o[i, j2] * 3 + o[i, j]) / 16, step, 127);
                     }
                 step /= 2;
                 for (i = 0; i < MSZ; ++i)
