@@ -135,6 +135,8 @@ namespace RALMENEX
                     Present();
                     long frameMs = (System.Diagnostics.Stopwatch.GetTimestamp() - frameStart) * 1000 / System.Diagnostics.Stopwatch.Frequency;
                     overlay.Sample(frameMs, updateMs);
+                    // The failure streak resets only after a full step, drawing included, completes.
+                    consecutiveFailures = 0;
                 }
                 catch (Exception ex)
                 {
@@ -179,8 +181,6 @@ namespace RALMENEX
             if (NetInput.Session == null)
             {
                 Game.Game.Act();
-                // The failure streak resets only after a full tick completes.
-                consecutiveFailures = 0;
                 return;
             }
 
@@ -203,7 +203,6 @@ namespace RALMENEX
             // Every 20 ticks, which is about once a second at the fixed rate.
             if ((netTick % 20) == 0 && NetInput.Session != null) NetInput.Session.SendPing();
             netTick++;
-            consecutiveFailures = 0;
         }
 
         private void Present()

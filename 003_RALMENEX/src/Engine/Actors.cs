@@ -111,6 +111,7 @@ namespace RALMENEX.Engine
                 hash = Mix(hash, (uint) s.Sp);
                 hash = Mix(hash, (uint) s.MinP);
                 hash = MixText(hash, Sprite[i]);
+                hash = Mix(hash, Hidden[i] ? 1u : 0u);
                 hash = Mix(hash, (uint) Frames[i]);
                 hash = Mix(hash, (uint) Style[i]);
                 hash = Mix(hash, (uint) Translation[i]);

@@ -264,7 +264,7 @@ namespace RALMENEX.Engine
             }
             if (wall < 0)
             {
-                wall = WallNames.Length - 1;
+                wall = WallNames.Length;
                 map.WallName[wall] = flood;
             }
             // These are the bottom depth rows of the room: with y 40, h 12 and depth 3 they are

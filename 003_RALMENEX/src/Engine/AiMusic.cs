@@ -74,7 +74,7 @@ namespace RALMENEX.Engine
             int low = chordRoot - 12;
             Add(pattern, 1, barAt, low, 2, 100);
             Add(pattern, 1, barAt + BarTicks / 2, low, 2, 92);
-            if (rnd.Below(3) == 0) Add(pattern, 1, barAt + BarTicks / 2, low - 5, 2, 80);
+            if (rnd.Below(3) == 0) Add(pattern, 1, barAt + 3 * BeatTicks, low - 5, 2, 80);
         }
 
         /// <summary>The harmony, a triad spread a little in time on one voice and an octave up on another.</summary>

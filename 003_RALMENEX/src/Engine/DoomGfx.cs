@@ -134,7 +134,7 @@ namespace RALMENEX.Engine
             // positions in this list.
             int count = BitConverter.ToInt32(d, 0);
 
-            if (count < 0 || 4 + count * 8 > d.Length) return null;
+            if (count < 0 || 4 + (long)count * 8 > d.Length) return null;
             var list = new List<string>(count);
             for (int i = 0; i < count; i++)
                 list.Add(Encoding.ASCII.GetString(d, 4 + i * 8, 8).TrimEnd('\0'));
@@ -149,14 +149,14 @@ namespace RALMENEX.Engine
             if (d == null || d.Length < 4) return;
             int count = BitConverter.ToInt32(d, 0);
             // A table of count 4-byte offsets follows, each pointing into this lump.
-            if (count < 0 || 4 + count * 4 > d.Length) return;
+            if (count < 0 || 4 + (long)count * 4 > d.Length) return;
             for (int i = 0; i < count; i++)
             {
                 int p = BitConverter.ToInt32(d, 4 + i * 4);
 
                 // 22 bytes is the fixed part of a texture entry before its patch records. Entries
                 // that do not fit are skipped.
-                if (p < 0 || p + 22 > d.Length) continue;
+                if (p < 0 || (long)p + 22 > d.Length) continue;
                 var t = new TextureDef();
                 t.Name = Encoding.ASCII.GetString(d, p, 8).TrimEnd('\0');
                 // Width is at +12, height at +14 and the patch count at +20.

@@ -504,6 +504,7 @@ namespace RALMENEX.Engine {
         private static byte[] ConvertTrack(DoomWad source, DoomWad reference, List<int> musicLumps, ref int musicAt, Report report) {
             List<string> tracks = MusicTracks(source);
             if (tracks.Count == 0) {
+                report.TracksKept++;
                 return null;
             }
             // With 3 source tunes and 5 reference lumps, the picks are tunes 0, 1, 2, 0, 1.
@@ -511,6 +512,7 @@ namespace RALMENEX.Engine {
             musicAt++;
             byte[] raw = source.Read(pick);
             if (raw == null) {
+                report.TracksKept++;
                 return null;
             }
             List<MidiNote> notes = (LooksLikeMidi(raw)) ? MidiFile.Read(raw) : MusFile.Read(raw, false);

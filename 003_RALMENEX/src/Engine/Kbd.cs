@@ -248,7 +248,9 @@ namespace RALMENEX.Engine {
             }
             if (scripted.TryGetValue(tick, out sym)) {
                 if (!Keys[sym]) {
-                    LastKey = sym;
+                    if (LastKey == 0) {
+                        LastKey = sym;
+                    }
                     PressedThisTick.Add(sym);
                 }
                 Keys[sym] = true;

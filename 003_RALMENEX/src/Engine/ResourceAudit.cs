@@ -150,7 +150,7 @@ namespace RALMENEX.Engine
                 {
                     string s = names[j];
                     int d = TrailingDigits(s);
-                    if (d != digits || !s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) break;
+                    if (d != digits || s.Length != n.Length || !s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) break;
                     int v = int.Parse(s.Substring(s.Length - d));
                     // A gap or a repeated number ends the run, so duplicate names never collapse.
                     if (v != last + 1) break;

@@ -96,9 +96,10 @@ namespace RALMENEX.Engine
         {
             try
             {
-                // The listeners are flushed before they are removed, so buffered lines reach the
-                // file.
+                // The listeners are flushed and closed before they are removed, so buffered lines
+                // reach the file and its handle is released.
                 System.Diagnostics.Trace.Flush();
+                System.Diagnostics.Trace.Close();
                 System.Diagnostics.Trace.Listeners.Clear();
             }
             catch

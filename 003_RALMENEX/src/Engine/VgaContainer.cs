@@ -71,6 +71,7 @@ namespace RALMENEX.Engine
             // byte and per-image anchors.
             bool dword = data[5] == 0x32;           // версия `2': у изображений есть точка привязки
             int pos = dword ? 7 : 6;
+            if (pos + 768 > data.Length) return null;
             Container container = new Container();
             Buffer.BlockCopy(data, pos, container.Palette, 0, 768);
             pos += 768;

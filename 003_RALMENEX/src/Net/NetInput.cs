@@ -43,6 +43,7 @@ namespace RALMENEX.Net {
 			if (settings == null || !settings.Enabled) return true;
 
 			Session = new NetSession();
+			Lease = null;
 			bool ok;
 			if (settings.Host) {
 				if (settings.Relay && !string.IsNullOrEmpty(settings.Master)) {
@@ -240,8 +241,9 @@ namespace RALMENEX.Net {
 			if (Session == null) return;
 			Session.Dispose();
 			Session = null;
-			// Cleared so the game cannot apply remote buttons left from the ended session.
+			// Cleared so the game cannot apply remote buttons or a desync left from the ended session.
 			HasRemoteInput = false;
+			Desync = false;
 		}
 
 		public static string Status() {
