@@ -95,13 +95,13 @@ namespace RALMENEX.Engine
 
             // the flooded room, never the first or the last
             int flooded = 1 + random.Below(room.Length - 2);
-            Flood(map, room[flooded], random);
+            Flood(map, room[flooded], ref random);
 
             // the starts in the first room, and deathmatch spots there and in the last
-            AddThing(map, room[0], 1, random);
-            AddThing(map, room[0], 2, random);
-            AddThing(map, room[0], 3, random);
-            AddThing(map, room[room.Length - 1], 3, random);
+            AddThing(map, room[0], 1, ref random);
+            AddThing(map, room[0], 2, ref random);
+            AddThing(map, room[0], 3, ref random);
+            AddThing(map, room[room.Length - 1], 3, ref random);
 
             // the exit switch in the far corner
             int[] far = room[room.Length - 1];
@@ -124,12 +124,12 @@ namespace RALMENEX.Engine
                 // Starting at 1 keeps pickups out of the start room. Monsters below may land in
                 // any room, the start room included.
                 int at = 1 + random.Below(room.Length - 1);
-                AddThing(map, room[at], (short)(100 + random.Below(36)), random);
+                AddThing(map, room[at], (short)(100 + random.Below(36)), ref random);
             }
             for (int i = 0; i < foes; i++)
             {
                 int at = random.Below(room.Length);
-                AddThing(map, room[at], (short)(200 + random.Below(12)), random);
+                AddThing(map, room[at], (short)(200 + random.Below(12)), ref random);
             }
 
             // Levels are numbered from 1: level 1 and level 7 both get AIMUS1, and the sky
@@ -248,7 +248,7 @@ namespace RALMENEX.Engine
         }
 
         /// <summary>The low rows of a room get one of three water textures on their open squares.</summary>
-        static void Flood(MapFile map, int[] room, AiArt.Rand rnd)
+        static void Flood(MapFile map, int[] room, ref AiArt.Rand rnd)
         {
             int depth = 2 + rnd.Below(4);
             int kind = rnd.Below(3);
@@ -285,7 +285,7 @@ namespace RALMENEX.Engine
         }
 
         /// <summary>A thing at a free spot of a room.</summary>
-        static void AddThing(MapFile map, int[] room, short type, AiArt.Rand rnd)
+        static void AddThing(MapFile map, int[] room, short type, ref AiArt.Rand rnd)
         {
             for (int tries = 0; tries < 40; tries++)
             {

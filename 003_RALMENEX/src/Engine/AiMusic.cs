@@ -51,10 +51,10 @@ namespace RALMENEX.Engine
                     int chordRoot = root + chords[here];
                     // Each writer draws from the one generator. Reordering these calls changes
                     // every later note for the same seed.
-                    WriteBass(pattern, at, chordRoot, rnd);
+                    WriteBass(pattern, at, chordRoot, ref rnd);
                     WriteChords(pattern, at, chordRoot, rnd);
-                    WriteLead(pattern, at, root, minor, chordRoot, rnd);
-                    WriteDrums(pattern, at, rnd);
+                    WriteLead(pattern, at, root, minor, chordRoot, ref rnd);
+                    WriteDrums(pattern, at, ref rnd);
                 }
                 song.Patterns.Add(pattern);
                 song.Orders.Add((byte)p);
@@ -69,7 +69,7 @@ namespace RALMENEX.Engine
         }
 
         /// <summary>The root of a bar an octave down, on the one and halfway through the bar.</summary>
-        static void WriteBass(DmmPattern pattern, int barAt, int chordRoot, AiArt.Rand rnd)
+        static void WriteBass(DmmPattern pattern, int barAt, int chordRoot, ref AiArt.Rand rnd)
         {
             int low = chordRoot - 12;
             Add(pattern, 1, barAt, low, 2, 100);
@@ -90,7 +90,7 @@ namespace RALMENEX.Engine
         }
 
         /// <summary>The lead, a walk of the minor scale in eighth notes, with rests and chord tones.</summary>
-        static void WriteLead(DmmPattern pattern, int barAt, int root, int[] scale, int chordRoot, AiArt.Rand rnd)
+        static void WriteLead(DmmPattern pattern, int barAt, int root, int[] scale, int chordRoot, ref AiArt.Rand rnd)
         {
             int at = rnd.Below(scale.Length);
             // 128 / 16 gives eight eighth-note slots a bar.
@@ -115,7 +115,7 @@ namespace RALMENEX.Engine
         }
 
         /// <summary>The beat, kick and snare at fixed places in the bar, and a hi-hat on the eighths that comes and goes.</summary>
-        static void WriteDrums(DmmPattern pattern, int barAt, AiArt.Rand rnd)
+        static void WriteDrums(DmmPattern pattern, int barAt, ref AiArt.Rand rnd)
         {
             const int kick = 40, snare = 52, hat = 64;
             // Kicks fall at ticks 0, 64 and 80 of the bar, and snares at 32 and 96, on beats two
