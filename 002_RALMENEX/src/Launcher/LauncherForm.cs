@@ -485,9 +485,10 @@ namespace RALMENEX.Launcher
                 Send("running", "1");
                 Send("hasLog", "1");
                 Send("status", "Запущено: " + Path.GetFileName(gamePath) + " " + settings.BuildArguments(true) + "\n" + "0");
-                // Exited is raised only when EnableRaisingEvents is set.
-                gameProcess.EnableRaisingEvents = true;
+                // Exited is raised only when EnableRaisingEvents is set. The handler goes on first,
+                // so a game that has already exited still raises it.
                 gameProcess.Exited += OnGameExited;
+                gameProcess.EnableRaisingEvents = true;
             }
             catch (Exception exception)
             {

@@ -225,50 +225,59 @@ namespace RALMENEX.Shared
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 TcpClient client = Connect(host, target, deadline);
-                NetworkStream stream = client.GetStream();
-                byte[] header = MasterProtocol.Header(operation, payload.Length, MasterProtocol.StatusOk);
-                WriteAll(stream, header, deadline);
-                WriteAll(stream, payload, deadline);
-                stream.Flush();
-
-                byte[] reply = new byte[MasterProtocol.HeaderSize];
-                ReadExactly(stream, reply, 0, reply.Length, deadline);
-                ushort status = (ushort)MasterProtocol.Get16(reply, 12);
-                int length = (int)MasterProtocol.Get32(reply, 8);
-                // The length is checked before allocating, which bounds memory per reply to
-                // MaxBodySize.
-                if (length < 0 || length > MasterProtocol.MaxBodySize)
+                try
                 {
-                    client.Close();
-                    throw new Exception("The master sent an invalid relay response length.");
-                }
-                byte[] body = new byte[length];
-                ReadExactly(stream, body, 0, length, deadline);
+                    NetworkStream stream = client.GetStream();
+                    byte[] header = MasterProtocol.Header(operation, payload.Length, MasterProtocol.StatusOk);
+                    WriteAll(stream, header, deadline);
+                    WriteAll(stream, payload, deadline);
+                    stream.Flush();
 
-                // Only the first reply may redirect. A redirect on the second attempt fails the
-                // status check below and throws MasterException.
-                if (status == MasterProtocol.StatusRedirect && attempt == 0)
-                {
-                    if (body.Length < 2)
+                    byte[] reply = new byte[MasterProtocol.HeaderSize];
+                    ReadExactly(stream, reply, 0, reply.Length, deadline);
+                    ushort status = (ushort)MasterProtocol.Get16(reply, 12);
+                    int length = (int)MasterProtocol.Get32(reply, 8);
+                    // The length is checked before allocating, which bounds memory per reply to
+                    // MaxBodySize.
+                    if (length < 0 || length > MasterProtocol.MaxBodySize)
                     {
                         client.Close();
-                        throw new Exception("The master sent a relay redirect without a port.");
+                        throw new Exception("The master sent an invalid relay response length.");
                     }
-                    client.Close();
-                    // The redirect body's first two bytes are a new port on the same host.
-                    target = MasterProtocol.Get16(body, 0);
-                    continue;
+                    byte[] body = new byte[length];
+                    ReadExactly(stream, body, 0, length, deadline);
+
+                    // Only the first reply may redirect. A redirect on the second attempt fails the
+                    // status check below and throws MasterException.
+                    if (status == MasterProtocol.StatusRedirect && attempt == 0)
+                    {
+                        if (body.Length < 2)
+                        {
+                            client.Close();
+                            throw new Exception("The master sent a relay redirect without a port.");
+                        }
+                        client.Close();
+                        // The redirect body's first two bytes are a new port on the same host.
+                        target = MasterProtocol.Get16(body, 0);
+                        continue;
+                    }
+                    if (status != MasterProtocol.StatusOk)
+                    {
+                        client.Close();
+                        throw new MasterException(status, DescribeRelayStatus(status));
+                    }
+                    // 0 means no timeout. The link carries traffic for the life of the session, and
+                    // the deadline applied only to the handshake.
+                    client.ReceiveTimeout = 0;
+                    client.SendTimeout = 0;
+                    return new RelayLink(client, stream);
                 }
-                if (status != MasterProtocol.StatusOk)
+                catch
                 {
-                    client.Close();
-                    throw new MasterException(status, DescribeRelayStatus(status));
+                    // A timeout or a connection closed mid-handshake leaves the socket to close.
+                    try { client.Close(); } catch { }
+                    throw;
                 }
-                // 0 means no timeout. The link carries traffic for the life of the session, and
-                // the deadline applied only to the handshake.
-                client.ReceiveTimeout = 0;
-                client.SendTimeout = 0;
-                return new RelayLink(client, stream);
             }
             throw new Exception("The master kept redirecting the relay request.");
         }
@@ -284,7 +293,16 @@ namespace RALMENEX.Shared
                 try { client.Close(); } catch { }
                 throw new SocketException(10060);
             }
-            client.EndConnect(pending);
+            try
+            {
+                client.EndConnect(pending);
+            }
+            catch
+            {
+                // A refused or unreachable host still leaves the socket to close.
+                try { client.Close(); } catch { }
+                throw;
+            }
             return client;
         }
 

@@ -26,6 +26,7 @@ namespace RALMENEX.Master
         public uint Network;
         public int Prefix;            // 0..32
         public long Expires;          // unix seconds, 0 = permanent
+        public string Scope = "both"; // both, control or relay
         public RelayLimits Lift = RelayLimits.None;
 
         public bool Matches(uint address, long now)
@@ -56,9 +57,9 @@ namespace RALMENEX.Master
             RelayLimits result = RelayLimits.None;
             foreach (AddressRule rule in rules)
             {
-                // Entries without limit clauses are skipped before matching, so they never change
-                // the result.
-                if (rule.Lift.IsEmpty) continue;
+                // Entries without limit clauses, or limited to control, are skipped before matching,
+                // so they never change the result.
+                if (rule.Lift.IsEmpty || rule.Scope == "control") continue;
                 if (!rule.Matches(address, now)) continue;
                 // The first matching lift is taken as it is; later matches merge into it field by
                 // field.
@@ -147,6 +148,7 @@ namespace RALMENEX.Master
                         error = "bad scope";
                         return false;
                     }
+                    rule.Scope = scope;
                     i++;
                 }
                 else if (TryParseLift(parts, ref i, rule, out error))

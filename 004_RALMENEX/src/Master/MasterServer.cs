@@ -108,11 +108,15 @@ namespace RALMENEX.Master
                 {
                     client = listener.AcceptTcpClient();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
                     // Stop() closes the listener, which makes AcceptTcpClient throw and ends this
-                    // loop.
-                    break;
+                    // loop. Any other failure is logged, and accepting goes on after a short pause so
+                    // that a lasting one (no free descriptors) does not spin.
+                    if (stopping) break;
+                    log.Warn("accept: " + exception.Message);
+                    Thread.Sleep(100);
+                    continue;
                 }
                 var state = client;
                 // Each connection runs on the thread pool, so a slow client never holds up
@@ -131,7 +135,7 @@ namespace RALMENEX.Master
                     directory.Prune(Now());
                     lock (buckets)
                     {
-                        if (buckets.Count > config.RateLimitAddresses)
+                        if (buckets.Count >= config.RateLimitAddresses)
                         {
                             // Drop quiet buckets; they carry no state worth keeping.
                             var stale = new List<uint>();
@@ -188,14 +192,16 @@ namespace RALMENEX.Master
                     }
 
                     // Bans are checked before the allow list, so a banned address inside an
-                    // allowed network is still refused. Both refusals reply with status 2.
-                    if (IsBanned(host))
+                    // allowed network is still refused. Both refusals reply with status 2. A relay
+                    // request is checked against the relay scope, every other one against control.
+                    string scope = operation == OpRelay || operation == OpRelayCreate ? "relay" : "control";
+                    if (IsBanned(host, scope))
                     {
                         log.Event(Describe(host, remote) + " rejected: banned source");
                         Reply(stream, operation, new byte[0], 2);
                         return;
                     }
-                    if (config.AllowListOnly && !IsAllowed(host))
+                    if (config.AllowListOnly && !IsAllowed(host, scope))
                     {
                         log.Event(Describe(host, remote) + " rejected: source not in allow list");
                         Reply(stream, operation, new byte[0], 2);
@@ -350,21 +356,22 @@ namespace RALMENEX.Master
             return true;
         }
 
-        private bool IsBanned(byte[] host)
+        // Only entries scoped to both paths or to the given one (control or relay) count.
+        private bool IsBanned(byte[] host, string scope)
         {
             uint address = AddressRule.ToUInt32(new IPAddress(host));
             long now = UnixNow();
             foreach (AddressRule rule in bans)
-                if (rule.Matches(address, now)) return true;
+                if ((rule.Scope == "both" || rule.Scope == scope) && rule.Matches(address, now)) return true;
             return false;
         }
 
-        private bool IsAllowed(byte[] host)
+        private bool IsAllowed(byte[] host, string scope)
         {
             uint address = AddressRule.ToUInt32(new IPAddress(host));
             long now = UnixNow();
             foreach (AddressRule rule in allowed)
-                if (rule.Matches(address, now)) return true;
+                if ((rule.Scope == "both" || rule.Scope == scope) && rule.Matches(address, now)) return true;
             return false;
         }
 
@@ -373,8 +380,8 @@ namespace RALMENEX.Master
         private bool IsRelaySourceAllowed(byte[] host)
         {
             // A ban always wins over an allow entry.
-            if (IsBanned(host)) return false;
-            return !config.AllowListOnly || IsAllowed(host);
+            if (IsBanned(host, "relay")) return false;
+            return !config.AllowListOnly || IsAllowed(host, "relay");
         }
 
         // Relay limits a trusted source may use, or RelayLimits.None for a

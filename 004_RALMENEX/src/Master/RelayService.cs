@@ -95,9 +95,13 @@ namespace RALMENEX.Master
                 {
                     client = listener.AcceptTcpClient();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
-                    break;
+                    // Only Stop() ends this loop; any other failure is logged as in MasterServer.
+                    if (stopping) break;
+                    log.Warn("relay accept: " + exception.Message);
+                    Thread.Sleep(100);
+                    continue;
                 }
                 ThreadPool.QueueUserWorkItem(_ => Handshake(client));
             }
