@@ -289,10 +289,11 @@ namespace RALMENEX.Engine
         {
             for (int tries = 0; tries < 40; tries++)
             {
-                // Picks an interior spot one square in from each room edge. Max(1, ...) keeps the
-                // bound positive for very narrow rooms.
+                // Picks an interior spot one square in from the sides and the floor, and three below
+                // the ceiling, so that a player's 24 units of height stay inside the room. Max(1, ...)
+                // keeps the bound positive for very narrow rooms.
                 int x = room[0] + 1 + rnd.Below(Math.Max(1, room[2] - 2));
-                int y = room[1] + 1 + rnd.Below(Math.Max(1, room[3] - 2));
+                int y = room[1] + 3 + rnd.Below(Math.Max(1, room[3] - 4));
                 if (x <= 0 || y <= 0 || x >= Size - 1 || y >= Size - 1) continue;
                 int cell = y * Size + x;
                 if (map.Back[cell] != 0 || map.Type[cell] != 0) continue;
