@@ -334,7 +334,8 @@ namespace RALMENEX.Editor
 
         private void Drag(int mx, int my, int buttons)
         {
-            if (Tool == EditorTool.Things && CurThing >= 0 && (buttons & 1) != 0)
+            // Only a thing picked up by this stroke's press (strokeRecorded) follows the cursor.
+            if (Tool == EditorTool.Things && CurThing >= 0 && (buttons & 1) != 0 && strokeRecorded)
             {
                 if (!InView(mx, my)) return;
                 RALMENEX.Game.MapThing moved = Map.Things[CurThing];
@@ -728,7 +729,7 @@ namespace RALMENEX.Editor
 
         private static bool InView(int x, int y)
         {
-            return x >= ViewX && x < ViewX + ViewW && y >= ViewY && y < ViewH;
+            return x >= ViewX && x < ViewX + ViewW && y >= ViewY && y < ViewY + ViewH;
         }
 
         private static bool InTabArea(int x, int y)
@@ -834,6 +835,9 @@ namespace RALMENEX.Editor
             // bound are rebuilt.
             BuildWalls();
             ClampList();
+            // The restored lists may be shorter, so a selection past their end is dropped.
+            if (CurThing >= Map.Things.Count) CurThing = -1;
+            if (CurSwitch >= Map.Switches.Count) CurSwitch = -1;
             Changed = true;
             Status = "отменено (осталось " + undo.Count + ")";
         }

@@ -151,6 +151,7 @@ namespace RALMENEX.Editor
                 Button(x, y, w, h, null, pressed);
                 return;
             }
+            Button(x, y, w, h, null, pressed);
             int sx = x + w / 2, sy = y + h / 2;
 
             // The shadow is drawn first, 2 pixels down and right, so the icon covers it. Pressed,
