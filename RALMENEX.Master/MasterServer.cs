@@ -18,18 +18,7 @@ namespace RALMENEX.Master
         /// Applies to each socket read or write, not to the request as a whole.
         /// </summary>
         private const int RequestDeadlineMs = 3000;
-        private const int HeaderLength = 16;
-        private const int SecretLength = 40;
         private const int DataKeyLength = 16;
-        private const ushort OpList = 1;
-        private const ushort OpRegister = 2;
-        private const ushort OpHeartbeat = 3;
-        private const ushort OpUnregister = 4;
-        private const ushort OpRelay = 5;
-        private const ushort OpRelayCreate = 6;
-        private const ushort OpManifestPut = 7;
-        private const ushort StatusOk = 0;
-        private const ushort StatusBadRequest = 1;
 
         private readonly MasterConfig config;
         private readonly MasterLog log;
@@ -165,7 +154,7 @@ namespace RALMENEX.Master
                 client.SendTimeout = RequestDeadlineMs;
                 using (NetworkStream stream = client.GetStream())
                 {
-                    byte[] header = new byte[HeaderLength];
+                    byte[] header = new byte[MasterProtocol.HeaderSize];
                     // The whole request is read before any policy check, so a refused client still
                     // gets a well-formed reply.
                     if (!ReadExactly(stream, header, 0, header.Length))
@@ -194,7 +183,7 @@ namespace RALMENEX.Master
                     // Bans are checked before the allow list, so a banned address inside an
                     // allowed network is still refused. Both refusals reply with status 2. A relay
                     // request is checked against the relay scope, every other one against control.
-                    string scope = operation == OpRelay || operation == OpRelayCreate ? "relay" : "control";
+                    string scope = operation == MasterProtocol.OpRelayHost || operation == MasterProtocol.OpRelayJoin ? "relay" : "control";
                     if (IsBanned(host, scope))
                     {
                         log.Event(Describe(host, remote) + " rejected: banned source");
@@ -210,7 +199,7 @@ namespace RALMENEX.Master
 
                     // The relay operations are answered even when the control
                     // plane is rate limited: the port is the whole point.
-                    if (operation == OpRelay || operation == OpRelayCreate)
+                    if (operation == MasterProtocol.OpRelayHost || operation == MasterProtocol.OpRelayJoin)
                     {
                         if (relay != null)
                         {
@@ -253,21 +242,21 @@ namespace RALMENEX.Master
             long now = Now();
             switch (operation)
             {
-                case OpList:
+                case MasterProtocol.OpList:
                 {
                     byte[] payload = directory.List(now, relay != null);
-                    Reply(stream, operation, payload, StatusOk);
+                    Reply(stream, operation, payload, MasterProtocol.StatusOk);
                     break;
                 }
-                case OpRegister:
+                case MasterProtocol.OpRegister:
                 {
-                    var secret = new byte[SecretLength];
+                    var secret = new byte[MasterProtocol.AuthSize];
                     // Each registration draws a new 40-byte secret from the cryptographic random
                     // source.
                     using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(secret);
                     byte[] response;
                     ushort status = directory.Register(host, body, secret, now, out response);
-                    if (status == StatusOk)
+                    if (status == MasterProtocol.StatusOk)
                     {
                         // The body is decoded for the log only after the directory accepted it.
                         var info = MasterSessionInfo.Decode(body, 0);
@@ -281,19 +270,19 @@ namespace RALMENEX.Master
                     Reply(stream, operation, response, status);
                     break;
                 }
-                case OpHeartbeat:
-                case OpUnregister:
+                case MasterProtocol.OpHeartbeat:
+                case MasterProtocol.OpRemove:
                 {
                     int leaseUsed;
                     // Heartbeat and unregister share one path; the flag selects removal. A failed
                     // reply still carries four zero bytes, so the reply keeps the same length.
-                    ushort status = directory.Renew(host, body, operation == OpUnregister, now, out leaseUsed);
-                    if (status == StatusOk)
+                    ushort status = directory.Renew(host, body, operation == MasterProtocol.OpRemove, now, out leaseUsed);
+                    if (status == MasterProtocol.StatusOk)
                     {
-                        log.Event(Describe(host, remote) + (operation == OpUnregister ? " removed its listing" : " heartbeat"));
+                        log.Event(Describe(host, remote) + (operation == MasterProtocol.OpRemove ? " removed its listing" : " heartbeat"));
                         byte[] ok = new byte[4];
                         MasterProtocol.Put32(ok, 0, (uint)leaseUsed);
-                        Reply(stream, operation, ok, StatusOk);
+                        Reply(stream, operation, ok, MasterProtocol.StatusOk);
                     }
                     else
                     {
@@ -302,32 +291,32 @@ namespace RALMENEX.Master
                     }
                     break;
                 }
-                case OpManifestPut:
+                case MasterProtocol.OpManifest:
                 {
                     // A body of at least a secret publishes a manifest; a
                     // shorter one carrying a data key asks for one.
-                    if (body.Length >= SecretLength)
+                    if (body.Length >= MasterProtocol.AuthSize)
                     {
                         ushort status = directory.PublishManifest(host, body, body, body.Length, now);
-                        if (status == StatusOk)
+                        if (status == MasterProtocol.StatusOk)
                             log.Event(Describe(host, remote) + " published its data manifest ("
-                                + (body.Length - SecretLength) + " bytes)");
+                                + (body.Length - MasterProtocol.AuthSize) + " bytes)");
                         Reply(stream, operation, new byte[0], status);
                     }
                     else if (body.Length < DataKeyLength)
                     {
-                        Reply(stream, operation, new byte[0], StatusBadRequest);
+                        Reply(stream, operation, new byte[0], MasterProtocol.StatusBadRequest);
                     }
                     else
                     {
                         var key = new byte[DataKeyLength];
                         Array.Copy(body, key, DataKeyLength);
-                        Reply(stream, operation, directory.GetManifest(key), StatusOk);
+                        Reply(stream, operation, directory.GetManifest(key), MasterProtocol.StatusOk);
                     }
                     break;
                 }
                 default:
-                    Reply(stream, operation, new byte[0], StatusBadRequest);
+                    Reply(stream, operation, new byte[0], MasterProtocol.StatusBadRequest);
                     break;
             }
         }
