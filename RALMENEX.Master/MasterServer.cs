@@ -168,7 +168,7 @@ namespace RALMENEX.Master
                         log.Event(Describe(host, remote) + " rejected: " + headerError);
                         // Header errors are answered with operation 0 because the operation field
                         // cannot be trusted yet.
-                        Reply(stream, 0, new byte[0], 1);
+                        Reply(stream, 0, new byte[0], MasterProtocol.StatusBadRequest);
                         return;
                     }
                     ushort operation = (ushort)MasterProtocol.Get16(header, 6);
@@ -187,13 +187,13 @@ namespace RALMENEX.Master
                     if (IsBanned(host, scope))
                     {
                         log.Event(Describe(host, remote) + " rejected: banned source");
-                        Reply(stream, operation, new byte[0], 2);
+                        Reply(stream, operation, new byte[0], MasterProtocol.StatusUnauthorized);
                         return;
                     }
                     if (config.AllowListOnly && !IsAllowed(host, scope))
                     {
                         log.Event(Describe(host, remote) + " rejected: source not in allow list");
-                        Reply(stream, operation, new byte[0], 2);
+                        Reply(stream, operation, new byte[0], MasterProtocol.StatusUnauthorized);
                         return;
                     }
 
@@ -206,12 +206,12 @@ namespace RALMENEX.Master
                             byte[] answer = new byte[2];
                             MasterProtocol.Put16(answer, 0, relay.Port);
                             log.Event(Describe(host, remote) + " relay redirected to port " + relay.Port);
-                            Reply(stream, operation, answer, 5);
+                            Reply(stream, operation, answer, MasterProtocol.StatusRedirect);
                         }
                         else
                         {
                             log.Event(Describe(host, remote) + " relay rejected: not enabled on this master");
-                            Reply(stream, operation, new byte[0], 1);
+                            Reply(stream, operation, new byte[0], MasterProtocol.StatusBadRequest);
                         }
                         return;
                     }
@@ -221,7 +221,7 @@ namespace RALMENEX.Master
                     if (!TakeRateLimit(host))
                     {
                         log.Event(Describe(host, remote) + " rejected: rate limit");
-                        Reply(stream, operation, new byte[0], 4);
+                        Reply(stream, operation, new byte[0], MasterProtocol.StatusCapacity);
                         return;
                     }
                     HandleRequest(stream, remote, host, operation, body);
