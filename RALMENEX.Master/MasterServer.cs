@@ -18,7 +18,7 @@ namespace RALMENEX.Master
         /// Applies to each socket read or write, not to the request as a whole.
         /// </summary>
         private const int RequestDeadlineMs = 3000;
-        private const int DataKeyLength = 16;
+        private const int IdLength = 16;
 
         private readonly MasterConfig config;
         private readonly MasterLog log;
@@ -294,7 +294,7 @@ namespace RALMENEX.Master
                 case MasterProtocol.OpManifest:
                 {
                     // A body of at least a secret publishes a manifest; a
-                    // shorter one carrying a data key asks for one.
+                    // shorter one carrying a session id asks for one.
                     if (body.Length >= MasterProtocol.AuthSize)
                     {
                         ushort status = directory.PublishManifest(host, body, body, body.Length, now);
@@ -303,15 +303,15 @@ namespace RALMENEX.Master
                                 + (body.Length - MasterProtocol.AuthSize) + " bytes)");
                         Reply(stream, operation, new byte[0], status);
                     }
-                    else if (body.Length < DataKeyLength)
+                    else if (body.Length < IdLength)
                     {
                         Reply(stream, operation, new byte[0], MasterProtocol.StatusBadRequest);
                     }
                     else
                     {
-                        var key = new byte[DataKeyLength];
-                        Array.Copy(body, key, DataKeyLength);
-                        Reply(stream, operation, directory.GetManifest(key), MasterProtocol.StatusOk);
+                        var id = new byte[IdLength];
+                        Array.Copy(body, id, IdLength);
+                        Reply(stream, operation, directory.GetManifest(id), MasterProtocol.StatusOk);
                     }
                     break;
                 }
