@@ -36,7 +36,7 @@ namespace RALMENEX.Master
             // Prefix 0 is handled apart because C# masks a 32-bit shift count to its low five
             // bits, so shifting by 32 would shift by 0 and give all ones instead of no bits.
             // Example: Prefix 24 gives 0xFFFFFFFF << 8 = 0xFFFFFF00.
-            uint mask = Prefix == 0 ? 0u : (uint)(0xFFFFFFFFu << (32 - Prefix));
+            uint mask = Prefix == 0 ? 0u : 0xFFFFFFFFu << (32 - Prefix);
             return (address & mask) == (Network & mask);
         }
 
