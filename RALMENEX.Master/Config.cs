@@ -31,8 +31,7 @@ namespace RALMENEX.Master
             // Relative entries resolve against the config file's directory; a relative config path
             // itself resolves against the working directory here.
             string baseDir = Path.GetDirectoryName(Path.GetFullPath(path));
-            string[] lines = File.ReadAllLines(path);
-            foreach (string raw in lines)
+            foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line[0] == '#' || line[0] == ';') continue;

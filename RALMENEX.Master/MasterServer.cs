@@ -107,10 +107,9 @@ namespace RALMENEX.Master
                     Thread.Sleep(100);
                     continue;
                 }
-                var state = client;
                 // Each connection runs on the thread pool, so a slow client never holds up
                 // accepting.
-                ThreadPool.QueueUserWorkItem(_ => HandleClient(state));
+                ThreadPool.QueueUserWorkItem(_ => HandleClient(client));
             }
         }
 
@@ -244,8 +243,7 @@ namespace RALMENEX.Master
             {
                 case MasterProtocol.OpList:
                 {
-                    byte[] payload = directory.List(now, relay != null);
-                    Reply(stream, operation, payload, MasterProtocol.StatusOk);
+                    Reply(stream, operation, directory.List(now, relay != null), MasterProtocol.StatusOk);
                     break;
                 }
                 case MasterProtocol.OpRegister:
