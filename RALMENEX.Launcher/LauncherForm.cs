@@ -274,9 +274,9 @@ namespace RALMENEX.Launcher
             }
 
             string gameDir = Path.GetDirectoryName(settings.GamePath);
-            string ndDir = System.IO.Path.Combine(gameDir, "Data");
-            string data = Directory.Exists(ndDir)
-                ? "Данные: " + ndDir
+            string dataDir = System.IO.Path.Combine(gameDir, "Data");
+            string data = Directory.Exists(dataDir)
+                ? "Данные: " + dataDir
                 : "Папка Data не найдена рядом с игрой: " + gameDir;
 
             string[] packs = LauncherSettings.FindMapPacks(settings.GamePath);
@@ -556,7 +556,7 @@ namespace RALMENEX.Launcher
                 StringBuilder builder = new StringBuilder();
                 // The summary warning fires only when the number of sessions with status "missing"
                 // equals the number of entries returned.
-                int lackedEverything = 0;
+                int missingSessions = 0;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     RALMENEX.Shared.MasterServerEntry entry = entries[i];
@@ -572,7 +572,7 @@ namespace RALMENEX.Launcher
                     DescribeData(host, port, entry, local, out dataStatus, out dataDetail);
                     if (dataStatus == "missing")
                     {
-                        lackedEverything++;
+                        missingSessions++;
                     }
 
                     if (builder.Length > 0)
@@ -592,7 +592,7 @@ namespace RALMENEX.Launcher
                     builder.Append(Safe(dataDetail));
                 }
                 Send("servers", builder.ToString());
-                if (entries.Count > 0 && lackedEverything == entries.Count)
+                if (entries.Count > 0 && missingSessions == entries.Count)
                 {
                     Send("status", "Ни одна сессия не подходит: у вас нет их файлов. Подробности — в строке сессии.\n" + "1");
                 }
