@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using RALMENEX.Shared;
 
 namespace RALMENEX.Launcher
 {
@@ -78,10 +79,9 @@ namespace RALMENEX.Launcher
 
         private static string ReadAsset(string name)
         {
-            System.Reflection.Assembly assembly = typeof(LauncherForm).Assembly;
             // Resource names are the namespace, "Assets.", and then the file name. Moving or
             // renaming the Assets folder breaks this lookup.
-            using (Stream stream = assembly.GetManifestResourceStream("RALMENEX.Launcher.Assets." + name))
+            using (Stream stream = typeof(LauncherForm).Assembly.GetManifestResourceStream("RALMENEX.Launcher.Assets." + name))
             {
                 if (stream == null)
                 {
@@ -100,11 +100,11 @@ namespace RALMENEX.Launcher
         {
             try
             {
-                string dir = System.IO.Path.Combine(LauncherSettings.DataDirectory, "webview");
+                string dir = Path.Combine(LauncherSettings.DataDirectory, "webview");
                 Directory.CreateDirectory(dir);
-                string path = System.IO.Path.Combine(dir, "launcher.html");
+                string path = Path.Combine(dir, "launcher.html");
                 // The page is written as UTF-8 without a BOM.
-                System.IO.File.WriteAllText(path, AssemblePage(), new UTF8Encoding(false));
+                File.WriteAllText(path, AssemblePage(), new UTF8Encoding(false));
                 string tab = Environment.GetEnvironmentVariable("RALMENEX_LAUNCHER_TAB");
                 // RALMENEX_LAUNCHER_TAB, when set, is appended as a "#tab" fragment. Unset or
                 // empty means no fragment.
@@ -274,7 +274,7 @@ namespace RALMENEX.Launcher
             }
 
             string gameDir = Path.GetDirectoryName(settings.GamePath);
-            string dataDir = System.IO.Path.Combine(gameDir, "Data");
+            string dataDir = Path.Combine(gameDir, "Data");
             string data = Directory.Exists(dataDir)
                 ? "Данные: " + dataDir
                 : "Папка Data не найдена рядом с игрой: " + gameDir;
@@ -287,7 +287,7 @@ namespace RALMENEX.Launcher
             StringBuilder modSizes = new StringBuilder();
             for (int i = 0; i < mods.Length; i++)
             {
-                string full = System.IO.Path.Combine(ModsDirectoryFor(settings.GamePath), mods[i]);
+                string full = Path.Combine(ModsDirectoryFor(settings.GamePath), mods[i]);
                 if (modSizes.Length > 0)
                 {
                     modSizes.Append('\t');
@@ -299,7 +299,7 @@ namespace RALMENEX.Launcher
 
             // Six newline-separated fields: exe name, data line, tab-joined packs, level count,
             // tab-joined mod=size pairs, and data sets.
-            return Path.GetFileName(settings.GamePath) + "\n" + data + "\n" + string.Join("\t", packs) + "\n" + levels + "\n" + (modSizes == null ? null : modSizes.ToString()) + "\n" + DescribeDataSets();
+            return Path.GetFileName(settings.GamePath) + "\n" + data + "\n" + string.Join("\t", packs) + "\n" + levels + "\n" + modSizes + "\n" + DescribeDataSets();
         }
 
         /// <summary>
@@ -312,22 +312,22 @@ namespace RALMENEX.Launcher
             {
                 return "";
             }
-            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(settings.GamePath), "Data");
+            string dir = Path.Combine(Path.GetDirectoryName(settings.GamePath), "Data");
             if (!Directory.Exists(dir))
             {
                 return "";
             }
             StringBuilder builder = new StringBuilder();
-            for (int i = 0; i < RALMENEX.Shared.DataSets.Files.Length; i++)
+            for (int i = 0; i < DataSets.Files.Length; i++)
             {
-                string name = RALMENEX.Shared.DataSets.Files[i];
-                if (File.Exists(System.IO.Path.Combine(dir, name)))
+                string name = DataSets.Files[i];
+                if (File.Exists(Path.Combine(dir, name)))
                 {
                     if (builder.Length > 0)
                     {
                         builder.Append('\t');
                     }
-                    builder.Append(name).Append('=').Append(RALMENEX.Shared.DataSets.Title(name));
+                    builder.Append(name).Append('=').Append(DataSets.Title(name));
                 }
             }
             return builder.ToString();
@@ -340,7 +340,7 @@ namespace RALMENEX.Launcher
         {
             if (!string.IsNullOrEmpty(gamePath))
             {
-                return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(gamePath), "Data", "Mods");
+                return Path.Combine(Path.GetDirectoryName(gamePath), "Data", "Mods");
             }
             return LauncherSettings.ModsDirectory;
         }
@@ -551,15 +551,15 @@ namespace RALMENEX.Launcher
             {
                 // These network calls run on the UI thread. The window waits up to 4000 ms for the
                 // list, plus up to 3000 ms per session for its manifest.
-                List<RALMENEX.Shared.MasterServerEntry> entries = RALMENEX.Shared.MasterClient.List(host, port, 4000);
-                List<RALMENEX.Shared.DataManifest.Entry> local = settings.BuildManifest();
+                List<MasterServerEntry> entries = MasterClient.List(host, port, 4000);
+                List<DataManifest.Entry> local = settings.BuildManifest();
                 StringBuilder builder = new StringBuilder();
                 // The summary warning fires only when the number of sessions with status "missing"
                 // equals the number of entries returned.
                 int missingSessions = 0;
                 for (int i = 0; i < entries.Count; i++)
                 {
-                    RALMENEX.Shared.MasterServerEntry entry = entries[i];
+                    MasterServerEntry entry = entries[i];
                     if (entry.Info == null)
                     {
                         continue;
@@ -587,7 +587,7 @@ namespace RALMENEX.Launcher
                     builder.Append(entry.AddressText).Append('\t');
                     builder.Append(entry.Info.Port).Append('\t');
                     builder.Append(entry.RelayAvailable ? "1" : "0").Append('\t');
-                    builder.Append(RALMENEX.Shared.MasterProtocol.IdToHex(entry.Id)).Append('\t');
+                    builder.Append(MasterProtocol.IdToHex(entry.Id)).Append('\t');
                     builder.Append(dataStatus).Append('\t');
                     builder.Append(Safe(dataDetail));
                 }
@@ -608,20 +608,20 @@ namespace RALMENEX.Launcher
         /// Status is "ok", "missing" or "unknown". It stays "unknown" when the server sends no
         /// manifest, an empty one, or the fetch fails.
         /// </summary>
-        private void DescribeData(string host, int port, RALMENEX.Shared.MasterServerEntry entry, List<RALMENEX.Shared.DataManifest.Entry> local, out string status, out string detail)
+        private void DescribeData(string host, int port, MasterServerEntry entry, List<DataManifest.Entry> local, out string status, out string detail)
         {
             status = "unknown";
             detail = "";
             try
             {
-                List<RALMENEX.Shared.DataManifest.Entry> remote =
-                    RALMENEX.Shared.MasterClient.FetchManifest(host, port, entry.Id, 3000);
+                List<DataManifest.Entry> remote =
+                    MasterClient.FetchManifest(host, port, entry.Id, 3000);
                 if (remote == null || remote.Count == 0)
                 {
                     return;
                 }
-                List<RALMENEX.Shared.DataManifest.Entry> missing =
-                    RALMENEX.Shared.DataManifest.Missing(remote, local);
+                List<DataManifest.Entry> missing =
+                    DataManifest.Missing(remote, local);
                 // Entries named "actors" are ignored when comparing data. The loop walks backwards
                 // so RemoveAt does not skip items.
                 for (int r = missing.Count - 1; r >= 0; r--)
