@@ -168,7 +168,7 @@ namespace RALMENEX.Shared
             // first mismatch.
             for (int index = 0; index < mineOrder.Count && index < theirsOrder.Count; index++)
             {
-                if (!string.Equals(mineOrder[index], theirsOrder[index], System.StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(mineOrder[index], theirsOrder[index], StringComparison.OrdinalIgnoreCase))
                 {
                     problems.Add("the load order of " + mineOrder[index] + " and " + theirsOrder[index] + " differs");
                     break;
@@ -228,7 +228,7 @@ namespace RALMENEX.Shared
             if (entries == null) return null;
             for (int index = 0; index < entries.Count; index++)
             {
-                if (string.Equals(entries[index].Name, name, System.StringComparison.OrdinalIgnoreCase)) return entries[index];
+                if (string.Equals(entries[index].Name, name, StringComparison.OrdinalIgnoreCase)) return entries[index];
             }
             return null;
         }

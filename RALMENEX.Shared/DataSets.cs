@@ -13,7 +13,7 @@ namespace RALMENEX.Shared
         public static string Title(string fileName)
         {
             // For example, "doom2d.wad" gives "DOOM2D", and null gives "".
-            string title = System.IO.Path.GetFileNameWithoutExtension(fileName ?? "");
+            string title = Path.GetFileNameWithoutExtension(fileName ?? "");
             return title.Length != 0 ? title.ToUpperInvariant() : "";
         }
 
