@@ -551,7 +551,7 @@ namespace RALMENEX.Launcher
             {
                 // These network calls run on the UI thread. The window waits up to 4000 ms for the
                 // list, plus up to 3000 ms per session for its manifest.
-                List<MasterServerEntry> entries = MasterClient.List(host, port, 4000);
+                List<MasterServerEntry> entries = MasterClient.List(host, port, MasterClient.DefaultTimeoutMs);
                 List<DataManifest.Entry> local = settings.BuildManifest();
                 StringBuilder builder = new StringBuilder();
                 // The summary warning fires only when the number of sessions with status "missing"
@@ -685,7 +685,7 @@ namespace RALMENEX.Launcher
         private static bool SplitEndpoint(string endpoint, out string host, out int port)
         {
             host = "";
-            port = 25145;
+            port = MasterProtocol.DefaultPort;
             if (string.IsNullOrEmpty(endpoint))
             {
                 return false;

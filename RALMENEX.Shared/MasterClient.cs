@@ -17,7 +17,7 @@ namespace RALMENEX.Shared
         public string MapText = "MAP01";
         public int Port = 5041;
         public int Players = 2;
-        public int GameProtocol = 3;
+        public int GameProtocol = MasterProtocol.GameProtocol;
         // Host rule toggles, one bit each.
         public int RuleBits;
 
@@ -71,7 +71,7 @@ namespace RALMENEX.Shared
             byte players = buffer[offset + 126];
             if (players < 1 || players > 4) return "invalid-player-count";
             if (buffer[offset + 127] > 31) return "unknown-rule-bits";
-            if (buffer[offset + 128] != 3) return "game-protocol-mismatch";
+            if (buffer[offset + 128] != MasterProtocol.GameProtocol) return "game-protocol-mismatch";
             for (int index = offset + 129; index < offset + 132; index++)
             {
                 if (buffer[index] != 0) return "nonzero-reserved";
@@ -291,7 +291,7 @@ namespace RALMENEX.Shared
             if (!pending.AsyncWaitHandle.WaitOne(Remaining(deadline), false))
             {
                 try { client.Close(); } catch { }
-                throw new SocketException(10060);
+                throw new SocketException((int)SocketError.TimedOut);
             }
             try
             {

@@ -11,8 +11,8 @@ namespace RALMENEX.Shared
         public static readonly byte[] Magic = new byte[] { (byte)'D', (byte)'P', (byte)'T', (byte)'M' };
         public const int Version = 1;
         /// <summary>
-        /// Validate compares byte 128 with the literal 3 and MasterSessionInfo defaults to 3, so
-        /// these values move together.
+        /// MasterSessionInfo defaults to this level, and Validate refuses session info whose byte
+        /// 128 holds any other.
         /// </summary>
         public const int GameProtocol = 3;
         public const int HeaderSize = 16;
