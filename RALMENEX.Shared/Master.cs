@@ -367,8 +367,8 @@ namespace RALMENEX.Shared
             if (session == null) return true;
             for (int i = 0; i < session.Count; i++)
             {
-                Entry theirs = Find(local, session[i].Name);
-                if (theirs == null || theirs.Hash != session[i].Hash) return false;
+                Entry mine = Find(local, session[i].Name);
+                if (mine == null || mine.Hash != session[i].Hash) return false;
             }
             return true;
         }
@@ -382,8 +382,8 @@ namespace RALMENEX.Shared
             // returns true for the same lists.
             for (int i = 0; i < session.Count; i++)
             {
-                Entry theirs = Find(local, session[i].Name);
-                if (theirs == null || theirs.Hash != session[i].Hash) list.Add(session[i]);
+                Entry mine = Find(local, session[i].Name);
+                if (mine == null || mine.Hash != session[i].Hash) list.Add(session[i]);
             }
             return list;
         }
