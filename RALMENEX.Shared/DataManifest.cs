@@ -111,9 +111,9 @@ namespace RALMENEX.Shared
             for (int index = 0; index < count && cursor + 44 <= buffer.Length; index++, cursor += 44)
             {
                 Entry entry = new Entry();
-                int length = cursor;
-                while (length < cursor + 32 && buffer[length] != 0) length++;
-                entry.Name = Encoding.ASCII.GetString(buffer, cursor, length - cursor);
+                int end = cursor;
+                while (end < cursor + 32 && buffer[end] != 0) end++;
+                entry.Name = Encoding.ASCII.GetString(buffer, cursor, end - cursor);
                 entry.Size = MasterProtocol.Get32(buffer, cursor + 32);
                 entry.Hash = GetU64(buffer, cursor + 36);
                 entries.Add(entry);

@@ -297,9 +297,9 @@ namespace RALMENEX.Shared
             for (int k = 0; k < n && q + 24 <= buffer.Length; k++, q += 24)
             {
                 Entry e = new Entry();
-                int j = q;
-                while (j < q + 12 && buffer[j] != 0) j++;
-                e.Name = System.Text.Encoding.ASCII.GetString(buffer, q, j - q);
+                int end = q;
+                while (end < q + 12 && buffer[end] != 0) end++;
+                e.Name = System.Text.Encoding.ASCII.GetString(buffer, q, end - q);
                 e.Size = MasterProtocol.Get32(buffer, q + 12);
                 e.Hash = GetU64(buffer, q + 12 + 4);
                 list.Add(e);
