@@ -297,9 +297,9 @@ namespace RALMENEX.Shared
             for (int k = 0; k < n && q + 24 <= buffer.Length; k++, q += 24)
             {
                 Entry e = new Entry();
-                int j = q;
-                while (j < q + 12 && buffer[j] != 0) j++;
-                e.Name = System.Text.Encoding.ASCII.GetString(buffer, q, j - q);
+                int end = q;
+                while (end < q + 12 && buffer[end] != 0) end++;
+                e.Name = System.Text.Encoding.ASCII.GetString(buffer, q, end - q);
                 e.Size = MasterProtocol.Get32(buffer, q + 12);
                 e.Hash = GetU64(buffer, q + 12 + 4);
                 list.Add(e);
@@ -367,8 +367,8 @@ namespace RALMENEX.Shared
             if (session == null) return true;
             for (int i = 0; i < session.Count; i++)
             {
-                Entry theirs = Find(local, session[i].Name);
-                if (theirs == null || theirs.Hash != session[i].Hash) return false;
+                Entry mine = Find(local, session[i].Name);
+                if (mine == null || mine.Hash != session[i].Hash) return false;
             }
             return true;
         }
@@ -382,8 +382,8 @@ namespace RALMENEX.Shared
             // returns true for the same lists.
             for (int i = 0; i < session.Count; i++)
             {
-                Entry theirs = Find(local, session[i].Name);
-                if (theirs == null || theirs.Hash != session[i].Hash) list.Add(session[i]);
+                Entry mine = Find(local, session[i].Name);
+                if (mine == null || mine.Hash != session[i].Hash) list.Add(session[i]);
             }
             return list;
         }
