@@ -47,23 +47,23 @@ namespace RALMENEX.Engine {
             string magic = Latin1.GetString(data, 0, 4);
             if (magic != "IWAD" && magic != "PWAD")
                 throw new Fatal(path + ": нет подписи IWAD или PWAD");
-            int num = BitConverter.ToInt32(data, 4);
-            int dir = BitConverter.ToInt32(data, 8);
+            int count = BitConverter.ToInt32(data, 4);
+            int dirOfs = BitConverter.ToInt32(data, 8);
             // Header is a 4-byte signature, the lump count at 4 and the directory offset at 8.
             // Each directory entry is 16 bytes: offset, length, 8-byte name.
-            if (num < 0 || dir < 12 || dir + num * 16 > data.Length)
+            if (count < 0 || dirOfs < 12 || dirOfs + count * 16 > data.Length)
                 throw new Fatal(path + ": каталог WAD выходит за конец файла");
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
-                int e = dir + i * 16;
-                Entry x;
-                x.Offset = BitConverter.ToInt32(data, e);
-                x.Length = BitConverter.ToInt32(data, e + 4);
-                x.Name = Latin1.GetString(data, e + 8, 8).TrimEnd('\0');
+                int pos = dirOfs + i * 16;
+                Entry entry;
+                entry.Offset = BitConverter.ToInt32(data, pos);
+                entry.Length = BitConverter.ToInt32(data, pos + 4);
+                entry.Name = Latin1.GetString(data, pos + 8, 8).TrimEnd('\0');
                 // A single out-of-range lump aborts loading the whole WAD.
-                if (x.Offset < 0 || x.Length < 0 || x.Offset + x.Length > data.Length)
-                    throw new Fatal(path + ": лампа " + x.Name + " выходит за конец файла");
-                entries.Add(x); byName[x.Name] = i;
+                if (entry.Offset < 0 || entry.Length < 0 || entry.Offset + entry.Length > data.Length)
+                    throw new Fatal(path + ": лампа " + entry.Name + " выходит за конец файла");
+                entries.Add(entry); byName[entry.Name] = i;
             }
 
             // Must run after the directory is built, since it uses Find. A missing PLAYPAL makes

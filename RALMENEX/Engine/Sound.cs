@@ -50,7 +50,7 @@ namespace RALMENEX.Engine
         private static CachedSound Parse(int id, byte[] raw)
         {
             if (raw == null || raw.Length < 8) return null;
-            int len, rate, loopPos, loopLen, h;
+            int len, rate, loopPos, loopLen, headerLen;
             ushort l16 = BitConverter.ToUInt16(raw, 0), r16 = BitConverter.ToUInt16(raw, 2);
             // The 8-byte header of 16-bit fields is tried first. It is accepted only if the length
             // fits and the rate lies in 4000..48000. Otherwise the 16-byte header of 32-bit fields
@@ -59,23 +59,23 @@ namespace RALMENEX.Engine
             {
                 len = l16; rate = r16;
                 loopPos = BitConverter.ToUInt16(raw, 4); loopLen = BitConverter.ToUInt16(raw, 6);
-                h = 8;
+                headerLen = 8;
             }
             else
             {
                 if (raw.Length < 16) return null;
                 len = BitConverter.ToInt32(raw, 0); rate = BitConverter.ToInt32(raw, 4);
                 loopPos = BitConverter.ToInt32(raw, 8); loopLen = BitConverter.ToInt32(raw, 12);
-                h = 16;
+                headerLen = 16;
             }
             // Samples must fit after the header. Any bytes after them are ignored.
-            if (len <= 0 || len > raw.Length - h) return null;
+            if (len <= 0 || len > raw.Length - headerLen) return null;
             // Only the 16-byte form can get here with an out-of-range rate, and it falls back to
             // 11025.
             if (rate <= 1000 || rate > 48000) rate = 11025;
 
             sbyte[] data = new sbyte[len];
-            for (int i = 0; i < len; i++) data[i] = (sbyte)raw[h + i];
+            for (int i = 0; i < len; i++) data[i] = (sbyte)raw[headerLen + i];
             // An out-of-range loop start becomes 0, and a loop that does not fit becomes length 0,
             // meaning no loop. An id of -1 (from TryParse) gives an empty name.
             return new CachedSound { Data = data, Rate = rate, LoopStart = loopPos >= 0 && loopPos < len ? loopPos : 0, LoopLength = loopLen > 0 && loopPos + loopLen <= len ? loopLen : 0, Name = id >= 0 ? Wad.GetResName(id) : "" };

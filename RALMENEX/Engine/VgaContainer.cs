@@ -69,8 +69,8 @@ namespace RALMENEX.Engine
             if (!LooksLikeContainer(data)) return null;
             // The byte after the signature is the version. Only version 2 adds an extra header
             // byte and per-image anchors.
-            bool dword = data[5] == 0x32;           // версия `2': у изображений есть точка привязки
-            int pos = dword ? 7 : 6;
+            bool withAnchors = data[5] == 0x32;           // версия `2': у изображений есть точка привязки
+            int pos = withAnchors ? 7 : 6;
             if (pos + 768 > data.Length) return null;
             Container container = new Container();
             Buffer.BlockCopy(data, pos, container.Palette, 0, 768);
@@ -80,15 +80,15 @@ namespace RALMENEX.Engine
             // kept, and no error is raised.
             while (pos < data.Length)
             {
-                int name_len = 0, scan = pos;     // имя не длиннее 40 байт; первый NUL завершает имя
-                while (scan < data.Length && name_len < 40 && data[scan] != 0) { name_len++; scan++; }
-                if (name_len == 0) break;
-                string name = Encoding.ASCII.GetString(data, pos, name_len);
+                int nameLength = 0, scan = pos;     // имя не длиннее 40 байт; первый NUL завершает имя
+                while (scan < data.Length && nameLength < 40 && data[scan] != 0) { nameLength++; scan++; }
+                if (nameLength == 0) break;
+                string name = Encoding.ASCII.GetString(data, pos, nameLength);
                 pos = scan + 1;
 
                 int w, h;
                 int sx = 0, sy = 0;
-                if (dword)
+                if (withAnchors)
                 {
                     if (pos + 8 > data.Length) break;
                     w = BitConverter.ToUInt16(data, pos);

@@ -284,32 +284,32 @@ namespace RALMENEX.Engine
         }
 
         // F_getsprid
-        public static int GetSprId(string name, int s, int d)
+        public static int GetSprId(string name, int frame, int rotation)
         {
-            int r = TryGetSprId(name, s, d);
+            int r = TryGetSprId(name, frame, rotation);
             if (r < 0)
-                throw new Fatal(string.Format("F_getsprid: изображение {0}{1}{2} не найдено", name, (char)('A' + s), (char)('0' + d)));
+                throw new Fatal(string.Format("F_getsprid: изображение {0}{1}{2} не найдено", name, (char)('A' + frame), (char)('0' + rotation)));
             return r;
         }
 
         // Возвращает -1, если изображение не найдено; для второй пары
         // кадр/направление в имени устанавливается бит 0x8000.
-        public static int TryGetSprId(string name, int s, int d)
+        public static int TryGetSprId(string name, int frame, int rotation)
         {
             if (audit != null) NoteSprite(name, HasSpriteSet(name));
-            int prefix = 'A' + s;
-            int suffix = '0' + d;
+            int frameChar = 'A' + frame;
+            int rotationChar = '0' + rotation;
             for (int i = SStart + 1; i < SEnd; i++)
             {
                 string n = Entries[i].Name;
                 if (!NameEq(n, name, 4)) continue;
-                if (CharAt(n, 4) != prefix && CharAt(n, 6) != prefix) continue;
-                char p1 = CharAt(n, 4) == prefix ? CharAt(n, 5) : '\0';
-                char p2 = CharAt(n, 6) == prefix ? CharAt(n, 7) : '\0';
+                if (CharAt(n, 4) != frameChar && CharAt(n, 6) != frameChar) continue;
+                char p1 = CharAt(n, 4) == frameChar ? CharAt(n, 5) : '\0';
+                char p2 = CharAt(n, 6) == frameChar ? CharAt(n, 7) : '\0';
                 if (p1 == '0') return i;
                 if (p2 == '0') return i | 0x8000;
-                if (p1 == suffix) return i;
-                if (p2 == suffix) return i | 0x8000;
+                if (p1 == rotationChar) return i;
+                if (p2 == rotationChar) return i | 0x8000;
             }
             return -1;
         }
