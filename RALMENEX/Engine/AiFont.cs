@@ -226,17 +226,17 @@ namespace RALMENEX.Engine
             // The first pass only counts space-separated tokens, to size the array at two numbers
             // per token.
             int count = 0;
-            bool in_number = false;
+            bool inNumber = false;
             for (int i = from; i < to; i++)
             {
                 if (text[i] != ' ')
                 {
-                    if (!in_number) count++;
-                    in_number = true;
+                    if (!inNumber) count++;
+                    inNumber = true;
                 }
                 else
                 {
-                    in_number = false;
+                    inNumber = false;
                 }
             }
 

@@ -21,7 +21,7 @@ namespace RALMENEX.Engine {
             DoomWad doom = new DoomWad(doomPath);
             DoomWad reference = new DoomWad(doom2dPath);
             InstallPalette(reference);
-            byte[] map = DoomGfx.BuildPaletteMap(doom.Palette);
+            byte[] paletteMap = DoomGfx.BuildPaletteMap(doom.Palette);
             Dictionary<string, DoomGfx.TextureDef> textures = DoomGfx.ReadTextures(doom);
             // PNAMES is read on first demand, so a run that converts no composite
             // texture never touches the name table.
@@ -34,13 +34,13 @@ namespace RALMENEX.Engine {
 
             // Every named source lump is indexed here, not only flats. A later lump with the same
             // name overwrites an earlier one, so the last one wins, and lookups ignore case.
-            Dictionary<string, int> flats = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> sourceLumps = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < doom.Count; i++) {
                 string fname = doom.NameOf(i);
                 if (fname.Length == 0) {
                     continue;
                 }
-                flats[fname] = i;
+                sourceLumps[fname] = i;
             }
             // Wall resolution is computed once per name and remembered, so converting a
             // wall does not rescan every TEXTURE directory every time it is met.
@@ -59,15 +59,15 @@ namespace RALMENEX.Engine {
                 }
                 byte[] data = null;
                 if (IsSprite(spriteNames, name)) {
-                    data = ConvertSprite(doom, reference, name, map, report);
+                    data = ConvertSprite(doom, reference, name, paletteMap, report);
                 } else if (IsGlyph(name)) {
-                    data = ConvertGlyph(doom, reference, name, map, report);
+                    data = ConvertGlyph(doom, reference, name, paletteMap, report);
                 } else if (IsSound(name)) {
                     data = ConvertSound(doom, reference, name, report);
                 } else if (musicLumps.Contains(i)) {
                     data = ConvertTrack(doom, reference, musicLumps, ref musicAt, report);
                 } else if (wallNames.Contains(name)) {
-                    data = ConvertWall(doom, reference, name, textures, ref patchNames, flats, wallSource, map, report);
+                    data = ConvertWall(doom, reference, name, textures, ref patchNames, sourceLumps, wallSource, paletteMap, report);
                 } else if (IsInstrument(name)) {
                     data = reference.Read(i);
                 }
@@ -227,12 +227,12 @@ namespace RALMENEX.Engine {
         /// copied and returns null.
         /// </summary>
         private static byte[] ConvertSprite(DoomWad source, DoomWad reference, string name, byte[] paletteMap, Report report) {
-            int whole = FindRotation(source, name);
-            if (whole < 0) {
+            int at = FindRotation(source, name);
+            if (at < 0) {
                 report.SpritesCopied++;
                 return null;
             }
-            DoomImage image = DoomGfx.ReadPatch(source.Segment(whole));
+            DoomImage image = DoomGfx.ReadPatch(source.Segment(at));
             if (image == null) {
                 report.SpritesCopied++;
                 return null;
@@ -295,7 +295,7 @@ namespace RALMENEX.Engine {
         /// Fills a wall lump with source art chosen by name, sized to the reference lump it
         /// replaces.
         /// </summary>
-        private static byte[] ConvertWall(DoomWad source, DoomWad reference, string name, Dictionary<string, DoomGfx.TextureDef> textures, ref List<string> patchNames, Dictionary<string, int> flats, Dictionary<string, string> wallSource, byte[] paletteMap, Report report) {
+        private static byte[] ConvertWall(DoomWad source, DoomWad reference, string name, Dictionary<string, DoomGfx.TextureDef> textures, ref List<string> patchNames, Dictionary<string, int> sourceLumps, Dictionary<string, string> wallSource, byte[] paletteMap, Report report) {
             int[] header = Header(reference, name);
             if (header == null) {
                 report.WallsCopied++;
@@ -311,7 +311,7 @@ namespace RALMENEX.Engine {
                 report.WallsCopied++;
                 return null;
             }
-            DoomImage image = LoadArt(source, art, textures, ref patchNames, flats, paletteMap);
+            DoomImage image = LoadArt(source, art, textures, ref patchNames, sourceLumps, paletteMap);
             if (image == null) {
                 report.WallsCopied++;
                 return null;
@@ -415,11 +415,11 @@ namespace RALMENEX.Engine {
         }
         // A wall may be a flat or a composite texture. The texture is assembled from the
         // source wad's own patches.
-        private static DoomImage LoadArt(DoomWad source, string name, Dictionary<string, DoomGfx.TextureDef> textures, ref List<string> patchNames, Dictionary<string, int> flats, byte[] paletteMap) {
+        private static DoomImage LoadArt(DoomWad source, string name, Dictionary<string, DoomGfx.TextureDef> textures, ref List<string> patchNames, Dictionary<string, int> sourceLumps, byte[] paletteMap) {
             int flat;
             // A name that is both a source lump and a texture is read as a flat. If the flat
             // cannot be read, the texture is tried next.
-            if (flats.TryGetValue(name, out flat)) {
+            if (sourceLumps.TryGetValue(name, out flat)) {
                 int size;
                 byte[] raw = source.ReadFlat(flat, out size);
                 if (raw != null) {

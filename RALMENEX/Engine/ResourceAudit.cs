@@ -41,17 +41,17 @@ namespace RALMENEX.Engine
         public int Missing { get { int n = 0; foreach (Item it in items.Values) if (!it.Found) n++; return n; } }
         public List<string> MissingNames()
         {
-            List<string> l = new List<string>();
-            foreach (Item it in items.Values) if (!it.Found) l.Add(it.Sprite ? "SPR:" + it.Name : it.Name);
-            l.Sort(StringComparer.OrdinalIgnoreCase);
-            return l;
+            List<string> names = new List<string>();
+            foreach (Item it in items.Values) if (!it.Found) names.Add(it.Sprite ? "SPR:" + it.Name : it.Name);
+            names.Sort(StringComparer.OrdinalIgnoreCase);
+            return names;
         }
         public List<string> AllNames()   // все ссылки, кого бы мы ни искали: лампы и спрайты, найденные и нет
         {
-            List<string> n = new List<string>();
-            foreach (Item it in items.Values) n.Add((it.Sprite ? "SPR:" : "") + it.Name);
-            n.Sort(StringComparer.OrdinalIgnoreCase);
-            return n;
+            List<string> names = new List<string>();
+            foreach (Item it in items.Values) names.Add((it.Sprite ? "SPR:" : "") + it.Name);
+            names.Sort(StringComparer.OrdinalIgnoreCase);
+            return names;
         }
         public string Report()
         {
@@ -135,13 +135,13 @@ namespace RALMENEX.Engine
         // Три и более имени с общим префиксом и номерами подряд сворачиваются в "X01..X05 (5 шт.)".
         public static List<string> Collapse(List<string> names)
         {
-            List<string> return_value = new List<string>();
+            List<string> result = new List<string>();
             int i = 0;
             while (i < names.Count)
             {
                 string n = names[i];
                 int digits = TrailingDigits(n);
-                if (digits == 0) { return_value.Add(n); i++; continue; }
+                if (digits == 0) { result.Add(n); i++; continue; }
 
                 string prefix = n.Substring(0, n.Length - digits);
                 int first = int.Parse(n.Substring(n.Length - digits));
@@ -159,12 +159,12 @@ namespace RALMENEX.Engine
                 int count = j - i;
                 // The numbers are padded back to the original digit count, which keeps "X09..X11"
                 // style widths.
-                if (count >= 3) return_value.Add(prefix + first.ToString(new string('0', digits)) + ".." + prefix + last.ToString(new string('0', digits)) + " (" + count + " шт.)");
-                else for (int k = i; k < j; k++) return_value.Add(names[k]);
+                if (count >= 3) result.Add(prefix + first.ToString(new string('0', digits)) + ".." + prefix + last.ToString(new string('0', digits)) + " (" + count + " шт.)");
+                else for (int k = i; k < j; k++) result.Add(names[k]);
                 i = j;
             }
 
-            return return_value;
+            return result;
         }
 
         // Имена ламп равны, если совпадают первые 8 символов без учёта регистра латиницы
