@@ -121,7 +121,7 @@ namespace RALMENEX.Engine
 			{
 				var name = sprites[i].Key;
 				int w = sprites[i].Value[0], h = sprites[i].Value[1];
-				int frame = name.Length >= 5 ? name[4] - 65 : 0;
+				int frame = name.Length >= 5 ? name[4] - 'A' : 0;
 				items.Add(Item(name, AiSprites.Sprite(name.Substring(0, 4), frame, w, h, playpal, seed)));
 				report.Sprites++;
 			}

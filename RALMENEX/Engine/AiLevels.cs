@@ -90,7 +90,7 @@ namespace RALMENEX.Engine
                     // a + 1 is the room to the right and a + 3, that is a + Grid, the room below.
                     // That makes twelve corridors in all, each between adjacent rooms only.
                     if (gx + 1 < Grid) Connect(map, room[a], room[a + 1], true, random);
-                    if (gy + 1 < Grid) Connect(map, room[a], room[a + 3], false, random);
+                    if (gy + 1 < Grid) Connect(map, room[a], room[a + Grid], false, random);
                 }
 
             // the flooded room, never the first or the last
@@ -299,8 +299,8 @@ namespace RALMENEX.Engine
                 if (map.Back[cell] != 0 || map.Type[cell] != 0) continue;
                 MapThing thing = new MapThing();
                 // Eight units to a square, plus 4 to centre the thing: square 20 becomes 164.
-                thing.X = (short)(x * 8 + 4);
-                thing.Y = (short)(y * 8 + 4);
+                thing.X = (short)(x * World.CELW + 4);
+                thing.Y = (short)(y * World.CELH + 4);
                 thing.Type = type;
                 thing.Flags = 0;
                 map.Things.Add(thing);

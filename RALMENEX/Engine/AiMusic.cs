@@ -133,7 +133,7 @@ namespace RALMENEX.Engine
         static void Add(DmmPattern pattern, int channel, int at, int note, int instrument, int volume)
         {
             // Eight channels, 0 to 7; drums use channel 7.
-            if (channel < 0 || channel >= 8) return;
+            if (channel < 0 || channel >= DmmModule.Channels) return;
             if (at < 0 || at >= PatternTicks) return;
             System.Collections.Generic.List<DmmEvent> events = pattern.Channels[channel];
             for (int i = 0; i < events.Count; i++)
