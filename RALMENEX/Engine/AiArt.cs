@@ -12,7 +12,7 @@ namespace RALMENEX.Engine
 			uint h = 2166136261u ^ seed;
 			for (int i = 0; text != null && i < text.Length; i++)
 			{
-				h ^= (uint)text[i];
+				h ^= text[i];
 				h *= 16777619u;
 			}
 			return h != 0 ? h : 1u;
@@ -134,7 +134,6 @@ namespace RALMENEX.Engine
 		public static byte[] Wall(string name, int w, int h, byte[] pal, uint seed)
 		{
 			var kind = KindOf(name);
-			var near = new Nearest(pal);
 			int bottom;
 			switch (kind)
 			{
@@ -274,10 +273,9 @@ namespace RALMENEX.Engine
 		// ступени палитры.
 		public static byte[] Stone(byte[] pal, uint seed, int variant)
 		{
-			var near = new Nearest(pal);
 			var r = new Rand(Hash("stone" + variant, seed));
 			var data = new byte[120 * 100];
-			int bottom = variant == 0 ? 96 : 96;
+			int bottom = 96;
 			for (int y = 0; y < 100; y++)
 				for (int x = 0; x < 120; x++)
 				{

@@ -17,7 +17,7 @@ namespace RALMENEX.Engine {
         /// Throws Fatal when the reference has no usable palette or the archive cannot be written.
         /// Every other failure only moves a count in the report from converted to copied or kept.
         /// </summary>
-        public static FreeDoom.Report Convert(string doomPath, string doom2dPath, string outputPath) {
+        public static Report Convert(string doomPath, string doom2dPath, string outputPath) {
             DoomWad doom = new DoomWad(doomPath);
             DoomWad reference = new DoomWad(doom2dPath);
             InstallPalette(reference);
@@ -602,9 +602,6 @@ namespace RALMENEX.Engine {
                 // Each a/b pair is converted over converted plus copied. Size is whole kilobytes
                 // rounded down, shown as at least 1: 500 bytes reads 1 KB, and 3000 reads 2 KB.
                 return string.Format("lumps {0}: sprites {1}/{2}, walls {3}/{4}, sounds {5}/{6}, tracks {7} new + {8} kept, glyphs {9}/{10}, instruments {11}, {12} KB", this.Lumps, this.SpritesConverted, this.SpritesConverted + this.SpritesCopied, this.WallsConverted, this.WallsConverted + this.WallsCopied, this.SoundsConverted, this.SoundsConverted + this.SoundsCopied, this.TracksConverted, this.TracksKept, this.GlyphsConverted, this.GlyphsConverted + this.GlyphsCopied, this.Instruments, Math.Max(1L, this.Bytes / 1024L));
-            }
-            
-            public Report() {
             }
         }
     }
