@@ -4,7 +4,7 @@ using RALMENEX.Game;
 namespace RALMENEX.Engine
 {
     /// <summary>
-    /// Levels OUR OWN design. The map is nine rooms on a three by three grid, joined by corridors:
+    /// Levels of our own design. The map is nine rooms on a three by three grid, joined by corridors:
     /// one room is partly flooded, the last one carries the exit switch, and the rooms hold the
     /// pickups and the monsters. The whole layout is deterministic on the seed.
     /// </summary>

@@ -4,7 +4,7 @@ using RALMENEX.Audio;
 namespace RALMENEX.Engine
 {
     /// <summary>
-    /// Music OUR OWN design, written as a DMM song. Each level composes one from its own seed: patterns of four bars
+    /// Music of our own design, written as a DMM song. Each level composes one from its own seed: patterns of four bars
     /// with a lead, a bass, chords and drums. The composition is a pure function of its seed, and each track is
     /// loaded back through the player before it is used, so a track that fails to load gives null.
     /// </summary>

@@ -5,7 +5,7 @@ using System.IO;
 namespace RALMENEX.Engine
 {
     // The game's data files, for identification. The data sets themselves are
-    // described in `Shared/DataSets`.
+    // described in `RALMENEX.Shared/DataSets.cs`.
     public static class DataFiles
     {
         public static string[] SetFiles { get { return RALMENEX.Shared.DataSets.Files; } }
