@@ -4,7 +4,7 @@ using RALMENEX.Game;
 namespace RALMENEX.Engine
 {
     /// <summary>
-    /// Levels OUR OWN design. The map is nine rooms on a three by three grid, joined by corridors:
+    /// Levels of our own design. The map is nine rooms on a three by three grid, joined by corridors:
     /// one room is partly flooded, the last one carries the exit switch, and the rooms hold the
     /// pickups and the monsters. The whole layout is deterministic on the seed.
     /// </summary>
@@ -90,7 +90,7 @@ namespace RALMENEX.Engine
                     // a + 1 is the room to the right and a + 3, that is a + Grid, the room below.
                     // That makes twelve corridors in all, each between adjacent rooms only.
                     if (gx + 1 < Grid) Connect(map, room[a], room[a + 1], true, random);
-                    if (gy + 1 < Grid) Connect(map, room[a], room[a + 3], false, random);
+                    if (gy + 1 < Grid) Connect(map, room[a], room[a + Grid], false, random);
                 }
 
             // the flooded room, never the first or the last
@@ -299,8 +299,8 @@ namespace RALMENEX.Engine
                 if (map.Back[cell] != 0 || map.Type[cell] != 0) continue;
                 MapThing thing = new MapThing();
                 // Eight units to a square, plus 4 to centre the thing: square 20 becomes 164.
-                thing.X = (short)(x * 8 + 4);
-                thing.Y = (short)(y * 8 + 4);
+                thing.X = (short)(x * World.CELW + 4);
+                thing.Y = (short)(y * World.CELH + 4);
                 thing.Type = type;
                 thing.Flags = 0;
                 map.Things.Add(thing);

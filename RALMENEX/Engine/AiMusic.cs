@@ -4,7 +4,7 @@ using RALMENEX.Audio;
 namespace RALMENEX.Engine
 {
     /// <summary>
-    /// Music OUR OWN design, written as a DMM song. Each level composes one from its own seed: patterns of four bars
+    /// Music of our own design, written as a DMM song. Each level composes one from its own seed: patterns of four bars
     /// with a lead, a bass, chords and drums. The composition is a pure function of its seed, and each track is
     /// loaded back through the player before it is used, so a track that fails to load gives null.
     /// </summary>
@@ -133,7 +133,7 @@ namespace RALMENEX.Engine
         static void Add(DmmPattern pattern, int channel, int at, int note, int instrument, int volume)
         {
             // Eight channels, 0 to 7; drums use channel 7.
-            if (channel < 0 || channel >= 8) return;
+            if (channel < 0 || channel >= DmmModule.Channels) return;
             if (at < 0 || at >= PatternTicks) return;
             System.Collections.Generic.List<DmmEvent> events = pattern.Channels[channel];
             for (int i = 0; i < events.Count; i++)
