@@ -200,10 +200,10 @@ namespace RALMENEX.Engine
 
             // 0 until asked for: an explicit 1 or 2 wins over the saved preset;
             // anything else reads as "not asked for".
-            AddNumber("layout",       "layout",       v => Controls.RequestedPreset    = Controls.ClampPreset((int)v));
+            AddNumber("layout",       "layout",       v => Controls.RequestedPreset    = Controls.ClampPreset(v));
 
             // The preset the saved `key=value` pairs belong to.
-            AddNumber(null, "layout_saved", v => Controls.SavedPreset = Controls.ClampPreset((int)v));
+            AddNumber(null, "layout_saved", v => Controls.SavedPreset = Controls.ClampPreset(v));
             // Load reads CfgFile, so -config only takes effect when ParseArgs runs before Load.
             AddString("config", null, v => CfgFile = v);
 
@@ -211,9 +211,9 @@ namespace RALMENEX.Engine
             AddString("net", null, v => { Net.Enabled = true; Net.Host = v == "host"; });
             AddString("address", null, v => Net.Address = v);
             // A port that does not parse becomes 0.
-            AddNumber("port", null, v => Net.Port = (int)v);
+            AddNumber("port", null, v => Net.Port = v);
             AddString("password", null, v => Net.Password = v);
-            AddNumber("map", null, v => Net.Map = (int)v);
+            AddNumber("map", null, v => Net.Map = v);
             AddString("master",        null, v => Net.Master = v);
             AddString("relay-session", null, v => Net.RelaySession = v);
             AddSwitch("relay", null, v => Net.Relay = v);

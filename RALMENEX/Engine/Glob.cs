@@ -9,7 +9,7 @@ namespace RALMENEX.Engine {
         /// The seed is reinterpreted as unsigned, so -1 seeds with 4294967295.
         /// </summary>
         public static void Reset(int seed) {
-            Rng.Seed((uint)(seed));
+            Rng.Seed((uint)seed);
         }
         /// <summary>
         /// Returns -1, 0 or 1.

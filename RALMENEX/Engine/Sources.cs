@@ -392,7 +392,7 @@ namespace RALMENEX.Engine
                     writer.Write((ushort)0);                  // comment
                     writer.Write((ushort)0);                  // first disk
                     writer.Write((ushort)0);                  // internal attributes
-                    writer.Write((int)0);                     // external attributes
+                    writer.Write(0);                          // external attributes
                     writer.Write(offsets[i]);
                     writer.Write(name);
                 }
