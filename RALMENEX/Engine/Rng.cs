@@ -28,11 +28,11 @@ namespace RALMENEX.Engine
 
         public static uint NewSeed()
         {
-            uint return_value = (uint)Environment.TickCount;
-            return_value *= 2654435761u;
-            return_value += 2654435769u;
-            if (return_value == 0) return_value = 1;
-            return return_value;
+            uint seed = (uint)Environment.TickCount;
+            seed *= 2654435761u;
+            seed += 2654435769u;
+            if (seed == 0) seed = 1;
+            return seed;
         }
     }
 }

@@ -833,7 +833,7 @@ namespace RALMENEX.Engine
             {
                 // Load catches its own failures and simply leaves no track, so an exception that
                 // reaches here comes from NextMus or from Start.
-                Load(Wad.NextMus(Encode(current)));
+                Load(Wad.NextMus(NameOrMenu(current)));
                 Start(Game.Game.MusicTime);
             }
             catch (Exception ex)
@@ -854,12 +854,12 @@ namespace RALMENEX.Engine
 
             try
             {
-                string encoded = Encode(current);
+                string start = NameOrMenu(current);
                 if (direction > 0)
-                    next = Wad.NextMus(encoded);
+                    next = Wad.NextMus(start);
                 else
                 {
-                    next = encoded;
+                    next = start;
                     // Walking backwards means following NextMus forward until it is about to
                     // return to the starting track. With a rotation A, B, C starting at A, the
                     // walk reaches C and stops when the next step would give A again. The 64-step
@@ -867,7 +867,7 @@ namespace RALMENEX.Engine
                     for (int i = 0; i < 64; i++)
                     {
                         string step = Wad.NextMus(next);
-                        if (step == encoded)
+                        if (step == start)
                             break;
                         next = step;
                     }
@@ -886,7 +886,7 @@ namespace RALMENEX.Engine
         /// <summary>
         /// The current track's name, or MENU when there is none.
         /// </summary>
-        private static string Encode(string name)
+        private static string NameOrMenu(string name)
         {
             return String.IsNullOrEmpty(name) ? "MENU" : name;
         }
@@ -1058,15 +1058,15 @@ namespace RALMENEX.Engine
             // Index 0 is never returned. Because the comparison is strict, the lowest index wins a
             // tie.
             int n = 1;
-            int dst = Math.Abs(Main[3] - r) * di + Math.Abs(Main[4] - g) * dj + Math.Abs(Main[5] - b) * dk;
+            int bestDist = Math.Abs(Main[3] - r) * di + Math.Abs(Main[4] - g) * dj + Math.Abs(Main[5] - b) * dk;
             for (int m = 2; m < 256; m++)
             {
                 int i = m * 3;
-                int dst1 = Math.Abs(Main[i] - r) * di + Math.Abs(Main[i + 1] - g) * dj + Math.Abs(Main[i + 2] - b) * dk;
-                if (dst > dst1)
+                int dist = Math.Abs(Main[i] - r) * di + Math.Abs(Main[i + 1] - g) * dj + Math.Abs(Main[i + 2] - b) * dk;
+                if (bestDist > dist)
                 {
                     n = m;
-                    dst = dst1;
+                    bestDist = dist;
                 }
             }
             return (byte)n;
