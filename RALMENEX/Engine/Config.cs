@@ -605,65 +605,65 @@ namespace RALMENEX.Engine
                     case '0': case '1': case '2': case '3': case '4':
                     case '5': case '6': case '7': case '8': case '9':
                         // "[0]".."[9]" give 256..265, the same symbols as "kp 0".."kp 9".
-                        return 256 + (n[1] - '0');
-                    case '.': return 266;
-                    case '/': return 267;
-                    case '*': return 268;
-                    case '-': return 269;
-                    case '+': return 270;
+                        return Kbd.SDLK_KP0 + (n[1] - '0');
+                    case '.': return Kbd.SDLK_KP_PERIOD;
+                    case '/': return Kbd.SDLK_KP_DIVIDE;
+                    case '*': return Kbd.SDLK_KP_MULTIPLY;
+                    case '-': return Kbd.SDLK_KP_MINUS;
+                    case '+': return Kbd.SDLK_KP_PLUS;
                 }
             }
 
             switch (n)
             {
-                case "space":     return 32;
+                case "space":     return Kbd.SDLK_SPACE;
                 case "enter":
-                case "return":    return 13;
-                case "escape":    return 27;
-                case "tab":       return 9;
-                case "backspace": return 8;
-                case "delete":    return 127;
+                case "return":    return Kbd.SDLK_RETURN;
+                case "escape":    return Kbd.SDLK_ESCAPE;
+                case "tab":       return Kbd.SDLK_TAB;
+                case "backspace": return Kbd.SDLK_BACKSPACE;
+                case "delete":    return Kbd.SDLK_DELETE;
 
-                case "insert":    return 277;
-                case "home":      return 278;
-                case "end":       return 280;
-                case "page up":   return 279;
-                case "page down": return 281;
-                case "up":        return 273;
-                case "down":      return 274;
-                case "left":      return 276;
-                case "right":     return 275;
+                case "insert":    return Kbd.SDLK_INSERT;
+                case "home":      return Kbd.SDLK_HOME;
+                case "end":       return Kbd.SDLK_END;
+                case "page up":   return Kbd.SDLK_PAGEUP;
+                case "page down": return Kbd.SDLK_PAGEDOWN;
+                case "up":        return Kbd.SDLK_UP;
+                case "down":      return Kbd.SDLK_DOWN;
+                case "left":      return Kbd.SDLK_LEFT;
+                case "right":     return Kbd.SDLK_RIGHT;
 
-                case "numlock":   return 300;
-                case "caps lock": return 301;
-                case "scroll lock": return 302;
-                case "right shift": return 303;
-                case "left shift":  return 304;
-                case "right ctrl":  return 305;
-                case "left ctrl":   return 306;
-                case "right alt":   return 307;
-                case "left alt":    return 308;
+                case "numlock":   return Kbd.SDLK_NUMLOCK;
+                case "caps lock": return Kbd.SDLK_CAPSLOCK;
+                case "scroll lock": return Kbd.SDLK_SCROLLOCK;
+                case "right shift": return Kbd.SDLK_RSHIFT;
+                case "left shift":  return Kbd.SDLK_LSHIFT;
+                case "right ctrl":  return Kbd.SDLK_RCTRL;
+                case "left ctrl":   return Kbd.SDLK_LCTRL;
+                case "right alt":   return Kbd.SDLK_RALT;
+                case "left alt":    return Kbd.SDLK_LALT;
 
-                case "kp enter":  return 271;
-                case "kp equals": return 272;
-                case "kp .":      return 266;
-                case "kp /":      return 267;
-                case "kp *":      return 268;
-                case "kp -":      return 269;
-                case "kp +":      return 270;
+                case "kp enter":  return Kbd.SDLK_KP_ENTER;
+                case "kp equals": return Kbd.SDLK_KP_EQUALS;
+                case "kp .":      return Kbd.SDLK_KP_PERIOD;
+                case "kp /":      return Kbd.SDLK_KP_DIVIDE;
+                case "kp *":      return Kbd.SDLK_KP_MULTIPLY;
+                case "kp -":      return Kbd.SDLK_KP_MINUS;
+                case "kp +":      return Kbd.SDLK_KP_PLUS;
 
                 default:
                     if (n.StartsWith("kp ") && n.Length == 4 && char.IsDigit(n[3]))
-                        return 256 + (n[3] - '0');
+                        return Kbd.SDLK_KP0 + (n[3] - '0');
                     if (n.Length == 3 && n[0] == 'f' && char.IsDigit(n[1])) // f1 .. f15
                     {
                         // "f10".."f15" give 291..296. Other three-character f-names fall through
                         // to 0.
                         int fn = (n[1] - '0') * 10 + (n[2] - '0');
-                        if (fn >= 1 && fn <= 15) return 282 + fn - 1;
+                        if (fn >= 1 && fn <= 15) return Kbd.SDLK_F1 + fn - 1;
                     }
                     if (n.Length == 2 && n[0] == 'f' && char.IsDigit(n[1]))
-                        return 282 + (n[1] - '1');
+                        return Kbd.SDLK_F1 + (n[1] - '1');
                     return 0;
             }
         }
@@ -683,7 +683,7 @@ namespace RALMENEX.Engine
         /// </summary>
         public static readonly string[] Actions = new string[] { "left", "right", "up", "down", "fire", "jump", "use", "prev", "next" };
 
-        const int P1l = 276, P1r = 275, P1u = 273, P1d = 274,
+        const int P1l = Kbd.SDLK_LEFT, P1r = Kbd.SDLK_RIGHT, P1u = Kbd.SDLK_UP, P1d = Kbd.SDLK_DOWN,
                   P1f = 'z', P1j = 'x', P1p = 'c', P1q = 'q', P1e = 'e';
 
         const int P2l = 'j', P2r = 'l', P2u = 'i', P2d = 'k',
@@ -694,11 +694,7 @@ namespace RALMENEX.Engine
         static readonly int[] Preset1P1 = new int[] { P1l, P1r, P1u, P1d, P1f, P1j, P1p, P1q, P1e };
         static readonly int[] Preset1P2 = new int[] { P2l, P2r, P2u, P2d, P2f, P2j, P2p, P2q, P2e };
 
-        /// <summary>
-        /// Symbols as KeyName spells them: 260, 262, 264 and 261 are kp 4, kp 6, kp 8 and kp 5; 281
-        /// is page down, 127 delete, 278 home and 280 end.
-        /// </summary>
-        static readonly int[] Preset2P1 = new int[] { 260, 262, 264, 261, 281, 127, 264, 278, 280 };
+        static readonly int[] Preset2P1 = new int[] { Kbd.SDLK_KP4, Kbd.SDLK_KP6, Kbd.SDLK_KP8, Kbd.SDLK_KP5, Kbd.SDLK_PAGEDOWN, Kbd.SDLK_DELETE, Kbd.SDLK_KP8, Kbd.SDLK_HOME, Kbd.SDLK_END };
         static readonly int[] Preset2P2 = new int[] { 's', 'f', 'e', 'd', 'a', 'q', 'e', '1', '2' };
 
         /// <summary>The layout used when none is asked for and none was saved.</summary>
@@ -854,45 +850,45 @@ namespace RALMENEX.Engine
             if (sym > 32 && sym < 127) return ((char)sym).ToString();
             switch (sym)
             {
-                case 32:  return "space";
-                case 13:  return "return";
-                case 9:   return "tab";
-                case 27:  return "escape";
-                case 8:   return "backspace";
-                case 127: return "delete";
+                case Kbd.SDLK_SPACE: return "space";
+                case Kbd.SDLK_RETURN: return "return";
+                case Kbd.SDLK_TAB: return "tab";
+                case Kbd.SDLK_ESCAPE: return "escape";
+                case Kbd.SDLK_BACKSPACE: return "backspace";
+                case Kbd.SDLK_DELETE: return "delete";
 
-                case 277: return "insert";
-                case 278: return "home";
-                case 280: return "end";
-                case 279: return "page up";
-                case 281: return "page down";
-                case 273: return "up";
-                case 274: return "down";
-                case 276: return "left";
-                case 275: return "right";
+                case Kbd.SDLK_INSERT: return "insert";
+                case Kbd.SDLK_HOME: return "home";
+                case Kbd.SDLK_END: return "end";
+                case Kbd.SDLK_PAGEUP: return "page up";
+                case Kbd.SDLK_PAGEDOWN: return "page down";
+                case Kbd.SDLK_UP: return "up";
+                case Kbd.SDLK_DOWN: return "down";
+                case Kbd.SDLK_LEFT: return "left";
+                case Kbd.SDLK_RIGHT: return "right";
 
-                case 300: return "numlock";
-                case 301: return "caps lock";
-                case 302: return "scroll lock";
-                case 304: return "left shift";
-                case 303: return "right shift";
-                case 306: return "left ctrl";
-                case 305: return "right ctrl";
-                case 308: return "left alt";
-                case 307: return "right alt";
+                case Kbd.SDLK_NUMLOCK: return "numlock";
+                case Kbd.SDLK_CAPSLOCK: return "caps lock";
+                case Kbd.SDLK_SCROLLOCK: return "scroll lock";
+                case Kbd.SDLK_LSHIFT: return "left shift";
+                case Kbd.SDLK_RSHIFT: return "right shift";
+                case Kbd.SDLK_LCTRL: return "left ctrl";
+                case Kbd.SDLK_RCTRL: return "right ctrl";
+                case Kbd.SDLK_LALT: return "left alt";
+                case Kbd.SDLK_RALT: return "right alt";
 
-                case 266: return "kp .";
-                case 267: return "kp /";
-                case 268: return "kp *";
-                case 269: return "kp -";
-                case 270: return "kp +";
-                case 271: return "kp enter";
-                case 272: return "kp equals";
+                case Kbd.SDLK_KP_PERIOD: return "kp .";
+                case Kbd.SDLK_KP_DIVIDE: return "kp /";
+                case Kbd.SDLK_KP_MULTIPLY: return "kp *";
+                case Kbd.SDLK_KP_MINUS: return "kp -";
+                case Kbd.SDLK_KP_PLUS: return "kp +";
+                case Kbd.SDLK_KP_ENTER: return "kp enter";
+                case Kbd.SDLK_KP_EQUALS: return "kp equals";
                 default:
                     // 256..265 print as "kp 0".."kp 9" and 282..296 as "f1".."f15", which
                     // KeyByName reads back.
-                    if (sym >= 256 && sym <= 265) return "kp " + (sym - 256);
-                    if (sym >= 282 && sym <= 296) return "f" + (sym - 282 + 1);
+                    if (sym >= Kbd.SDLK_KP0 && sym <= Kbd.SDLK_KP9) return "kp " + (sym - Kbd.SDLK_KP0);
+                    if (sym >= Kbd.SDLK_F1 && sym <= Kbd.SDLK_F15) return "f" + (sym - Kbd.SDLK_F1 + 1);
                     return sym.ToString();
             }
         }
