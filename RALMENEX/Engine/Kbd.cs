@@ -100,7 +100,7 @@ namespace RALMENEX.Engine {
             }
             // Held keys are sampled by virtual key; the message queue only supplies
             // the presses that arrived between polls.
-            for (int vk = 0; vk < SDLK_KP0; vk++) {
+            for (int vk = 0; vk < vkToSym.Length; vk++) {
                 int symbol = vkToSym[vk];
                 if ((symbol >= 0) && (window.IsKeyDown(vk))) {
                     Keys[symbol] = true;
@@ -257,7 +257,7 @@ namespace RALMENEX.Engine {
             }
         }
         private static int[] BuildVkToSym() {
-            int[] t = new int[SDLK_KP0];
+            int[] t = new int[256];
             for (int i = 0; i < t.Length; i++) {
                 t[i] = -1;
             }
@@ -327,7 +327,7 @@ namespace RALMENEX.Engine {
             for (int i = 0; i < t.Length; i++) {
                 t[i] = -1;
             }
-            for (int vk = 0; vk < SDLK_KP0; vk++) {
+            for (int vk = 0; vk < vkToSym.Length; vk++) {
                 int sym = vkToSym[vk];
                 if ((sym >= 0) && (sym < KeyCount) && (t[sym] < 0)) {
                     t[sym] = vk;
