@@ -790,7 +790,7 @@ namespace RALMENEX.Engine
 
             // counted in 50 ms steps of Update
             if (time > 0)
-                count = time * 60 * 1000 / 50;
+                count = time * 60 * 1000 / Glob.Delay;
             else
                 count = 0;
         }
