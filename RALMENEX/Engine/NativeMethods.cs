@@ -7,8 +7,6 @@ namespace RALMENEX.Engine
 
     public static class NativeMethods
     {
-        public const int SDLK_LEFT = Kbd.SDLK_LEFT, SDLK_RIGHT = Kbd.SDLK_RIGHT, SDLK_UP = Kbd.SDLK_UP, SDLK_DOWN = Kbd.SDLK_DOWN, SDLK_SPACE = Kbd.SDLK_SPACE;
-
         /// <summary>A Win32 COLORREF: 0x00BBGGRR.</summary>
         public static uint Rgb(int r, int g, int b)
         {

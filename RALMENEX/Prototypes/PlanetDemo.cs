@@ -457,23 +457,23 @@ namespace RALMENEX.Prototypes
 
         public override void Frame(int frame)
         {
-            if (Engine.Kbd.Down(RALMENEX.Engine.NativeMethods.SDLK_LEFT))
+            if (Engine.Kbd.Down(Engine.Kbd.SDLK_LEFT))
             {
                 scrollX -= 2;
             }
-            if (Engine.Kbd.Down(RALMENEX.Engine.NativeMethods.SDLK_RIGHT))
+            if (Engine.Kbd.Down(Engine.Kbd.SDLK_RIGHT))
             {
                 scrollX += 2;
             }
-            if (Engine.Kbd.Down(RALMENEX.Engine.NativeMethods.SDLK_UP))
+            if (Engine.Kbd.Down(Engine.Kbd.SDLK_UP))
             {
                 scrollY -= 2;
             }
-            if (Engine.Kbd.Down(RALMENEX.Engine.NativeMethods.SDLK_DOWN))
+            if (Engine.Kbd.Down(Engine.Kbd.SDLK_DOWN))
             {
                 scrollY += 2;
             }
-            if (Engine.Kbd.WasPressed(RALMENEX.Engine.NativeMethods.SDLK_SPACE))
+            if (Engine.Kbd.WasPressed(Engine.Kbd.SDLK_SPACE))
             {
                 showRain = !showRain;
             }
