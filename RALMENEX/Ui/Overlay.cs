@@ -24,14 +24,14 @@ namespace RALMENEX.Ui {
         private const int TabLog = 6;
 
         // Key symbols handled by the overlay.
-        private const int SymTab = 9;
-        private const int SymEnter = 13;
-        private const int SymEscape = 27;
-        private const int SymUp = 273;
-        private const int SymDown = 274;
-        private const int SymRight = 275;
-        private const int SymLeft = 276;
-        private const int SymF2 = 283;
+        private const int SymTab = Kbd.SDLK_TAB;
+        private const int SymEnter = Kbd.SDLK_RETURN;
+        private const int SymEscape = Kbd.SDLK_ESCAPE;
+        private const int SymUp = Kbd.SDLK_UP;
+        private const int SymDown = Kbd.SDLK_DOWN;
+        private const int SymRight = Kbd.SDLK_RIGHT;
+        private const int SymLeft = Kbd.SDLK_LEFT;
+        private const int SymF2 = Kbd.SDLK_F2;
 
         private readonly Win32Window window;
 
@@ -166,10 +166,9 @@ namespace RALMENEX.Ui {
             // Every row below this check needs a level loaded.
             if (!DebugActions.InGame) { AddLog("debug: только во время игры"); return; }
 
-            // These case labels are literal row numbers and must match RowMap..RowReload above.
-            // Rows 10 to 12 have already returned, so they never reach this switch.
+            // RowCheat, RowFly and RowImmortal have already returned, so they never reach this switch.
             switch (row) {
-                case 0: { // map — direction picker
+                case RowMap: { // map — direction picker
                     int count = MapCount();
                     // The map picker wraps within 1..MapCount(): stepping left from 1 goes to the
                     // last map, and stepping right from the last goes back to 1.
@@ -177,7 +176,7 @@ namespace RALMENEX.Ui {
                     else               debugMap = debugMap >= count ? 1 : debugMap + 1;
                     break;
                 }
-                case 1: { // warp
+                case RowWarp: { // warp
                     int count = MapCount();
                     // Clamps the picked map to the current map count before warping, in case the
                     // count is smaller than when the map was picked.
@@ -186,33 +185,33 @@ namespace RALMENEX.Ui {
                     AddLog("debug: warp MAP" + debugMap);
                     break;
                 }
-                case 2: // exit current
+                case RowExit: // exit current
                     DebugActions.ExitLevel();
                     AddLog("debug: exit level");
                     break;
-                case 3: // monster — direction picker
+                case RowMonster: // monster — direction picker
                     debugMonster = Step(debugMonster, MonsterNames.Length, direction);
                     break;
-                case 4: // spawn monster
+                case RowSpawnMonster: // spawn monster
                     int slot = DebugActions.SpawnMonster(debugMonster);
                     // A negative slot means the monster could not be placed.
                     AddLog(slot < 0 ? "debug: нет места или лимит монстров" : "debug: + " + MonsterNames[debugMonster]);
                     break;
-                case 5: // item — direction picker
+                case RowItem: // item — direction picker
                     debugItem = Step(debugItem, ItemNames.Length, direction);
                     break;
-                case 6: // spawn item
+                case RowSpawnItem: // spawn item
                     bool placed = DebugActions.SpawnItem(debugItem);
                     AddLog(placed ? "debug: + " + ItemNames[debugItem] : "debug: нет места");
                     break;
-                case 7: // kill all monsters
+                case RowKillAll: // kill all monsters
                     AddLog("debug: убито " + DebugActions.KillAll());
                     break;
-                case 8: // refill the player
+                case RowRefill: // refill the player
                     DebugActions.Refill();
                     AddLog("debug: refill");
                     break;
-                case 9: // reload level
+                case RowReload: // reload level
                     DebugActions.Reload();
                     AddLog("debug: reload MAP" + Game.Game.Map);
                     break;
@@ -805,10 +804,10 @@ namespace RALMENEX.Ui {
 
         private static string StateName(int state) {
             switch (state) {
-                case 0: return "title";
-                case 1: return "game";
-                case 2: return "intermission";
-                case 6: return "end screen";
+                case Game.Game.GsTitle: return "title";
+                case Game.Game.GsGame: return "game";
+                case Game.Game.GsInter: return "intermission";
+                case Game.Game.GsEndScr: return "end screen";
                 default: return state.ToString();
             }
         }
