@@ -45,12 +45,12 @@ static void SetTrans(int st){
 
 // --- save/load (v3) ------------------------------------------------------
 static void SaveOne(BinWriter w){
-	w.Byte((byte)(TwoPl?1:0)); w.Byte((byte)(Dm?1:0));
+	w.Byte(TwoPl?1:0); w.Byte(Dm?1:0);
 	w.Byte((byte)Exit); w.Byte((byte)Map);
 	w.Int((int)Time);
 	w.Int(DmPl1P); w.Int(DmPl2P); w.Int(DmPNum);
 	for(int i=0;i<DmPNum && i<DmPos.Length;i++){ w.Int(DmPos[i].X); w.Int(DmPos[i].Y); w.Byte((byte)DmPos[i].D); }
-	w.Byte((byte)(Cheat?1:0));
+	w.Byte(Cheat?1:0);
 	w.Bytes(MusicName);
 	World.Save(w);
 	Dots.Save(w); Smoke.Save(w); Fx.Save(w); Items.Save(w);
@@ -61,7 +61,7 @@ static void LoadOne(BinReader r){
 	Exit=r.Byte(); Map=r.Byte();
 	Time=(uint)r.Int();
 	DmPl1P=r.Int(); DmPl2P=r.Int(); DmPNum=r.Int();
-	for(int i=0;i<DmPNum && i<DmPos.Length;i++){ var p=new Pos{ X=r.Int(), Y=r.Int(), D=r.Byte() }; DmPos[i]=p; }
+	for(int i=0;i<DmPNum && i<DmPos.Length;i++) DmPos[i]=new Pos{ X=r.Int(), Y=r.Int(), D=r.Byte() };
 	Cheat=r.Byte()!=0;
 	r.ReadInto(MusicName);
 	World.Load(r);
@@ -213,10 +213,10 @@ public static void Act(){
 	}
 	// lightning
 	if(World.SkyType==2){
-		if(World.LtTime>8 || World.LtForce){
+		if(World.LtTime>World.LtDelay || World.LtForce){
 			if((Glob.Rand(32)&31)==0 || World.LtForce){
 				World.LtForce=false;
-				World.LtTime=-6;
+				World.LtTime=-World.LtHitTime;
 				World.LtType=Glob.Rand(2);
 				World.LtSide=Glob.Rand(2)&1;
 				World.LtYPos=Glob.Rand(32)&31;
