@@ -46,7 +46,7 @@ public static class World {
         ltSnd[0] = Misc.GetSnd("THUND1");
         ltSnd[1] = Misc.GetSnd("THUND2");
     }
-    /// <summary>The thunder sound for one strike stage (0/1).</summary>
+    /// <summary>One of the two thunder sounds (0/1).</summary>
     public static Res.Locked LtSnd(int i) { return ltSnd[i]; }
 
     static readonly int[,] aniH = new int[5, 5];
@@ -150,7 +150,7 @@ public static class World {
         WHoriz = horiz != null;
     }
 
-    /// <summary>Adjust to world limits *</summary>
+    /// <summary>Adjust to world limits</summary>
     public static void Adjust() {
         int max = FLDW * CELW - WD / 2;
         int may = FLDH * CELH - HT / 2;
@@ -160,7 +160,7 @@ public static class World {
         if (WY > may) WY = may;
     }
 
-    /// <summary>Draw the state of the world *</summary>
+    /// <summary>Draw the state of the world</summary>
     public static void Draw() {
         Adjust();
         Vga.SetRect(0, WD, WO + 1, HT);
@@ -202,7 +202,7 @@ public static class World {
                 Vga.RemapRect(0, WO + 1, WD, HT, Palette.ClrMap, 11);
     }
 
-    /// <summary>Draws a 100x100 field *</summary>
+    /// <summary>Draws a 100x100 field</summary>
     public static void DrawFld(byte[] fld, bool background) {
         for (int j = 0; j < FLDH; j++)
             for (int i = 0; i < FLDW; i++) {
@@ -223,7 +223,7 @@ public static class World {
             }
     }
 
-    /// <summary>Initialising *</summary>
+    /// <summary>Initialising</summary>
     public static void Init() {
         // Frame sequences of the animated wall groups
         string[][] ani = new string[4][] {
@@ -259,7 +259,7 @@ public static class World {
     public static void Act() {
         if (Game.Time % 3 != 0)
             return;
-        // Only the textures actually on the map *
+        // Only the textures actually on the map
         for (int i = 1; i < 256; i++) {
             int t = WalAni[i];
             if (t == 0)
@@ -308,7 +308,7 @@ public static class World {
             for (int i = 1; i < 256; i++) {
                 if (WalSwp[i] != 0)
                     continue;
-                // The other half of the switch: same texture, name letter 5 flipped *
+                // The other half of the switch: same texture, name letter 5 flipped
                 if (m >= 256)
                     break;
                 char[] nm = Wad.GetResName(WalH[i] & 0x7fff).ToCharArray();
@@ -360,7 +360,7 @@ public static class World {
         return s;
     }
 
-    /// <summary>One layer (10000 bytes): raw (St 0) or RLE-packed (St 1) *</summary>
+    /// <summary>One layer (10000 bytes): raw (St 0) or RLE-packed (St 1)</summary>
     static bool UnpackLayer(byte[] d, ref int pos, MapBlock blk, byte[] dst) {
         switch (blk.St) {
         case 0:
@@ -407,7 +407,7 @@ public static class World {
         return ltN[type * 2 + (bright ? 0 : 1)];
     }
 
-    /// <summary>Lightning strike pictures *</summary>
+    /// <summary>Lightning strike pictures</summary>
     static VgaImage[] ltN = new VgaImage[4];
     public static void SetLightningImages(VgaImage[] imgs) { ltN = imgs; }
 
