@@ -262,9 +262,9 @@ namespace RALMENEX.Net {
 			int colon = address.IndexOf(':');
 			// Port 25145 is used when there is no colon or the part after it is not a number, e.g.
 			// "master:x".
-			if (colon < 0) return 25145;
+			if (colon < 0) return MasterProtocol.DefaultPort;
 			int p;
-			return int.TryParse(address.Substring(colon + 1), out p) ? p : 25145;
+			return int.TryParse(address.Substring(colon + 1), out p) ? p : MasterProtocol.DefaultPort;
 		}
 	}
 }
