@@ -23,7 +23,7 @@ namespace RALMENEX.Audio {
 			int patterns = data[at++];
 			int notesUnits = BitConverter.ToUInt16(data, at);
 			at += 2;
-			if (patterns <= 0 || patterns > TicksPerSecond) return null;
+			if (patterns <= 0 || patterns > 64) return null;
 			// Note records are 4 bytes each, and all of them must be present.
 			if (notesUnits <= 0 || at + notesUnits * 4 > data.Length) return null;
 			var notes = new byte[notesUnits * 4];
@@ -114,10 +114,10 @@ namespace RALMENEX.Audio {
 				}
 				// Unknown pattern numbers are skipped and leave their position unmapped.
 				if (unit >= patternOrders.Count) continue;
-				if (module.Length >= MaxRowsPerPattern) break;
+				if (module.Length >= 256) break;
 				unitToOrder[o] = module.Length;
 				var refs = patternOrders[unit];
-				for (int i = 0; i < refs.Length && module.Length < MaxRowsPerPattern; i++)
+				for (int i = 0; i < refs.Length && module.Length < 256; i++)
 					module.Orders[module.Length++] = refs[i];
 			}
 			if (!sawLoop || module.Length == 0) {
@@ -125,7 +125,7 @@ namespace RALMENEX.Audio {
 				if (module.Length == 0) {
 					for (int i = 0; i < patternOrders.Count; i++) {
 						var refs = patternOrders[i];
-						for (int j = 0; j < refs.Length && module.Length < MaxRowsPerPattern; j++)
+						for (int j = 0; j < refs.Length && module.Length < 256; j++)
 							module.Orders[module.Length++] = refs[j];
 					}
 				}
@@ -179,7 +179,7 @@ namespace RALMENEX.Audio {
 			int slots = (length + MaxRowsPerPattern - 1) / MaxRowsPerPattern;
 			if (slots < 1) slots = 1;
 			// XM caps at 256 patterns.
-			int budget = MaxRowsPerPattern - patterns.Count;
+			int budget = 256 - patterns.Count;
 			if (slots > budget) slots = budget;
 			if (slots <= 0) return 0;
 			var slot = new XmModule.XmPattern[slots];
@@ -239,7 +239,7 @@ namespace RALMENEX.Audio {
 			var sample = new XmModule.XmSample();
 			sample.Data = new sbyte[length];
 			for (int i = 0; i < length; i++) sample.Data[i] = (sbyte)dmi[8 + i];
-			sample.Volume = TicksPerSecond;
+			sample.Volume = 64;
 			sample.Panning = 128;
 			sample.Loop = loopLength > 0 && loopStart + loopLength <= length;
 			sample.LoopStart = loopStart;

@@ -117,9 +117,9 @@ namespace RALMENEX.Audio {
 				// 600 ticks become records of 255, 255 and 90, so the high byte is always 0.
 				int chunk = ticks > MaxDelay ? MaxDelay : ticks;
 				notes.Add(254);
-				notes.Add((byte)((chunk >> 8) & MaxDelay));
+				notes.Add((byte)((chunk >> 8) & 0xFF));
 				notes.Add(0);
-				notes.Add((byte)(chunk & MaxDelay));
+				notes.Add((byte)(chunk & 0xFF));
 				ticks -= chunk;
 			}
 		}
