@@ -140,7 +140,7 @@ namespace RALMENEX.Audio {
 			long value = 0;
 			for (int i = 0; i < 4; i++) {
 				int b = d[at++];
-				value = (value << 7) | (long)(b & 0x7F);
+				value = (value << 7) | (b & 0x7F);
 				if ((b & 0x80) == 0) break;
 			}
 			return value;
