@@ -95,9 +95,9 @@ namespace RALMENEX
 
         public void Run()
         {
-            long stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            long scheduledStart = System.Diagnostics.Stopwatch.GetTimestamp();
             // Stopwatch ticks in one 50 ms step, e.g. a frequency of 10,000,000 gives 500,000.
-            long ticksPerSecond = System.Diagnostics.Stopwatch.Frequency / 20;
+            long ticksPerStep = System.Diagnostics.Stopwatch.Frequency / 20;
             while (running && !window.Closed)
             {
                 long frameStart = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -150,19 +150,19 @@ namespace RALMENEX
                 // Time left until this step's deadline. The schedule advances by a fixed amount
                 // each step instead of restarting from the actual finish time, so a slow step is
                 // made up by skipping the sleep on the following steps.
-                long due = stopwatch + ticksPerSecond - System.Diagnostics.Stopwatch.GetTimestamp();
+                long due = scheduledStart + ticksPerStep - System.Diagnostics.Stopwatch.GetTimestamp();
                 if (due > 0)
                 {
                     int sleepMs = (int)(due * 1000 / System.Diagnostics.Stopwatch.Frequency);
                     if (sleepMs > 0) System.Threading.Thread.Sleep(sleepMs);
                     // Sleep only has millisecond resolution, so spin out the remainder to hit the
                     // deadline exactly.
-                    while (System.Diagnostics.Stopwatch.GetTimestamp() < stopwatch + ticksPerSecond) { }
+                    while (System.Diagnostics.Stopwatch.GetTimestamp() < scheduledStart + ticksPerStep) { }
                 }
-                stopwatch += ticksPerSecond;
+                scheduledStart += ticksPerStep;
                 // More than four steps (200 ms) behind: restart the schedule from now rather than
                 // racing through back-to-back steps to recover the lost time.
-                if (System.Diagnostics.Stopwatch.GetTimestamp() - stopwatch > ticksPerSecond * 4) stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+                if (System.Diagnostics.Stopwatch.GetTimestamp() - scheduledStart > ticksPerStep * 4) scheduledStart = System.Diagnostics.Stopwatch.GetTimestamp();
             }
         }
 

@@ -340,13 +340,13 @@ namespace RALMENEX
             for (int i = 0; i < Controls.Actions.Length; i++)
             {
                 string action = Controls.Actions[i];
-                if (!One(what, "P1 " + action, Controls.Get(Game.Game.Pl1, action))) fails++;
-                if (!One(what, "P2 " + action, Controls.Get(Game.Game.Pl2, action))) fails++;
+                if (!KeyNameRoundTrips(what, "P1 " + action, Controls.Get(Game.Game.Pl1, action))) fails++;
+                if (!KeyNameRoundTrips(what, "P2 " + action, Controls.Get(Game.Game.Pl2, action))) fails++;
             }
             return fails;
         }
 
-        private static bool One(string what, string binding, int sym)
+        private static bool KeyNameRoundTrips(string what, string binding, int sym)
         {
             string name = Controls.KeyName(sym);
             int back = Config.KeyByName(name);
@@ -914,14 +914,14 @@ namespace RALMENEX
         public static int DmmCheck()
         {
             List<string> problems = new List<string>();
-            int checked_ = 0;
+            int songs = 0;
             for (int r = 0; r < Wad.ResCount; r++)
             {
                 if (Wad.GetResLen(r) < 12) continue;
                 byte[] data = Wad.LoadRes(r);
                 if (!Audio.DmmModule.LooksLikeDmm(data)) continue;
                 string name = Wad.GetResName(r);
-                checked_++;
+                songs++;
                 int length, restart;
                 if (!WalkSequence(data, out length, out restart)) { problems.Add(name + ": заголовок не читается"); continue; }
                 Audio.XmModule song = Audio.DmmModule.Load(data, null);
@@ -930,7 +930,7 @@ namespace RALMENEX
                 if (song.RestartPosition != restart) problems.Add(name + ": возврат на " + song.RestartPosition + ", по последовательности " + restart);
                 if (song.Length > 0 && song.RestartPosition >= song.Length) problems.Add(name + ": возврат за пределы порядка");
             }
-            if (checked_ == 0)
+            if (songs == 0)
             {
                 Console.Error.WriteLine("dmmcheck: в наборе нет ни одной DMM-композиции");
                 return 1;
@@ -940,7 +940,7 @@ namespace RALMENEX
                 for (int i = 0; i < problems.Count; i++) Console.Error.WriteLine("dmmcheck: " + problems[i]);
                 return 1;
             }
-            Console.WriteLine("dmmcheck ok: " + checked_ + " композиций, последовательности сходятся");
+            Console.WriteLine("dmmcheck ok: " + songs + " композиций, последовательности сходятся");
             return 0;
         }
 
@@ -961,21 +961,21 @@ namespace RALMENEX
             List<int> order = new List<int>();
             if (pos < data.Length)
             {
-                int length_ = data[pos++];
-                for (int i = 0; i < length_ && pos < data.Length; i++) order.Add(data[pos++]);
+                int orderLength = data[pos++];
+                for (int i = 0; i < orderLength && pos < data.Length; i++) order.Add(data[pos++]);
             }
 
             int[] rows = new int[blocks];
             {
                 int p = table;
-                int ps = table + patterns * 4;
-                for (int b = 0; b < blocks && p < ps; b++)
+                int tableEnd = table + patterns * 4;
+                for (int b = 0; b < blocks && p < tableEnd; b++)
                 {
                     int max = 0;
-                    for (int ch = 0; ch < 8 && p < ps; ch++)
+                    for (int ch = 0; ch < 8 && p < tableEnd; ch++)
                     {
                         int r = 0;
-                        while (p < ps)
+                        while (p < tableEnd)
                         {
                             int op = data[p];
                             int hi = data[p + 1];

@@ -306,9 +306,9 @@ namespace RALMENEX
                 }
                 if (args[i] == "--shell" && i + 2 < args.Length)
                 {
-                    string sc = i + 3 < args.Length ? args[i + 3] : null;
+                    string scenario = i + 3 < args.Length ? args[i + 3] : null;
                     Boot();
-                    return Headless.Shell(int.Parse(args[i + 1]), args[i + 2], sc);
+                    return Headless.Shell(int.Parse(args[i + 1]), args[i + 2], scenario);
                 }
                 if (args[i] == "--simulate" && i + 2 < args.Length)
                 {
@@ -493,18 +493,18 @@ namespace RALMENEX
                 // registered under one bare name, in sorted order.
                 string bare = Path.GetFileName(e.Name);
                 if (bare.Length == 0) continue;
-                string ext2 = Path.GetExtension(bare).ToLowerInvariant();
+                string entryExt = Path.GetExtension(bare).ToLowerInvariant();
                 byte[] data = Pk3.Read(image, e);
                 // Entries that are empty or fail to read are skipped without a warning.
                 if (data == null || data.Length == 0) continue;
                 // Nested WADs are labelled "archive.pk3:inner/path" for logging.
-                if (ext2 == ".wad") { Wad.AddWadFromBytes(Path.GetFileName(path) + ":" + e.Name, data); wads++; }
+                if (entryExt == ".wad") { Wad.AddWadFromBytes(Path.GetFileName(path) + ":" + e.Name, data); wads++; }
                 else if (string.Equals(bare, "actors.txt", StringComparison.OrdinalIgnoreCase))
                 {
                     Wad.AddLumpFromBytes("ACTORDEF", data);
                     overrides++;
                 }
-                else if (ext2 == ".lmp" || ext2 == ".vgaimg" || ext2 == ".dmi" || ext2 == ".dmm")
+                else if (entryExt == ".lmp" || entryExt == ".vgaimg" || entryExt == ".dmi" || entryExt == ".dmm")
                 {
                     Wad.AddLumpFromBytes(Path.GetFileNameWithoutExtension(bare), data);
                     overrides++;
