@@ -1048,8 +1048,8 @@ namespace RALMENEX
             p.Cell = 200;
             p.CWpn = 0;
             p.Fire = 0;
-            p.Kf = 306;
-            Kbd.Script(0, 306);
+            p.Kf = Kbd.SDLK_LCTRL;
+            Kbd.Script(0, Kbd.SDLK_LCTRL);
             int before = p.Cell;
 
             int ballsMax = 0, blastsMax = 0;
@@ -1057,9 +1057,9 @@ namespace RALMENEX
             {
                 Kbd.UpdateScripted(i);
                 Game.Game.Act();
-                int flying = Weapons.CountOf(7);
+                int flying = Weapons.CountOf(Weapons.KBfg);
                 if (flying > ballsMax) ballsMax = flying;
-                int blasting = Weapons.CountOf(8);
+                int blasting = Weapons.CountOf(Weapons.KBfgHit);
                 if (blasting > blastsMax) blastsMax = blasting;
             }
             if (p.Cell >= before) problems.Add("клетки не потратились: " + before + " -> " + p.Cell);
@@ -1095,7 +1095,7 @@ namespace RALMENEX
             for (int i = 0; i < 2; i++) { Kbd.UpdateScripted(i); Game.Game.Act(); }
 
             int bx, by;
-            bool flying = Weapons.PositionOf(7, out bx, out by);
+            bool flying = Weapons.PositionOf(Weapons.KBfg, out bx, out by);
             Vga.Clr(0, 320, 0, 200, 0);
             Game.Game.Draw();
             Program.WriteBmp(output, 320, 200);
@@ -1107,9 +1107,9 @@ namespace RALMENEX
 
         public static int AiMap(uint seed, int index, string output)
         {
-            if (index < 1 || index > 19)
+            if (index < 1 || index > AiLevels.Count)
             {
-                Console.Error.WriteLine("aimap: индекс 1.." + 19);
+                Console.Error.WriteLine("aimap: индекс 1.." + AiLevels.Count);
                 return 1;
             }
             MapFile level = AiLevels.Build(seed, index);
@@ -1118,7 +1118,7 @@ namespace RALMENEX
             for (int i = 0; i < level.Things.Count; i++)
                 if (level.Things[i].Type == 1) { entryX = level.Things[i].X / 8; entryY = level.Things[i].Y / 8; break; }
             for (int i = 0; i < level.Switches.Count; i++)
-                if (level.Switches[i].Type == 1) { exitX = level.Switches[i].X; exitY = level.Switches[i].Y; break; }
+                if (level.Switches[i].Type == Switches.SExit) { exitX = level.Switches[i].X; exitY = level.Switches[i].Y; break; }
             bool ok = entryX >= 0 && exitX >= 0 && AiLevels.Reaches(level, entryX, entryY, exitX, exitY);
             Console.WriteLine("aimap: MAP" + index + " -> " + output + ", старт " + entryX + "," + entryY
                 + ", выход " + exitX + "," + exitY + ", проходим: " + (ok ? "да" : "нет"));
@@ -1141,14 +1141,14 @@ namespace RALMENEX
                 int build = AiDoomBuild(seed, path);
                 if (build != 0) return 1;
 
-                for (int mission = 1; mission <= 19; mission++)
+                for (int mission = 1; mission <= AiLevels.Count; mission++)
                 {
                     MapFile made = AiLevels.Build(seed, mission);
                     int entryX = -1, entryY = -1, exitX = -1, exitY = -1;
                     for (int i = 0; i < made.Things.Count; i++)
                         if (made.Things[i].Type == 1) { entryX = made.Things[i].X / 8; entryY = made.Things[i].Y / 8; break; }
                     for (int i = 0; i < made.Switches.Count; i++)
-                        if (made.Switches[i].Type == 1) { exitX = made.Switches[i].X; exitY = made.Switches[i].Y; break; }
+                        if (made.Switches[i].Type == Switches.SExit) { exitX = made.Switches[i].X; exitY = made.Switches[i].Y; break; }
                     if (entryX < 0 || exitX < 0)
                     {
                         Console.Error.WriteLine("aicheck: MAP" + mission + " без старта или без выхода");
@@ -1182,7 +1182,7 @@ namespace RALMENEX
                     Game.Game.State = StateGame;
                     Game.Game.Init();
                     World.LoadLightningSounds();
-                    for (int mission = 1; mission <= 19; mission++)
+                    for (int mission = 1; mission <= AiLevels.Count; mission++)
                     {
                         if (Wad.FindRes("MAP" + mission.ToString("00")) < 0)
                             throw new Fatal("aicheck: в наборе нет MAP" + mission);
@@ -1380,7 +1380,7 @@ namespace RALMENEX
             }
             Console.WriteLine("wav2dmi: " + Path.GetFileName(input) + " -> " + Path.GetFileName(output)
                 + " (" + lump + ", " + sample.Length + " сэмплов, " + sample.Rate + " Гц"
-                + (clipped ? ", обрезано до " + 65535 : "") + ")");
+                + (clipped ? ", обрезано до " + Audio.DmiWriter.MaxLength : "") + ")");
             return 0;
         }
 
@@ -1520,7 +1520,7 @@ namespace RALMENEX
                 Console.Error.WriteLine("musicdump: " + Music.Describe(track) + " не загрузился");
                 return 1;
             }
-            int mixRate = 22050;
+            int mixRate = Audio.AudioOut.SampleRate;
             int frames = seconds * mixRate / 512;
             float[] chunk = new float[1024];
             short[] pcm = new short[frames * 512 * 2];
@@ -1603,9 +1603,9 @@ namespace RALMENEX
                 case "use": return Or(Controls.Get(Game.Game.Pl1, "use"), KeyPad8);
                 case "next": return Or(Controls.Get(Game.Game.Pl1, "next"), KeyPageUp);
                 case "prev": return Or(Controls.Get(Game.Game.Pl1, "prev"), KeyHome);
-                case "space": return 32;
-                case "enter": return 13;
-                case "esc": return 27;
+                case "space": return Kbd.SDLK_SPACE;
+                case "enter": return Kbd.SDLK_RETURN;
+                case "esc": return Kbd.SDLK_ESCAPE;
                 case "y": return 121;
                 case "n": return 110;
                 default: return 0;
