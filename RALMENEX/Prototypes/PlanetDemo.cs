@@ -439,18 +439,18 @@ namespace RALMENEX.Prototypes
         {
             switch (type)
             {
-                case 1: return 64;
+                case Sea: return 64;
                 // River shares the water colour.
-                case 2: return 64;
-                case 0: return 45;
-                case 4: return 66;
-                case 3: return 67;
-                case 5: return 65;
-                case 6: return 68;
-                case 8: return 69;
-                case 9: return 70;
-                case 7: return 71;
-                case 10: return 72;
+                case River: return 64;
+                case Land: return 45;
+                case Ice: return 66;
+                case Snow: return 67;
+                case Grass: return 65;
+                case Forest: return 68;
+                case SubSwamp: return 69;
+                case Desert: return 70;
+                case Swamp: return 71;
+                case Rock: return 72;
                 default: return 0;
             }
         }
@@ -478,15 +478,15 @@ namespace RALMENEX.Prototypes
                 showRain = !showRain;
             }
             byte[] vga = Engine.Vga.Buffer;
-            for (int row = 0; row < 200; ++row)
+            for (int row = 0; row < ProtoHost.ViewH; ++row)
             {
                 // Only every second map pixel is shown. The 640x400 sampled area is wider than the
                 // 256 map, so it repeats across the screen.
                 int my = ((row * 2) + scrollY) & MMSK;
-                for (int col = 0; col < 320; ++col)
+                for (int col = 0; col < ProtoHost.ViewW; ++col)
                 {
                     int mx = ((col * 2) + scrollX) & MMSK;
-                    vga[(row * 320) + col] = showRain
+                    vga[(row * ProtoHost.ViewW) + col] = showRain
                         ? (byte)(Rock + Math.Min(AMSK, mn[mx, my].O * 16 / 128))
                         : ColorOf(TypeOf(mn[mx, my].A, mn[mx, my].O));
                 }
