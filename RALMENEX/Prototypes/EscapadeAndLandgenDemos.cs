@@ -369,13 +369,13 @@ namespace RALMENEX.Prototypes
 		static void BuildPalette()
 		{
 			// сначала вся палитра в чёрный, затем заполняются семейства.
-			for (int i = 0; i < LandSqi; i++) SetColor(i, 0, 0, 0);
+			for (int i = 0; i < 256; i++) SetColor(i, 0, 0, 0);
 			// Families start at 32, 64, 96 and 128, 32 colours each. Components above 63 are
 			// clamped by SetColor.
-			for (int i = 0; i < Rocks; i++) SetColor(Rocks + i, 2 + i / 4, 8 + i / 3, 30 + i);   // вода
-			for (int i = 0; i < Rocks; i++) SetColor(64 + i, 10 + i / 2, 30 + i, 10 + i / 4);    // трава
-			for (int i = 0; i < Rocks; i++) SetColor(96 + i, 30 + i, 34 + i, 20 + i / 2);        // коричнево-серая равнина
-			for (int i = 0; i < Rocks; i++) SetColor(Size + i, 46 + i / 2, 46 + i / 2, 46 + i / 2); // скалы->лёд
+			for (int i = 0; i < 32; i++) SetColor(32 + i, 2 + i / 4, 8 + i / 3, 30 + i);   // вода
+			for (int i = 0; i < 32; i++) SetColor(64 + i, 10 + i / 2, 30 + i, 10 + i / 4);    // трава
+			for (int i = 0; i < 32; i++) SetColor(96 + i, 30 + i, 34 + i, 20 + i / 2);        // коричнево-серая равнина
+			for (int i = 0; i < 32; i++) SetColor(128 + i, 46 + i / 2, 46 + i / 2, 46 + i / 2); // скалы->лёд
 			Palette.SetGamma(0);
 		}
 
@@ -418,13 +418,13 @@ namespace RALMENEX.Prototypes
 					int v = (int)((h - minHeight) / (maxHeight - minHeight) * 100f);
 					byte color;
 					// Lower water is a higher index: v = 0 gives 52, v = 19 gives 33.
-					if (v < 20) color = (byte)(Rocks + Math.Min(31, 20 - v));
+					if (v < 20) color = (byte)(32 + Math.Min(31, 20 - v));
 					else if (v < 35) color = (byte)(70 + (v - 20));  // трава
-					else if (v > 85) color = (byte)(Size + Math.Min(31, (v - 85) * 2)); // снег
+					else if (v > 85) color = (byte)(128 + Math.Min(31, (v - 85) * 2)); // снег
 					else
 					{
 						// v 35..85 maps to t 0..32, and the clamp keeps it in 64..95.
-						int t = (v - 35) * Rocks / 50;
+						int t = (v - 35) * 32 / 50;
 						if (t > 31) t = 31;
 						color = (byte)(64 + t);
 					}

@@ -58,7 +58,7 @@ namespace RALMENEX.Prototypes
             {
                 // The rain shades take palette entries 10..25, clear of the terrain colours at 45
                 // and 64..72.
-                SetColor(Rock + i, 8 + i * 3, 12 + i * 3, 30 + i * 2);   // rain levels
+                SetColor(10 + i, 8 + i * 3, 12 + i * 3, 30 + i * 2);   // rain levels
             }
             Engine.Palette.SetGamma(0);
         }
@@ -487,7 +487,7 @@ namespace RALMENEX.Prototypes
                 {
                     int mx = ((col * 2) + scrollX) & MMSK;
                     vga[(row * ProtoHost.ViewW) + col] = showRain
-                        ? (byte)(Rock + Math.Min(AMSK, mn[mx, my].O * 16 / 128))
+                        ? (byte)(10 + Math.Min(AMSK, mn[mx, my].O * 16 / 128))
                         : ColorOf(TypeOf(mn[mx, my].A, mn[mx, my].O));
                 }
             }
