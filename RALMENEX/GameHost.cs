@@ -70,7 +70,7 @@ namespace RALMENEX
                 Game.Game.Start();
             }
 
-            window = new Win32Window("DRARIMEX.DOOM 2D", Vga.SCRW, Vga.SCRH, Config.Scale, Config.Fullscreen);
+            window = new Win32Window(Program.Title, Vga.SCRW, Vga.SCRH, Config.Scale, Config.Fullscreen);
             window.Stretch = Config.StretchMode;
             presenter = new Presenter(Vga.SCRW, Vga.SCRH);
             overlay = new Ui.Overlay(window);
@@ -79,7 +79,7 @@ namespace RALMENEX
             overlay.Stretch = (int)Config.StretchMode;
             overlay.PaletteLevel = Config.Gamma;
             window.OverlayPainter = PaintOverlay;
-            overlay.AddLog("DRARIMEX.DOOM 2D started");
+            overlay.AddLog(Program.Title + " started");
             overlay.AddLog("video: " + Config.StretchName(overlay.Stretch) + ", " +
                 (Config.Scale == 0 ? "fit" : Config.Scale + "x") + (Config.Fullscreen ? ", fullscreen" : ""));
             overlay.AddLog("audio: " + (AudioSystem.Available ? "on" : "off") + ", music " +

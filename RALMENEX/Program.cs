@@ -55,7 +55,7 @@ namespace RALMENEX
             // The log starts before anything else so that failures in data lookup and config
             // parsing are recorded. The finally block below always stops it.
             Log.Start();
-            Log.Info("DRARIMEX.DOOM 2D starting, " + Environment.OSVersion.VersionString + ", .NET " + Environment.Version);
+            Log.Info(Title + " starting, " + Environment.OSVersion.VersionString + ", .NET " + Environment.Version);
             try
             {
                 int rc = Run(args);
@@ -65,13 +65,13 @@ namespace RALMENEX
             catch (Fatal e)
             {
                 Log.Error("fatal: " + e.Message);
-                Console.Error.WriteLine("DRARIMEX.DOOM 2D: " + e.Message);
+                Console.Error.WriteLine(Title + ": " + e.Message);
                 return 1;
             }
             catch (Exception e)
             {
                 Log.Error("unhandled exception", e);
-                Console.Error.WriteLine("DRARIMEX.DOOM 2D: " + Log.Describe(e));
+                Console.Error.WriteLine(Title + ": " + Log.Describe(e));
                 Console.Error.WriteLine(e.StackTrace);
                 return 2;
             }
