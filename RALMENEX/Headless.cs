@@ -496,8 +496,7 @@ namespace RALMENEX
             }
 
             // Затем карты из найденных пакетов карт.
-            string[] loose = Program.ListMapPacks();
-            foreach (string path in loose)
+            foreach (string path in Program.ListMapPacks())
             {
                 try
                 {
