@@ -52,16 +52,6 @@ namespace RALMENEX.Editor
         public const int HelpX = 308, HelpY = 15, HelpW = 6, HelpH = 7;
         public const int TitleX = 115, TitleY = 115;
 
-        // Windows virtual key codes the editor reacts to.
-        private static class KeyVk
-        {
-            public const int Num1 = 49, Num2 = 50, Num3 = 51, Num4 = 52, Num5 = 53;
-            public const int Tab = 9, Escape = 27;
-            public const int Left = 37, Up = 38, Right = 39, Down = 40;
-            public const int B = 66, F = 70, N = 78, O = 79, S = 83, T = 84, Z = 90;
-            public const int F1 = 112, F2 = 113, F3 = 114, F5 = 116, F10 = 121;
-        }
-
         public MapFile Map;
         public EditorTool Tool;
         public string MapName = "";
@@ -203,39 +193,39 @@ namespace RALMENEX.Editor
                 if (Help) { Help = false; continue; }
                 switch (vk)
                 {
-                    case KeyVk.Num1: SelectTool(EditorTool.Back); break;
-                    case KeyVk.Num2: SelectTool(EditorTool.Wall); break;
-                    case KeyVk.Num3: SelectTool(EditorTool.Front); break;
-                    case KeyVk.Num4: SelectTool(EditorTool.Things); break;
-                    case KeyVk.Num5: SelectTool(EditorTool.Switch); break;
-                    case KeyVk.Tab: SelectTool((EditorTool)(((int)Tool + 1) % 5)); break;
+                    case Vk.D1: SelectTool(EditorTool.Back); break;
+                    case Vk.D2: SelectTool(EditorTool.Wall); break;
+                    case Vk.D3: SelectTool(EditorTool.Front); break;
+                    case Vk.D4: SelectTool(EditorTool.Things); break;
+                    case Vk.D5: SelectTool(EditorTool.Switch); break;
+                    case Vk.Tab: SelectTool((EditorTool)(((int)Tool + 1) % 5)); break;
 
-                    case KeyVk.Left: CamX -= 16; break;
-                    case KeyVk.Right: CamX += 16; break;
-                    case KeyVk.Up: CamY -= 16; break;
-                    case KeyVk.Down: CamY += 16; break;
+                    case Vk.Left: CamX -= 16; break;
+                    case Vk.Right: CamX += 16; break;
+                    case Vk.Up: CamY -= 16; break;
+                    case Vk.Down: CamY += 16; break;
 
-                    case KeyVk.B: ShowBack = !ShowBack; break;
-                    case KeyVk.F: ShowFront = !ShowFront; break;
-                    case KeyVk.T: ShowTypes = !ShowTypes; break;
+                    case Vk.B: ShowBack = !ShowBack; break;
+                    case Vk.F: ShowFront = !ShowFront; break;
+                    case Vk.T: ShowTypes = !ShowTypes; break;
 
-                    case KeyVk.F1: ShowHelp(); break;
-                    case KeyVk.F2: AskSave(); break;
-                    case KeyVk.F3: AskOpen(); break;
-                    case KeyVk.F10:
-                    case KeyVk.Escape:
+                    case Vk.F1: ShowHelp(); break;
+                    case Vk.F2: AskSave(); break;
+                    case Vk.F3: AskOpen(); break;
+                    case Vk.F10:
+                    case Vk.Escape:
                         // With unsaved changes, F10 or Escape asks to save instead of quitting.
                         // After a successful save clears Changed, a second press quits.
                         if (Changed) AskSave();
                         else Quit = true;
                         break;
 
-                    // These four act only when bit 2 of window.Modifiers is set.
-                    case KeyVk.S: if ((window.Modifiers & 2) != 0) AskSave(); break;
-                    case KeyVk.O: if ((window.Modifiers & 2) != 0) AskOpen(); break;
-                    case KeyVk.Z: if ((window.Modifiers & 2) != 0) Undo(); break;
-                    case KeyVk.N: if ((window.Modifiers & 2) != 0) NewMap(); break;
-                    case KeyVk.F5: Playtest(); break;
+                    // These four act only while Ctrl is held.
+                    case Vk.S: if ((window.Modifiers & Vk.CtrlMask) != 0) AskSave(); break;
+                    case Vk.O: if ((window.Modifiers & Vk.CtrlMask) != 0) AskOpen(); break;
+                    case Vk.Z: if ((window.Modifiers & Vk.CtrlMask) != 0) Undo(); break;
+                    case Vk.N: if ((window.Modifiers & Vk.CtrlMask) != 0) NewMap(); break;
+                    case Vk.F5: Playtest(); break;
                 }
             }
             ClampCamera();
