@@ -148,7 +148,7 @@ namespace RALMENEX.Editor
                 "акваланг", "красный ключ", "зелёный ключ", "синий ключ", "костюм", "гиблый"};
             for (int i = 0; i < f.Length; i++)
                 things.Add(new ThingChoice((short)(100 + i), f[i]));
-            for (int i = 0; i < TabBarW; i++)
+            for (int i = 0; i < Actors.TypeCount; i++)
                 things.Add(new ThingChoice((short)(200 + i), Actors.NameOf(i + 1)));
         }
 
@@ -1058,9 +1058,9 @@ namespace RALMENEX.Editor
             // Only cells with a type are drawn, in the colour of that type.
             EditorSkin.Frame(MiniX, MiniY, MiniW, MiniH, 2, 0, 8);
 
-            // CheckX (215) equals MiniX + 2, the inner edge PressMini subtracts. The two must stay
-            // equal for clicks to match the picture.
-            int minimapLeft = CheckX, minimapTop = MiniY + 2;
+            // The inner edge at MiniX + 2, MiniY + 2 is the one PressMini subtracts, so clicks
+            // match the picture.
+            int minimapLeft = MiniX + 2, minimapTop = MiniY + 2;
             for (int y = 0; y < 100; y++)
                 for (int x = 0; x < 100; x++)
                 {
@@ -1253,7 +1253,7 @@ namespace RALMENEX.Editor
             EditorFont.DrawCentered(prompt.Label, x + boxW / 2, y + 6, EditorSkin.G(15));
             // The entry field is 180 pixels wide, leaving 10 pixels on each side of the 200-wide
             // box.
-            EditorSkin.Clr(x + 10, y + 16, boxW - TabBarW, 10, EditorSkin.G(0));
+            EditorSkin.Clr(x + 10, y + 16, boxW - 20, 10, EditorSkin.G(0));
             EditorFont.Draw(prompt.Value + "_", x + 12, y + 18, EditorSkin.G(15));
         }
 

@@ -326,7 +326,7 @@ namespace RALMENEX.Editor
         /// </summary>
         public static string ThingSpriteName(int type)
         {
-            if (type >= 200 && type < 220)
+            if (type >= 200 && type < 200 + Actors.TypeCount)
                 return Actors.Sprite[type - 200];
             if (type >= 100 && type < 100 + ItemSprites.Length)
                 return ItemSprites[type - 100];
