@@ -139,15 +139,15 @@ namespace RALMENEX.Editor
             things.Add(new ThingChoice(1, "1ый игрок"));
             things.Add(new ThingChoice(2, "2ой игрок"));
             things.Add(new ThingChoice(3, "точка DM"));
-            string[] f = {"патроны", "4 гильзы", "1 ракета", "зарядка", "ящик патронов", "ящик патронов",
+            string[] itemNames = {"патроны", "4 гильзы", "1 ракета", "зарядка", "ящик патронов", "ящик патронов",
                 "ящик ракет", "ящик зарядов", "аптечка", "медпак", "большой медпак",
                 "пила", "дробовик", "дробовик 2", "пулемёт", "ракетница", "плазма", "BFG", "душа",
                 "супердробовик", "пулемёт 2", "пулемёт 3",
                 "мегасфера", "мегасфера", "мегасфера", "мегасфера",
                 "невидимость", "невидимость", "невидимость", "невидимость",
                 "акваланг", "красный ключ", "зелёный ключ", "синий ключ", "костюм", "гиблый"};
-            for (int i = 0; i < f.Length; i++)
-                things.Add(new ThingChoice((short)(100 + i), f[i]));
+            for (int i = 0; i < itemNames.Length; i++)
+                things.Add(new ThingChoice((short)(100 + i), itemNames[i]));
             for (int i = 0; i < Actors.TypeCount; i++)
                 things.Add(new ThingChoice((short)(200 + i), Actors.NameOf(i + 1)));
         }
@@ -361,15 +361,15 @@ namespace RALMENEX.Editor
         /// <summary>Fills the rectangle between two map cells with the current brush.</summary>
         private void FillRect(int x1, int y1, int x2, int y2, bool erase)
         {
-            int x0 = Math.Min(x1, x2), x3 = Math.Max(x1, x2);
-            int y0 = Math.Min(y1, y2), y3 = Math.Max(y1, y2);
+            int left = Math.Min(x1, x2), right = Math.Max(x1, x2);
+            int top = Math.Min(y1, y2), bottom = Math.Max(y1, y2);
             // Corners are clipped to the 100x100 grid. A rectangle lying wholly outside it ends up
             // inverted, and the next check drops it.
-            x0 = Math.Max(0, x0);
-            y0 = Math.Max(0, y0);
-            x3 = Math.Min(99, x3);
-            y3 = Math.Min(99, y3);
-            if (x0 > x3 || y0 > y3) return;
+            left = Math.Max(0, left);
+            top = Math.Max(0, top);
+            right = Math.Min(99, right);
+            bottom = Math.Min(99, bottom);
+            if (left > right || top > bottom) return;
 
             // Value 0 is the empty cell, which is why BuildWalls starts at index 1.
             int brush = erase ? 0 : BrushValue();
@@ -391,18 +391,18 @@ namespace RALMENEX.Editor
             byte[] field = FieldOf(Tool);
             if (field == null) return;
 
-            for (int y = y0; y <= y3; y++)
+            for (int y = top; y <= bottom; y++)
             {
                 // Rows are stepped from the rectangle's top edge and columns from its left edge,
                 // so repeats line up with that corner.
-                if ((y - y0) % stepY != 0) continue;
-                for (int x = x0; x <= x3; x += stepX) field[y * 100 + x] = (byte)brush;
+                if ((y - top) % stepY != 0) continue;
+                for (int x = left; x <= right; x += stepX) field[y * 100 + x] = (byte)brush;
                 if (Tool == EditorTool.Wall)
                 {
                     byte type = erase ? (byte)0 : CellBrush;
                     // On each row that is written, the cell type goes into every column, not every
                     // stepX-th one.
-                    for (int x = x0; x <= x3; x++) Map.Type[y * 100 + x] = type;
+                    for (int x = left; x <= right; x++) Map.Type[y * 100 + x] = type;
                 }
             }
             Changed = true;
@@ -941,9 +941,9 @@ namespace RALMENEX.Editor
                 System.IO.Directory.CreateDirectory(dir);
                 // Every test run overwrites this same file.
                 string test = System.IO.Path.Combine(dir, "_playtest.wad");
-                List<KeyValuePair<string, byte[]>> tl = new List<KeyValuePair<string, byte[]>>();
-                tl.Add(new KeyValuePair<string, byte[]>(MapName, Map.Write()));
-                if (!WadBuilder.WriteLumps(test, tl))
+                List<KeyValuePair<string, byte[]>> lumps = new List<KeyValuePair<string, byte[]>>();
+                lumps.Add(new KeyValuePair<string, byte[]>(MapName, Map.Write()));
+                if (!WadBuilder.WriteLumps(test, lumps))
                 {
                     Status = "не удалось записать тестовую карту";
                     return;
@@ -1156,9 +1156,9 @@ namespace RALMENEX.Editor
             EditorFont.DrawCentered(CurrentThingName, 115, 127, EditorSkin.G(12));
             // Bit 1 is "вправо" and bit 2 "только в DM", the same bits PressTabContent passes to
             // FlipThingFlag.
-            bool single = CurThing >= 0 && (Map.Things[CurThing].Flags & 1) != 0;
+            bool right = CurThing >= 0 && (Map.Things[CurThing].Flags & 1) != 0;
             bool dm = CurThing >= 0 && (Map.Things[CurThing].Flags & 2) != 0;
-            EditorSkin.Check(115, 125 + 10, single);
+            EditorSkin.Check(115, 125 + 10, right);
             EditorFont.Draw("вправо", 130, 125 + 12, EditorSkin.G(15));
             EditorSkin.Check(115, 125 + 20, dm);
             EditorFont.Draw("только в DM", 130, 125 + 22, EditorSkin.G(15));

@@ -47,24 +47,24 @@ namespace RALMENEX.Editor
         {
             Vga.SetRect(viewX, viewW, viewY, viewH);
             // The camera point (wX, wY) lands at the view's centre.
-            int half = viewW / 2, halfY = viewH / 2; // camera point sits in the middle of the view
+            int halfX = viewW / 2, halfY = viewH / 2; // camera point sits in the middle of the view
 
             DrawSky(map, wX, wY, viewX, viewY);
             if (showBack)
-                DrawField(map, map.Back, wX, wY, viewX + half, viewY + halfY, viewW, viewH);
+                DrawField(map, map.Back, wX, wY, viewX + halfX, viewY + halfY, viewW, viewH);
             // Things are drawn between the two wall layers, so front walls hide sprites and front
             // water tints them.
             if (showThings)
-                DrawThings(map, wX, wY, viewX + half, viewY + halfY, selectedThing);
+                DrawThings(map, wX, wY, viewX + halfX, viewY + halfY, selectedThing);
             if (showFront)
-                DrawField(map, map.Front, wX, wY, viewX + half, viewY + halfY, viewW, viewH);
+                DrawField(map, map.Front, wX, wY, viewX + halfX, viewY + halfY, viewW, viewH);
             if (showTypes)
-                DrawTypes(map, wX, wY, viewX + half, viewY + halfY, viewW, viewH);
+                DrawTypes(map, wX, wY, viewX + halfX, viewY + halfY, viewW, viewH);
             if (showSwitch)
-                DrawSwitches(map, wX, wY, viewX + half, viewY + halfY, selectedSwitch);
+                DrawSwitches(map, wX, wY, viewX + halfX, viewY + halfY, selectedSwitch);
             if (dragging)
                 DrawSelection(dragX1, dragY1, dragX2, dragY2, wX, wY,
-                    viewX + half, viewY + halfY, viewW, viewH);
+                    viewX + halfX, viewY + halfY, viewW, viewH);
 
             // Restores the full-screen clip so drawing after the map is not cut to the view.
             Vga.SetRect(0, Vga.SCRW, 0, Vga.SCRH);
@@ -338,7 +338,7 @@ namespace RALMENEX.Editor
         {
             // Rows are padded to a multiple of four bytes: width 321 gives 963, rounded up to 964.
             int pitch = (width * 3 + 3) & ~3;
-            int image = pitch * height;
+            int imageSize = pitch * height;
             using (System.IO.FileStream stream = System.IO.File.Create(path))
             using (System.IO.BinaryWriter w = new System.IO.BinaryWriter(stream))
             {
@@ -346,7 +346,7 @@ namespace RALMENEX.Editor
                 w.Write((byte)'M');
                 // File size is 54 header bytes (14 file + 40 info) plus the pixel data;
                 // BinaryWriter writes little-endian, as BMP expects.
-                w.Write(54 + image);
+                w.Write(54 + imageSize);
                 w.Write(0);
                 w.Write(54);
                 w.Write(40);
@@ -359,7 +359,7 @@ namespace RALMENEX.Editor
                 // Compression 0, then image size, resolution fields, and zero colour counts:
                 // pixels follow as direct 24-bit colours with no colour table.
                 w.Write(0);
-                w.Write(image);
+                w.Write(imageSize);
                 w.Write(2835);
                 w.Write(2835);
                 w.Write(0);
