@@ -328,7 +328,7 @@ namespace RALMENEX.Editor
             if (Tool == EditorTool.Things && CurThing >= 0 && (buttons & 1) != 0 && strokeRecorded)
             {
                 if (!InView(mx, my)) return;
-                RALMENEX.Game.MapThing moved = Map.Things[CurThing];
+                MapThing moved = Map.Things[CurThing];
                 // The new position is the thing's start plus the cursor's map-pixel distance from
                 // the centre of the pressed cell. Here dragLastX/Y hold that centre in pixels, not
                 // a cell index as in the rectangle tools.
@@ -429,7 +429,7 @@ namespace RALMENEX.Editor
             return Brush;
         }
 
-        private RALMENEX.Engine.VgaImage WallImage(int index)
+        private VgaImage WallImage(int index)
         {
             if (Map == null || index <= 0 || index >= 256) return null;
             string name = Map.WallName[index];
@@ -513,7 +513,7 @@ namespace RALMENEX.Editor
             {
                 // Both buttons at once create a new button.
                 undo.Push(Map);
-                RALMENEX.Game.MapSwitch created = new RALMENEX.Game.MapSwitch();
+                MapSwitch created = new MapSwitch();
                 created.X = (byte)cx;
                 created.Y = (byte)cy;
                 // A new button starts with its target on its own cell.
@@ -891,7 +891,7 @@ namespace RALMENEX.Editor
             }
             catch (Exception e)
             {
-                message = new Message("ВНИМАНИЕ!!!\n\nПроизошла ошибка:\n" + RALMENEX.Engine.Log.Describe(e));
+                message = new Message("ВНИМАНИЕ!!!\n\nПроизошла ошибка:\n" + Log.Describe(e));
             }
         }
 
@@ -962,7 +962,7 @@ namespace RALMENEX.Editor
             }
             catch (Exception e)
             {
-                message = new Message("Ошибка запуска:\n" + RALMENEX.Engine.Log.Describe(e));
+                message = new Message("Ошибка запуска:\n" + Log.Describe(e));
             }
         }
 
