@@ -274,8 +274,8 @@ namespace RALMENEX.Editor
                 // half the 200x98 view; cells are 8 pixels. With CamX at its minimum of 100, mx 0
                 // gives cell 0, and the clamp keeps these sums from going negative inside the
                 // view.
-                hoverX = (mx + CamX - 100) / 8;
-                hoverY = (my + CamY - 50) / 8;
+                hoverX = (mx + CamX - 100) / MapCanvas.CellSize;
+                hoverY = (my + CamY - 50) / MapCanvas.CellSize;
                 UpdateStatus();
             }
         }
@@ -292,7 +292,7 @@ namespace RALMENEX.Editor
                 ClampList();
                 return;
             }
-            CamY -= steps * 8 * 2;
+            CamY -= steps * MapCanvas.CellSize * 2;
             ClampCamera();
         }
 
@@ -306,8 +306,8 @@ namespace RALMENEX.Editor
             if (PressRight(mx, my)) return;
             if (!InView(mx, my)) return;
 
-            int cx = (mx + CamX - 100) / 8;
-            int cy = (my + CamY - 50) / 8;
+            int cx = (mx + CamX - 100) / MapCanvas.CellSize;
+            int cy = (my + CamY - 50) / MapCanvas.CellSize;
             dragCellX = dragLastX = cx;
             dragCellY = dragLastY = cy;
             switch (Tool)
@@ -339,8 +339,8 @@ namespace RALMENEX.Editor
             }
             if (Tool == EditorTool.Things || Tool == EditorTool.Switch) return;
             if (!InView(mx, my)) return;
-            dragLastX = (mx + CamX - 100) / 8;
-            dragLastY = (my + CamY - 50) / 8;
+            dragLastX = (mx + CamX - 100) / MapCanvas.CellSize;
+            dragLastY = (my + CamY - 50) / MapCanvas.CellSize;
         }
 
         private void Release(int mx, int my, int buttons)
@@ -349,8 +349,8 @@ namespace RALMENEX.Editor
             // Only a rectangle stroke that began inside the view has strokeRecorded set. A press
             // on a panel therefore paints nothing when released.
             if (!strokeRecorded) return;
-            int cx = (mx + CamX - 100) / 8;
-            int cy = (my + CamY - 50) / 8;
+            int cx = (mx + CamX - 100) / MapCanvas.CellSize;
+            int cy = (my + CamY - 50) / MapCanvas.CellSize;
             // A release outside the view keeps the last corner seen inside it. Drag likewise stops
             // following the cursor once it leaves the view.
             if (InView(mx, my)) { dragLastX = cx; dragLastY = cy; }
@@ -396,13 +396,13 @@ namespace RALMENEX.Editor
                 // Rows are stepped from the rectangle's top edge and columns from its left edge,
                 // so repeats line up with that corner.
                 if ((y - top) % stepY != 0) continue;
-                for (int x = left; x <= right; x += stepX) field[y * 100 + x] = (byte)brush;
+                for (int x = left; x <= right; x += stepX) field[y * MapCanvas.FieldWidth + x] = (byte)brush;
                 if (Tool == EditorTool.Wall)
                 {
                     byte type = erase ? (byte)0 : CellBrush;
                     // On each row that is written, the cell type goes into every column, not every
                     // stepX-th one.
-                    for (int x = left; x <= right; x++) Map.Type[y * 100 + x] = type;
+                    for (int x = left; x <= right; x++) Map.Type[y * MapCanvas.FieldWidth + x] = type;
                 }
             }
             Changed = true;
@@ -445,8 +445,8 @@ namespace RALMENEX.Editor
         private void PressThing(int cx, int cy, int buttons)
         {
             // Things are placed and hit-tested at the centre of a cell: cell 3 gives pixel 28.
-            int mapX = cx * 8 + 4;
-            int mapY = cy * 8 + 4;
+            int mapX = cx * MapCanvas.CellSize + 4;
+            int mapY = cy * MapCanvas.CellSize + 4;
             int hit = ThingAt(mapX, mapY);
             if (hit >= 0)
             {
@@ -456,8 +456,8 @@ namespace RALMENEX.Editor
                     // A left click picks a thing up and drags it.
                     dragThingX = Map.Things[hit].X;
                     dragThingY = Map.Things[hit].Y;
-                    dragLastX = cx * 8 + 4;
-                    dragLastY = cy * 8 + 4;
+                    dragLastX = cx * MapCanvas.CellSize + 4;
+                    dragLastY = cy * MapCanvas.CellSize + 4;
                     // The snapshot is taken at pick-up, so one undo restores the position from
                     // before the whole drag.
                     undo.Push(Map);
@@ -502,7 +502,7 @@ namespace RALMENEX.Editor
 
         private void PressSwitch(int cx, int cy, int buttons)
         {
-            if (cx < 0 || cy < 0 || cx >= 100 || cy >= 100) return;
+            if (cx < 0 || cy < 0 || cx >= MapCanvas.FieldWidth || cy >= MapCanvas.FieldHeight) return;
             int hit = SwitchAt(cx, cy);
             if (hit >= 0)
             {
@@ -675,8 +675,8 @@ namespace RALMENEX.Editor
             if (cx > 99) cx = 99;
             if (cy < 0) cy = 0;
             if (cy > 99) cy = 99;
-            CamX = cx * 8;
-            CamY = cy * 8;
+            CamX = cx * MapCanvas.CellSize;
+            CamY = cy * MapCanvas.CellSize;
             ClampCamera();
         }
 
@@ -978,9 +978,9 @@ namespace RALMENEX.Editor
             // The 200x98 view never leaves the 800x800-pixel map: CamX stays in 100..700 and CamY
             // in 49..751.
             const int minX = ViewW / 2;
-            const int maxX = 100 * 8 - ViewW / 2;
+            const int maxX = MapCanvas.MapWidth - ViewW / 2;
             const int minY = ViewH / 2;
-            const int maxY = 100 * 8 - ViewH / 2;
+            const int maxY = MapCanvas.MapHeight - ViewH / 2;
             if (CamX < minX) CamX = minX;
             if (CamX > maxX) CamX = maxX;
             if (CamY < minY) CamY = minY;
@@ -990,12 +990,12 @@ namespace RALMENEX.Editor
         private void UpdateStatus()
         {
             if (Map == null) return;
-            if (hoverX < 0 || hoverX >= 100 || hoverY < 0 || hoverY >= 100)
+            if (hoverX < 0 || hoverX >= MapCanvas.FieldWidth || hoverY < 0 || hoverY >= MapCanvas.FieldHeight)
             {
                 Status = Map.Summary();
                 return;
             }
-            int index = hoverY * 100 + hoverX;
+            int index = hoverY * MapCanvas.FieldWidth + hoverX;
             // The wall shown is the Back layer value, never Front.
             Status = hoverX + "," + hoverY + "  стена " + Map.Back[index] +
                 "  тип " + Map.Type[index];
@@ -1061,10 +1061,10 @@ namespace RALMENEX.Editor
             // The inner edge at MiniX + 2, MiniY + 2 is the one PressMini subtracts, so clicks
             // match the picture.
             int minimapLeft = MiniX + 2, minimapTop = MiniY + 2;
-            for (int y = 0; y < 100; y++)
-                for (int x = 0; x < 100; x++)
+            for (int y = 0; y < MapCanvas.FieldHeight; y++)
+                for (int x = 0; x < MapCanvas.FieldWidth; x++)
                 {
-                    int type = Map.Type[y * 100 + x];
+                    int type = Map.Type[y * MapCanvas.FieldWidth + x];
                     if (type != 0) Vga.PutPixel(minimapLeft + x, minimapTop + y, MapCanvas.TypeColor(type));
                 }
         }

@@ -165,8 +165,8 @@ namespace RALMENEX.Editor
         private static void RemapCell(int x, int y, int row)
         {
             byte[] map = ClrMapRows[row];
-            for (int yy = y; yy < y + 8; yy++)
-                for (int xx = x; xx < x + 8; xx++)
+            for (int yy = y; yy < y + CellSize; yy++)
+                for (int xx = x; xx < x + CellSize; xx++)
                     Vga.MapPixel(xx, yy, map);
         }
 
