@@ -270,7 +270,7 @@ namespace RALMENEX.Editor
             Clr(x, y, w, h, G(color));
             // The field is always filled, even when the image is null or larger than the 320×200
             // screen and nothing else is drawn.
-            if (image == null || image.W > 320 || image.H > 200)
+            if (image == null || image.W > EditorScreen.ScreenW || image.H > EditorScreen.ScreenH)
             {
                 return;
             }
@@ -278,7 +278,7 @@ namespace RALMENEX.Editor
             // screen so later drawing is not cut off.
             Vga.SetRect(x, w, y, h);
             Vga.Spr(x + image.SX, y + image.SY, image);
-            Vga.SetRect(0, 320, 0, 200);
+            Vga.SetRect(0, EditorScreen.ScreenW, 0, EditorScreen.ScreenH);
         }
 
         /// <summary>the mouse pointer itself</summary>

@@ -191,7 +191,7 @@ namespace RALMENEX.Editor
 
         private static int Run(string open)
         {
-            Vga.Init(320, 200);
+            Vga.Init(EditorScreen.ScreenW, EditorScreen.ScreenH);
             Vga.SetRect(0, Vga.SCRW, 0, Vga.SCRH);
             EditorSkin.Load();
 
@@ -355,7 +355,7 @@ namespace RALMENEX.Editor
                 return 1;
             }
             MapFile map = MapFile.Read(Wad.LoadRes(res), mapName);
-            Vga.Init(320, 200);
+            Vga.Init(EditorScreen.ScreenW, EditorScreen.ScreenH);
             Vga.SetRect(0, Vga.SCRW, 0, Vga.SCRH);
             EditorSkin.Load();
             EditorScreen screen = new EditorScreen();
