@@ -52,16 +52,6 @@ namespace RALMENEX.Editor
         public const int HelpX = 308, HelpY = 15, HelpW = 6, HelpH = 7;
         public const int TitleX = 115, TitleY = 115;
 
-        // Windows virtual key codes the editor reacts to.
-        private static class KeyVk
-        {
-            public const int Num1 = 49, Num2 = 50, Num3 = 51, Num4 = 52, Num5 = 53;
-            public const int Tab = 9, Escape = 27;
-            public const int Left = 37, Up = 38, Right = 39, Down = 40;
-            public const int B = 66, F = 70, N = 78, O = 79, S = 83, T = 84, Z = 90;
-            public const int F1 = 112, F2 = 113, F3 = 114, F5 = 116, F10 = 121;
-        }
-
         public MapFile Map;
         public EditorTool Tool;
         public string MapName = "";
@@ -149,16 +139,16 @@ namespace RALMENEX.Editor
             things.Add(new ThingChoice(1, "1ый игрок"));
             things.Add(new ThingChoice(2, "2ой игрок"));
             things.Add(new ThingChoice(3, "точка DM"));
-            string[] f = {"патроны", "4 гильзы", "1 ракета", "зарядка", "ящик патронов", "ящик патронов",
+            string[] itemNames = {"патроны", "4 гильзы", "1 ракета", "зарядка", "ящик патронов", "ящик патронов",
                 "ящик ракет", "ящик зарядов", "аптечка", "медпак", "большой медпак",
                 "пила", "дробовик", "дробовик 2", "пулемёт", "ракетница", "плазма", "BFG", "душа",
                 "супердробовик", "пулемёт 2", "пулемёт 3",
                 "мегасфера", "мегасфера", "мегасфера", "мегасфера",
                 "невидимость", "невидимость", "невидимость", "невидимость",
                 "акваланг", "красный ключ", "зелёный ключ", "синий ключ", "костюм", "гиблый"};
-            for (int i = 0; i < f.Length; i++)
-                things.Add(new ThingChoice((short)(100 + i), f[i]));
-            for (int i = 0; i < TabBarW; i++)
+            for (int i = 0; i < itemNames.Length; i++)
+                things.Add(new ThingChoice((short)(100 + i), itemNames[i]));
+            for (int i = 0; i < Actors.TypeCount; i++)
                 things.Add(new ThingChoice((short)(200 + i), Actors.NameOf(i + 1)));
         }
 
@@ -203,39 +193,39 @@ namespace RALMENEX.Editor
                 if (Help) { Help = false; continue; }
                 switch (vk)
                 {
-                    case KeyVk.Num1: SelectTool(EditorTool.Back); break;
-                    case KeyVk.Num2: SelectTool(EditorTool.Wall); break;
-                    case KeyVk.Num3: SelectTool(EditorTool.Front); break;
-                    case KeyVk.Num4: SelectTool(EditorTool.Things); break;
-                    case KeyVk.Num5: SelectTool(EditorTool.Switch); break;
-                    case KeyVk.Tab: SelectTool((EditorTool)(((int)Tool + 1) % 5)); break;
+                    case Vk.D1: SelectTool(EditorTool.Back); break;
+                    case Vk.D2: SelectTool(EditorTool.Wall); break;
+                    case Vk.D3: SelectTool(EditorTool.Front); break;
+                    case Vk.D4: SelectTool(EditorTool.Things); break;
+                    case Vk.D5: SelectTool(EditorTool.Switch); break;
+                    case Vk.Tab: SelectTool((EditorTool)(((int)Tool + 1) % 5)); break;
 
-                    case KeyVk.Left: CamX -= 16; break;
-                    case KeyVk.Right: CamX += 16; break;
-                    case KeyVk.Up: CamY -= 16; break;
-                    case KeyVk.Down: CamY += 16; break;
+                    case Vk.Left: CamX -= 16; break;
+                    case Vk.Right: CamX += 16; break;
+                    case Vk.Up: CamY -= 16; break;
+                    case Vk.Down: CamY += 16; break;
 
-                    case KeyVk.B: ShowBack = !ShowBack; break;
-                    case KeyVk.F: ShowFront = !ShowFront; break;
-                    case KeyVk.T: ShowTypes = !ShowTypes; break;
+                    case Vk.B: ShowBack = !ShowBack; break;
+                    case Vk.F: ShowFront = !ShowFront; break;
+                    case Vk.T: ShowTypes = !ShowTypes; break;
 
-                    case KeyVk.F1: ShowHelp(); break;
-                    case KeyVk.F2: AskSave(); break;
-                    case KeyVk.F3: AskOpen(); break;
-                    case KeyVk.F10:
-                    case KeyVk.Escape:
+                    case Vk.F1: ShowHelp(); break;
+                    case Vk.F2: AskSave(); break;
+                    case Vk.F3: AskOpen(); break;
+                    case Vk.F10:
+                    case Vk.Escape:
                         // With unsaved changes, F10 or Escape asks to save instead of quitting.
                         // After a successful save clears Changed, a second press quits.
                         if (Changed) AskSave();
                         else Quit = true;
                         break;
 
-                    // These four act only when bit 2 of window.Modifiers is set.
-                    case KeyVk.S: if ((window.Modifiers & 2) != 0) AskSave(); break;
-                    case KeyVk.O: if ((window.Modifiers & 2) != 0) AskOpen(); break;
-                    case KeyVk.Z: if ((window.Modifiers & 2) != 0) Undo(); break;
-                    case KeyVk.N: if ((window.Modifiers & 2) != 0) NewMap(); break;
-                    case KeyVk.F5: Playtest(); break;
+                    // These four act only while Ctrl is held.
+                    case Vk.S: if ((window.Modifiers & Vk.CtrlMask) != 0) AskSave(); break;
+                    case Vk.O: if ((window.Modifiers & Vk.CtrlMask) != 0) AskOpen(); break;
+                    case Vk.Z: if ((window.Modifiers & Vk.CtrlMask) != 0) Undo(); break;
+                    case Vk.N: if ((window.Modifiers & Vk.CtrlMask) != 0) NewMap(); break;
+                    case Vk.F5: Playtest(); break;
                 }
             }
             ClampCamera();
@@ -284,8 +274,8 @@ namespace RALMENEX.Editor
                 // half the 200x98 view; cells are 8 pixels. With CamX at its minimum of 100, mx 0
                 // gives cell 0, and the clamp keeps these sums from going negative inside the
                 // view.
-                hoverX = (mx + CamX - 100) / 8;
-                hoverY = (my + CamY - 50) / 8;
+                hoverX = (mx + CamX - 100) / MapCanvas.CellSize;
+                hoverY = (my + CamY - 50) / MapCanvas.CellSize;
                 UpdateStatus();
             }
         }
@@ -302,7 +292,7 @@ namespace RALMENEX.Editor
                 ClampList();
                 return;
             }
-            CamY -= steps * 8 * 2;
+            CamY -= steps * MapCanvas.CellSize * 2;
             ClampCamera();
         }
 
@@ -316,8 +306,8 @@ namespace RALMENEX.Editor
             if (PressRight(mx, my)) return;
             if (!InView(mx, my)) return;
 
-            int cx = (mx + CamX - 100) / 8;
-            int cy = (my + CamY - 50) / 8;
+            int cx = (mx + CamX - 100) / MapCanvas.CellSize;
+            int cy = (my + CamY - 50) / MapCanvas.CellSize;
             dragCellX = dragLastX = cx;
             dragCellY = dragLastY = cy;
             switch (Tool)
@@ -338,7 +328,7 @@ namespace RALMENEX.Editor
             if (Tool == EditorTool.Things && CurThing >= 0 && (buttons & 1) != 0 && strokeRecorded)
             {
                 if (!InView(mx, my)) return;
-                RALMENEX.Game.MapThing moved = Map.Things[CurThing];
+                MapThing moved = Map.Things[CurThing];
                 // The new position is the thing's start plus the cursor's map-pixel distance from
                 // the centre of the pressed cell. Here dragLastX/Y hold that centre in pixels, not
                 // a cell index as in the rectangle tools.
@@ -349,8 +339,8 @@ namespace RALMENEX.Editor
             }
             if (Tool == EditorTool.Things || Tool == EditorTool.Switch) return;
             if (!InView(mx, my)) return;
-            dragLastX = (mx + CamX - 100) / 8;
-            dragLastY = (my + CamY - 50) / 8;
+            dragLastX = (mx + CamX - 100) / MapCanvas.CellSize;
+            dragLastY = (my + CamY - 50) / MapCanvas.CellSize;
         }
 
         private void Release(int mx, int my, int buttons)
@@ -359,8 +349,8 @@ namespace RALMENEX.Editor
             // Only a rectangle stroke that began inside the view has strokeRecorded set. A press
             // on a panel therefore paints nothing when released.
             if (!strokeRecorded) return;
-            int cx = (mx + CamX - 100) / 8;
-            int cy = (my + CamY - 50) / 8;
+            int cx = (mx + CamX - 100) / MapCanvas.CellSize;
+            int cy = (my + CamY - 50) / MapCanvas.CellSize;
             // A release outside the view keeps the last corner seen inside it. Drag likewise stops
             // following the cursor once it leaves the view.
             if (InView(mx, my)) { dragLastX = cx; dragLastY = cy; }
@@ -371,15 +361,15 @@ namespace RALMENEX.Editor
         /// <summary>Fills the rectangle between two map cells with the current brush.</summary>
         private void FillRect(int x1, int y1, int x2, int y2, bool erase)
         {
-            int x0 = Math.Min(x1, x2), x3 = Math.Max(x1, x2);
-            int y0 = Math.Min(y1, y2), y3 = Math.Max(y1, y2);
+            int left = Math.Min(x1, x2), right = Math.Max(x1, x2);
+            int top = Math.Min(y1, y2), bottom = Math.Max(y1, y2);
             // Corners are clipped to the 100x100 grid. A rectangle lying wholly outside it ends up
             // inverted, and the next check drops it.
-            x0 = Math.Max(0, x0);
-            y0 = Math.Max(0, y0);
-            x3 = Math.Min(99, x3);
-            y3 = Math.Min(99, y3);
-            if (x0 > x3 || y0 > y3) return;
+            left = Math.Max(0, left);
+            top = Math.Max(0, top);
+            right = Math.Min(99, right);
+            bottom = Math.Min(99, bottom);
+            if (left > right || top > bottom) return;
 
             // Value 0 is the empty cell, which is why BuildWalls starts at index 1.
             int brush = erase ? 0 : BrushValue();
@@ -401,18 +391,18 @@ namespace RALMENEX.Editor
             byte[] field = FieldOf(Tool);
             if (field == null) return;
 
-            for (int y = y0; y <= y3; y++)
+            for (int y = top; y <= bottom; y++)
             {
                 // Rows are stepped from the rectangle's top edge and columns from its left edge,
                 // so repeats line up with that corner.
-                if ((y - y0) % stepY != 0) continue;
-                for (int x = x0; x <= x3; x += stepX) field[y * 100 + x] = (byte)brush;
+                if ((y - top) % stepY != 0) continue;
+                for (int x = left; x <= right; x += stepX) field[y * MapCanvas.FieldWidth + x] = (byte)brush;
                 if (Tool == EditorTool.Wall)
                 {
                     byte type = erase ? (byte)0 : CellBrush;
                     // On each row that is written, the cell type goes into every column, not every
                     // stepX-th one.
-                    for (int x = x0; x <= x3; x++) Map.Type[y * 100 + x] = type;
+                    for (int x = left; x <= right; x++) Map.Type[y * MapCanvas.FieldWidth + x] = type;
                 }
             }
             Changed = true;
@@ -439,7 +429,7 @@ namespace RALMENEX.Editor
             return Brush;
         }
 
-        private RALMENEX.Engine.VgaImage WallImage(int index)
+        private VgaImage WallImage(int index)
         {
             if (Map == null || index <= 0 || index >= 256) return null;
             string name = Map.WallName[index];
@@ -455,8 +445,8 @@ namespace RALMENEX.Editor
         private void PressThing(int cx, int cy, int buttons)
         {
             // Things are placed and hit-tested at the centre of a cell: cell 3 gives pixel 28.
-            int mapX = cx * 8 + 4;
-            int mapY = cy * 8 + 4;
+            int mapX = cx * MapCanvas.CellSize + 4;
+            int mapY = cy * MapCanvas.CellSize + 4;
             int hit = ThingAt(mapX, mapY);
             if (hit >= 0)
             {
@@ -466,8 +456,8 @@ namespace RALMENEX.Editor
                     // A left click picks a thing up and drags it.
                     dragThingX = Map.Things[hit].X;
                     dragThingY = Map.Things[hit].Y;
-                    dragLastX = cx * 8 + 4;
-                    dragLastY = cy * 8 + 4;
+                    dragLastX = cx * MapCanvas.CellSize + 4;
+                    dragLastY = cy * MapCanvas.CellSize + 4;
                     // The snapshot is taken at pick-up, so one undo restores the position from
                     // before the whole drag.
                     undo.Push(Map);
@@ -512,7 +502,7 @@ namespace RALMENEX.Editor
 
         private void PressSwitch(int cx, int cy, int buttons)
         {
-            if (cx < 0 || cy < 0 || cx >= 100 || cy >= 100) return;
+            if (cx < 0 || cy < 0 || cx >= MapCanvas.FieldWidth || cy >= MapCanvas.FieldHeight) return;
             int hit = SwitchAt(cx, cy);
             if (hit >= 0)
             {
@@ -523,7 +513,7 @@ namespace RALMENEX.Editor
             {
                 // Both buttons at once create a new button.
                 undo.Push(Map);
-                RALMENEX.Game.MapSwitch created = new RALMENEX.Game.MapSwitch();
+                MapSwitch created = new MapSwitch();
                 created.X = (byte)cx;
                 created.Y = (byte)cy;
                 // A new button starts with its target on its own cell.
@@ -685,8 +675,8 @@ namespace RALMENEX.Editor
             if (cx > 99) cx = 99;
             if (cy < 0) cy = 0;
             if (cy > 99) cy = 99;
-            CamX = cx * 8;
-            CamY = cy * 8;
+            CamX = cx * MapCanvas.CellSize;
+            CamY = cy * MapCanvas.CellSize;
             ClampCamera();
         }
 
@@ -901,7 +891,7 @@ namespace RALMENEX.Editor
             }
             catch (Exception e)
             {
-                message = new Message("ВНИМАНИЕ!!!\n\nПроизошла ошибка:\n" + RALMENEX.Engine.Log.Describe(e));
+                message = new Message("ВНИМАНИЕ!!!\n\nПроизошла ошибка:\n" + Log.Describe(e));
             }
         }
 
@@ -951,9 +941,9 @@ namespace RALMENEX.Editor
                 System.IO.Directory.CreateDirectory(dir);
                 // Every test run overwrites this same file.
                 string test = System.IO.Path.Combine(dir, "_playtest.wad");
-                List<KeyValuePair<string, byte[]>> tl = new List<KeyValuePair<string, byte[]>>();
-                tl.Add(new KeyValuePair<string, byte[]>(MapName, Map.Write()));
-                if (!WadBuilder.WriteLumps(test, tl))
+                List<KeyValuePair<string, byte[]>> lumps = new List<KeyValuePair<string, byte[]>>();
+                lumps.Add(new KeyValuePair<string, byte[]>(MapName, Map.Write()));
+                if (!WadBuilder.WriteLumps(test, lumps))
                 {
                     Status = "не удалось записать тестовую карту";
                     return;
@@ -972,7 +962,7 @@ namespace RALMENEX.Editor
             }
             catch (Exception e)
             {
-                message = new Message("Ошибка запуска:\n" + RALMENEX.Engine.Log.Describe(e));
+                message = new Message("Ошибка запуска:\n" + Log.Describe(e));
             }
         }
 
@@ -988,9 +978,9 @@ namespace RALMENEX.Editor
             // The 200x98 view never leaves the 800x800-pixel map: CamX stays in 100..700 and CamY
             // in 49..751.
             const int minX = ViewW / 2;
-            const int maxX = 100 * 8 - ViewW / 2;
+            const int maxX = MapCanvas.MapWidth - ViewW / 2;
             const int minY = ViewH / 2;
-            const int maxY = 100 * 8 - ViewH / 2;
+            const int maxY = MapCanvas.MapHeight - ViewH / 2;
             if (CamX < minX) CamX = minX;
             if (CamX > maxX) CamX = maxX;
             if (CamY < minY) CamY = minY;
@@ -1000,12 +990,12 @@ namespace RALMENEX.Editor
         private void UpdateStatus()
         {
             if (Map == null) return;
-            if (hoverX < 0 || hoverX >= 100 || hoverY < 0 || hoverY >= 100)
+            if (hoverX < 0 || hoverX >= MapCanvas.FieldWidth || hoverY < 0 || hoverY >= MapCanvas.FieldHeight)
             {
                 Status = Map.Summary();
                 return;
             }
-            int index = hoverY * 100 + hoverX;
+            int index = hoverY * MapCanvas.FieldWidth + hoverX;
             // The wall shown is the Back layer value, never Front.
             Status = hoverX + "," + hoverY + "  стена " + Map.Back[index] +
                 "  тип " + Map.Type[index];
@@ -1068,13 +1058,13 @@ namespace RALMENEX.Editor
             // Only cells with a type are drawn, in the colour of that type.
             EditorSkin.Frame(MiniX, MiniY, MiniW, MiniH, 2, 0, 8);
 
-            // CheckX (215) equals MiniX + 2, the inner edge PressMini subtracts. The two must stay
-            // equal for clicks to match the picture.
-            int minimapLeft = CheckX, minimapTop = MiniY + 2;
-            for (int y = 0; y < 100; y++)
-                for (int x = 0; x < 100; x++)
+            // The inner edge at MiniX + 2, MiniY + 2 is the one PressMini subtracts, so clicks
+            // match the picture.
+            int minimapLeft = MiniX + 2, minimapTop = MiniY + 2;
+            for (int y = 0; y < MapCanvas.FieldHeight; y++)
+                for (int x = 0; x < MapCanvas.FieldWidth; x++)
                 {
-                    int type = Map.Type[y * 100 + x];
+                    int type = Map.Type[y * MapCanvas.FieldWidth + x];
                     if (type != 0) Vga.PutPixel(minimapLeft + x, minimapTop + y, MapCanvas.TypeColor(type));
                 }
         }
@@ -1166,9 +1156,9 @@ namespace RALMENEX.Editor
             EditorFont.DrawCentered(CurrentThingName, 115, 127, EditorSkin.G(12));
             // Bit 1 is "вправо" and bit 2 "только в DM", the same bits PressTabContent passes to
             // FlipThingFlag.
-            bool single = CurThing >= 0 && (Map.Things[CurThing].Flags & 1) != 0;
+            bool right = CurThing >= 0 && (Map.Things[CurThing].Flags & 1) != 0;
             bool dm = CurThing >= 0 && (Map.Things[CurThing].Flags & 2) != 0;
-            EditorSkin.Check(115, 125 + 10, single);
+            EditorSkin.Check(115, 125 + 10, right);
             EditorFont.Draw("вправо", 130, 125 + 12, EditorSkin.G(15));
             EditorSkin.Check(115, 125 + 20, dm);
             EditorFont.Draw("только в DM", 130, 125 + 22, EditorSkin.G(15));
@@ -1263,7 +1253,7 @@ namespace RALMENEX.Editor
             EditorFont.DrawCentered(prompt.Label, x + boxW / 2, y + 6, EditorSkin.G(15));
             // The entry field is 180 pixels wide, leaving 10 pixels on each side of the 200-wide
             // box.
-            EditorSkin.Clr(x + 10, y + 16, boxW - TabBarW, 10, EditorSkin.G(0));
+            EditorSkin.Clr(x + 10, y + 16, boxW - 20, 10, EditorSkin.G(0));
             EditorFont.Draw(prompt.Value + "_", x + 12, y + 18, EditorSkin.G(15));
         }
 
