@@ -146,12 +146,11 @@ namespace RALMENEX.Editor
         public static void SprButton(int x, int y, int w, int h, string icon, bool pressed)
         {
             VgaImage image = icon == null ? null : Icon(icon);
+            Button(x, y, w, h, null, pressed);
             if (image == null)
             {
-                Button(x, y, w, h, null, pressed);
                 return;
             }
-            Button(x, y, w, h, null, pressed);
             int sx = x + w / 2, sy = y + h / 2;
 
             // The shadow is drawn first, 2 pixels down and right, so the icon covers it. Pressed,
