@@ -29,6 +29,12 @@ namespace RALMENEX.Master
         public string Scope = "both"; // both, control or relay
         public RelayLimits Lift = RelayLimits.None;
 
+        /// <summary>Whether the entry counts on the given path, control or relay.</summary>
+        public bool AppliesTo(string path)
+        {
+            return Scope == "both" || Scope == path;
+        }
+
         public bool Matches(uint address, long now)
         {
             // An entry stops matching at its expiry second itself.
@@ -59,7 +65,7 @@ namespace RALMENEX.Master
             {
                 // Entries without limit clauses, or limited to control, are skipped before matching,
                 // so they never change the result.
-                if (rule.Lift.IsEmpty || rule.Scope == "control") continue;
+                if (rule.Lift.IsEmpty || !rule.AppliesTo("relay")) continue;
                 if (!rule.Matches(address, now)) continue;
                 // The first matching lift is taken as it is; later matches merge into it field by
                 // field.

@@ -343,13 +343,13 @@ namespace RALMENEX.Master
             return true;
         }
 
-        // Only entries scoped to both paths or to the given one (control or relay) count.
+        // Only entries that apply to the given path (control or relay) count.
         private bool IsBanned(byte[] host, string scope)
         {
             uint address = AddressRule.ToUInt32(new IPAddress(host));
             long now = UnixNow();
             foreach (AddressRule rule in bans)
-                if ((rule.Scope == "both" || rule.Scope == scope) && rule.Matches(address, now)) return true;
+                if (rule.AppliesTo(scope) && rule.Matches(address, now)) return true;
             return false;
         }
 
@@ -358,7 +358,7 @@ namespace RALMENEX.Master
             uint address = AddressRule.ToUInt32(new IPAddress(host));
             long now = UnixNow();
             foreach (AddressRule rule in allowed)
-                if ((rule.Scope == "both" || rule.Scope == scope) && rule.Matches(address, now)) return true;
+                if (rule.AppliesTo(scope) && rule.Matches(address, now)) return true;
             return false;
         }
 
