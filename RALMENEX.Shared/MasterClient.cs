@@ -241,7 +241,6 @@ namespace RALMENEX.Shared
                     // MaxBodySize.
                     if (length < 0 || length > MasterProtocol.MaxBodySize)
                     {
-                        client.Close();
                         throw new Exception("The master sent an invalid relay response length.");
                     }
                     byte[] body = new byte[length];
@@ -253,7 +252,6 @@ namespace RALMENEX.Shared
                     {
                         if (body.Length < 2)
                         {
-                            client.Close();
                             throw new Exception("The master sent a relay redirect without a port.");
                         }
                         client.Close();
@@ -263,7 +261,6 @@ namespace RALMENEX.Shared
                     }
                     if (status != MasterProtocol.StatusOk)
                     {
-                        client.Close();
                         throw new MasterException(status, DescribeRelayStatus(status));
                     }
                     // 0 means no timeout. The link carries traffic for the life of the session, and
@@ -274,7 +271,8 @@ namespace RALMENEX.Shared
                 }
                 catch
                 {
-                    // A timeout or a connection closed mid-handshake leaves the socket to close.
+                    // A refusal, a timeout or a connection closed mid-handshake leaves the socket to
+                    // close.
                     try { client.Close(); } catch { }
                     throw;
                 }
